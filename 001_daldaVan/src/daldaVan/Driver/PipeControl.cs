@@ -1,0 +1,159 @@
+using daldaVan.Config;
+using VeldaNix.LibCs;
+using System;
+using System.Collections.Generic;
+using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
+
+namespace daldaVan.Driver
+{
+  public abstract class PipeCommunication
+  {
+    public interface IAsyncCallbacks
+    {
+      void OnAsyncConnect(PipeStream pipe, out object state);
+
+      void OnAsyncDisconnect(PipeStream pipe, object state);
+
+      void OnAsyncMessage(PipeStream pipe, byte[] data, int bytes, object state);
+
+      bool OnAsyncRawControlIn(PipeStream pipe, byte[] data, int bytes, object state);
+    }
+
+    public class PipeControl
+    {
+      public const int SERVER_IN_BUFFER_SIZE = 4096;
+      public const int SERVER_OUT_BUFFER_SIZE = 4096;
+      private readonly string _pipeName;
+      private readonly PipeSecurity m_ps;
+      private readonly IAsyncCallbacks _callback;
+      private volatile bool OnPrepareHardware;
+      private List<PipeStream> _pipelist;
+
+      private static void TracePipeControl(string message)
+      {
+        Logger.Trace("[CTRL PIPE]: {0} ...", (object) message);
+      }
+
+      public bool OnPrepareHardwareDriver => this.OnPrepareHardware;
+
+      private readonly byte[] buffer = new byte[4096];
+
+      public PipeControl(string PipeName, IAsyncCallbacks callback, int instances = 1)
+      {
+        this._pipeName = PipeName;
+        this._callback = callback;
+        this.m_ps = new PipeSecurity();
+        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, (SecurityIdentifier) null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, (SecurityIdentifier) null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, (SecurityIdentifier) null), PipeAccessRights.FullControl, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, (SecurityIdentifier) null), PipeAccessRights.FullControl, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.SelfSid, (SecurityIdentifier) null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSid, (SecurityIdentifier) null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, (SecurityIdentifier) null), PipeAccessRights.FullControl, AccessControlType.Deny));
+        this._pipelist = new List<PipeStream>();
+        this.OnPrepareHardware = false;
+      }
+
+      public bool Listen()
+      {
+        try
+        {
+          TracePipeControl(string.Format("Listen {0}", (object) this._pipeName));
+          NamedPipeServerStream pipe = new NamedPipeServerStream(this._pipeName, System.IO.Pipes.PipeDirection.InOut, 10, PipeTransmissionMode.Message, System.IO.Pipes.PipeOptions.WriteThrough | System.IO.Pipes.PipeOptions.Asynchronous, 4096, 4096, this.m_ps);
+          pipe.BeginWaitForConnection(new AsyncCallback(this.WaitForConnectionCallBack), (object) pipe);
+          lock (this._pipelist)
+            this._pipelist.Add(pipe);
+          return true;
+        }
+        catch (Exception ex)
+        {
+          TracePipeControl(ex.Message);
+          return false;
+        }
+      }
+
+      private void WaitForReadCallBack(IAsyncResult iar)
+      {
+        try
+        {
+          NamedPipeServerStream state = (NamedPipeServerStream) iar.AsyncState;
+          int num = state.EndRead(iar);
+          if (num > 0)
+          {
+            this.OnPrepareHardware = true;
+            byte[] numArray = new byte[num];
+            Array.Copy((Array) this.buffer, 0, (Array) numArray, 0, num);
+            if (numArray[0] == 107)
+            {
+              this._callback.OnAsyncMessage((PipeStream) state, numArray, num, (object) null);
+            }
+            else
+            {
+              this._callback.OnAsyncRawControlIn((PipeStream) state, numArray, num, (object) null);
+            }
+            state.BeginRead(this.buffer, 0, 4096, new AsyncCallback(this.WaitForReadCallBack), (object) state);
+          }
+          else
+            TracePipeControl(string.Format("WaitForReadCallBack Error ### " + (object) num));
+        }
+        catch (Exception ex)
+        {
+          TracePipeControl(string.Format("Fail WaitForReadCallBack " + ex.Message));
+        }
+      }
+
+      private void WaitForConnectionCallBack(IAsyncResult iar)
+      {
+        try
+        {
+          NamedPipeServerStream state = (NamedPipeServerStream) iar.AsyncState;
+          state.EndWaitForConnection(iar);
+          this.OnPrepareHardware = true;
+          object state1 = new object();
+          this._callback.OnAsyncConnect((PipeStream) state, out state1);
+          state1 = (object) null;
+          int num = state.Read(this.buffer, 0, 4096);
+          byte[] numArray = new byte[num];
+          Array.Copy((Array) this.buffer, 0, (Array) numArray, 0, num);
+          if (num != 0)
+          {
+            if (numArray[0] == 107)
+            {
+              this._callback.OnAsyncMessage((PipeStream) state, numArray, num, (object) null);
+            }
+            else
+            {
+              this._callback.OnAsyncRawControlIn((PipeStream) state, numArray, num, (object) null);
+            }
+          }
+          state.BeginRead(this.buffer, 0, 4096, new AsyncCallback(this.WaitForReadCallBack), (object) state);
+        }
+        catch (System.IO.FileNotFoundException ex)
+        {
+          TracePipeControl(string.Format(ex.ToString() + ": " + ex.Message));
+        }
+        catch (Exception ex)
+        {
+          TracePipeControl(string.Format("Fail WaitForConnectionCallBack " + ex.Message));
+        }
+      }
+
+      public void Close()
+      {
+        try
+        {
+          TracePipeControl(string.Format("Close {0}", (object) this._pipeName));
+          foreach (PipeStream pipe in this._pipelist)
+            pipe.Close();
+        }
+        catch (Exception ex)
+        {
+          TracePipeControl(string.Format("Close {0} {1}", (object) this._pipeName, (object) ex.Message));
+        }
+      }
+    }
+  }
+}

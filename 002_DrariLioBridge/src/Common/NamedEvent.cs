@@ -1,0 +1,170 @@
+using System;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Threading;
+using VeldaNix.LibCs;
+
+namespace DrariLioBridge.Common
+{
+	/// <summary>
+	/// Both methods return null instead of throwing when the event cannot be used.
+	/// </summary>
+	public static class NamedEvent
+	{
+		#region Private Methods
+
+		/// <summary>
+		/// create and set security
+		/// </summary>
+		private static EventWaitHandleSecurity SetSecurityEvent()
+		{
+			// This holds the LocalSystem SID, which gets full control below.
+			SecurityIdentifier sidAuthenticatedUsers = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+			SecurityIdentifier sidBuiltinAdministrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+			SecurityIdentifier sidEveryone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+
+			EventWaitHandleRights eventRights = EventWaitHandleRights.FullControl;
+
+			// Everyone may wait on, set and reset the event, but gets no other rights.
+			EventWaitHandleAccessRule rule1 = new EventWaitHandleAccessRule(
+			sidEveryone,
+			EventWaitHandleRights.Synchronize | EventWaitHandleRights.Modify,
+			AccessControlType.Allow
+			);
+			EventWaitHandleAccessRule rule3 = new EventWaitHandleAccessRule(
+			sidAuthenticatedUsers,
+			eventRights,
+			AccessControlType.Allow
+			);
+
+			EventWaitHandleAccessRule rule = new EventWaitHandleAccessRule(
+			sidBuiltinAdministrators,
+			EventWaitHandleRights.FullControl,
+			AccessControlType.Allow
+			);
+
+			EventWaitHandleSecurity eventws_security = new EventWaitHandleSecurity();
+			eventws_security.AddAccessRule(rule3);
+			eventws_security.AddAccessRule(rule);
+			eventws_security.AddAccessRule(rule1);
+			return eventws_security;
+		}
+
+		#endregion
+
+		#region Public Methods
+
+		/// <summary>
+		/// Create Named Event
+		/// </summary>
+		/// <param name="ewhName">Event Name</param>
+		/// <returns>Returns the result of the function call.</returns>
+		public static EventWaitHandle Create(string ewhName, bool initialState, EventResetMode mode)
+		{
+			// Create returns a handle only when this call created the event. An existing event,
+			// whether it was opened or access was denied, gives null.
+			EventWaitHandle namedEvent = null;
+			bool eventResult;
+			bool bCreate = false;
+			try
+			{
+				// Open an existing event                
+				namedEvent = EventWaitHandle.OpenExisting(ewhName);
+			}
+			catch (WaitHandleCannotBeOpenedException)
+			{
+				Logger.Trace("[EVENT] Named event does not exist.");
+				bCreate = true;
+			}
+			catch (UnauthorizedAccessException ex)
+			{
+				Logger.Trace(@"[EVENT] Unauthorized access: {0}", ex.Message);
+			}
+			if (bCreate)
+			{
+				// The security settings take effect only when the event is newly created. An
+				// existing event keeps its own access rules.
+				namedEvent = new EventWaitHandle(initialState, mode, ewhName, out eventResult, SetSecurityEvent());
+				// false means another process created the same name between the open attempt and
+				// this call.
+				if (eventResult)
+				{
+					return namedEvent;
+				}
+				else
+				{
+					Logger.Error("[EVENT] Unable to create the event.");
+					return null;
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// Open Named Event
+		/// </summary>
+		/// <param name="ewhName">Event Name</param>
+		/// <returns>Returns the result of the function call.</returns>
+		public static EventWaitHandle Open(string ewhName, bool initialState, EventResetMode mode)
+		{
+			EventWaitHandle namedEvent = null;
+			bool blnCreateExist = false;
+			bool isSecurity = false;
+			try
+			{
+				// Open an existing event                
+				namedEvent = EventWaitHandle.OpenExisting(ewhName);
+			}
+			catch (WaitHandleCannotBeOpenedException)
+			{
+				Logger.Trace("[EVENT] Named event does not exist.");
+				blnCreateExist = true;
+			}
+			catch (UnauthorizedAccessException ex)
+			{
+				Logger.Trace(@"[EVENT] Unauthorized access: {0}", ex.Message);
+				isSecurity = true;
+			}
+			// Open never creates the event, so a missing name gives null.
+			if(blnCreateExist)
+			{
+				Logger.Warning("[EVENT] Unable to open the event.");
+				return null;
+			}
+			if (isSecurity)
+			{
+				try
+				{
+					// This first open only checks that permission rights can be obtained. Its
+					// handle is replaced by the full-rights open on the next line, which can still
+					// fail and give null.
+					namedEvent = EventWaitHandle.OpenExisting(ewhName, EventWaitHandleRights.ReadPermissions | EventWaitHandleRights.ChangePermissions);
+					namedEvent = EventWaitHandle.OpenExisting(ewhName);
+					return namedEvent;
+				}
+				catch (UnauthorizedAccessException ex)
+				{
+					Logger.Error(@"[EVENT] Unable to change permissions: {0}", ex.Message);
+					return null;
+				}
+			}
+			return namedEvent;
+		}
+
+		private static void ShowSecurity(EventWaitHandleSecurity security)
+		{
+			Logger.Trace("\r\nCurrent access rules:\r\n");
+
+			// Translates SIDs to account names and lists both explicit and inherited rules.
+			foreach (EventWaitHandleAccessRule rule in
+				security.GetAccessRules(true, true, typeof(NTAccount)))
+			{
+				Logger.Trace("[EVENT]   User: {0}", rule.IdentityReference);
+				Logger.Trace("[EVENT]   Type: {0}", rule.AccessControlType);
+				Logger.Trace("[EVENT]   Rights: {0}", rule.EventWaitHandleRights);
+			}
+		}
+		#endregion
+
+	}
+}
