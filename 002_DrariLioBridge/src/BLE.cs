@@ -13,6 +13,9 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using BleDevice = daldaVan.Device.BleDevice;
+using BleDriverConfig = daldaVan.Config.BleDriverConfig;
+using SecureConnectionParameters = daldaVan.Device.SecureConnectionParameters;
 
 namespace DrariLioBridge
 {
@@ -333,7 +336,7 @@ namespace DrariLioBridge
         {
             TraceBle(string.Format("Removing Driver Instance {0}", InstanceNumber));
 
-            BleDriverConfig driver_configuration = new DrariLioBridge.Config.BleDriverConfig(BleDriverConfig.Mode.ReadOnly);
+            BleDriverConfig driver_configuration = new daldaVan.Config.BleDriverConfig(BleDriverConfig.Mode.ReadOnly);
             if (!driver_configuration.Create())
             {
                 TraceBle(string.Format("BLE instance {0} unable to access registry.", InstanceNumber));
@@ -549,7 +552,7 @@ namespace DrariLioBridge
                 return;
             }
 
-            BleDriverConfig driver_configuration = new DrariLioBridge.Config.BleDriverConfig(BleDriverConfig.Mode.ReadOnly);
+            BleDriverConfig driver_configuration = new daldaVan.Config.BleDriverConfig(BleDriverConfig.Mode.ReadOnly);
             if (!driver_configuration.Create())
             {
                 driver_configuration = null;
@@ -567,7 +570,7 @@ namespace DrariLioBridge
                 return;
             }
 
-            BleDriverConfig.DeviceConfig driver_config = new DrariLioBridge.Config.BleDriverConfig.DeviceConfig(driver_configuration, driverName);
+            BleDriverConfig.DeviceConfig driver_config = new daldaVan.Config.BleDriverConfig.DeviceConfig(driver_configuration, driverName);
 
             while (true)
             {

@@ -1,9 +1,9 @@
 using VeldaNix.LibCs;
 using DrariLioBridge.Device;
-using DrariLioBridge.Device.DeviceChannel;
+using DevicePcscServer = DrariLioBridge.Device.DeviceChannel.DevicePcscServer;
 using System;
 using System.IO;
-using FileCommunication;
+using static DrariLioBridge.Driver.FileCommunication;
 using DrariLioBridge;
 
 namespace DrariLioBridge.Driver

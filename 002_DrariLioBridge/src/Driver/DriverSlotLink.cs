@@ -1,8 +1,8 @@
 using DrariLioBridge.Device;
-using DrariLioBridge.Device.DeviceChannel;
+using DevicePcscServer = DrariLioBridge.Device.DeviceChannel.DevicePcscServer;
 using System;
 using System.IO;
-using FileCommunication;
+using static DrariLioBridge.Driver.FileCommunication;
 using VeldaNix.LibCs;
 using DrariLioBridge;
 namespace DrariLioBridge.Driver

@@ -1,7 +1,7 @@
 using System;
 using System.Security;
 using System.Security.Permissions;
-using FileCommunication;
+using static daldaVan.Driver.FileCommunication;
 using VeldaNix.LibCs;
 
 namespace daldaVan.Driver

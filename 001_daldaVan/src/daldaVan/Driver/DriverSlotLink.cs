@@ -1,7 +1,7 @@
 using System;
-using FileCommunication;
+using static daldaVan.Driver.FileCommunication;
 using VeldaNix.LibCs;
-using daldaVan.Device.DeviceChannel;
+using DevicePcscServer = daldaVan.Device.DeviceChannel.DevicePcscServer;
 using System.Security;
 using System.Security.Permissions;
 

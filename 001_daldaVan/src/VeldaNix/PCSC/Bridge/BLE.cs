@@ -15,6 +15,8 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using static VeldaNix.Bluetooth.BLE.WindowsAdapter;
 using VeldaNix.LibCs;
+using DrariLioBridge;
+using DevconInstaller = DrariLioBridge.Driver.DevconInstaller;
 
 namespace VeldaNix.PCSC.Bridge
 {
@@ -181,14 +183,14 @@ namespace VeldaNix.PCSC.Bridge
                 return false;
             }
             List<string> DriverId = new List<string>();
-            DevconInstaller.Get_Driver_List_From_Registry(DriverId, true, false);
+            DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, DriverId, true, false);
             // -------------------------------------//
             // first install driver_BLE
             // get Id (Adapter,reader,Protocol)
             // -------------------------------------//
             // dynamic driver
             TraceBle(String.Format("Install Windows Driver"));
-            DevconInstaller StaticDriver = new DevconInstaller();
+            DevconInstaller StaticDriver = new DevconInstaller(DevconInstaller.eDriverType.BLE);
             if (StaticDriver != null)
             {
                 // The number of slots passed to the installer is taken from SlotNames.Length.
@@ -214,7 +216,7 @@ namespace VeldaNix.PCSC.Bridge
             // second list to detect the new instance
             // -------------------------------------//
             List<string> DriverId2 = new List<string>();
-            DevconInstaller.Get_Driver_List_From_Registry(DriverId2, true, false);
+            DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, DriverId2, true, false);
             // update the connexion list
             // get the difference and its instance number
             string lastId;
@@ -308,7 +310,7 @@ namespace VeldaNix.PCSC.Bridge
                 return false;
             }
 
-            DevconInstaller Driver = new DevconInstaller();
+            DevconInstaller Driver = new DevconInstaller(DevconInstaller.eDriverType.BLE);
             if (Driver != null)
             {
                 Driver.DeviceInstance = DriverBleConfig.DriverID;
@@ -342,7 +344,7 @@ namespace VeldaNix.PCSC.Bridge
         {
             DeviceName = null;
             SlotNames = null;
-            return DevconInstaller.Get_Driver_List_From_Registry(InstanceNumber, out DeviceName, out SlotNames);
+            return DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, InstanceNumber, out DeviceName, out SlotNames);
         }
 
 
@@ -644,7 +646,7 @@ namespace VeldaNix.PCSC.Bridge
             _secure.CommMode = SecureConnectionParameters.CommunicationMode.Secure;
         }
 
-        public BLE(uint InstanceNumber, IBleInterface inter)
+        public BLE(uint InstanceNumber, IUserInterface inter)
         {
             // The constructor writes the shared instance number and clears the shared key.
             // SetDeviceAuth must therefore be called after construction, not before.
@@ -715,7 +717,7 @@ namespace VeldaNix.PCSC.Bridge
             return _BridgeState;
         }
 
-        private IBleInterface _feedbackMsgToParent;
+        private IUserInterface _feedbackMsgToParent;
 
         private void CoreSupervisorBleProc()
         {
@@ -1092,7 +1094,7 @@ namespace VeldaNix.PCSC.Bridge
             List<string> DriverId = new List<string>();
             try
             {
-                DevconInstaller.Get_Driver_List_From_Registry(DriverId, false, false);
+                DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, DriverId, false, false);
                 TraceBle("Start : List driver device");
                 // An empty driver list and a disabled driver both return Error_Address_Error, the
                 // same code as a missing address. Callers cannot tell these cases apart by the
@@ -1175,7 +1177,7 @@ namespace VeldaNix.PCSC.Bridge
             List<string> DriverId = new List<string>();
             try
             {
-                DevconInstaller.Get_Driver_List_From_Registry(DriverId, false, false);
+                DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, DriverId, false, false);
                 TraceBle("Start : List driver device");
                 if (DriverId.Count == 0)
                 {
