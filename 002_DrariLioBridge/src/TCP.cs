@@ -366,7 +366,7 @@ namespace DrariLioBridge
             }
 
             // Instance 3 gives "ROOT#SMARTCARDREADER#0003".
-            string id = String.Format("ROOT#SMARTCARDREADER#000{0}", InstanceNumber);
+            string id = String.Format("ROOT#SMARTCARDREADER#{0:D4}", InstanceNumber);
 
             TcpDriverConfig.DeviceConfig mDevConfig = new TcpDriverConfig.DeviceConfig(mRConfig, id);
             // A null key means no registry configuration exists for this id. Nothing is removed in

@@ -193,7 +193,7 @@ namespace DrariLioBridgeTool
 
                 if (TCP.IsDriverInstalled(instance, out dev_name, out slots))
                 {
-                    Console.WriteLine("Driver is installed at instance number=0");
+                    Console.WriteLine("Driver is installed at instance number={0}", instance);
                     Console.WriteLine("\tDeviceName={0}", dev_name);
                     foreach (string slot in slots)
                     {
@@ -202,7 +202,7 @@ namespace DrariLioBridgeTool
                 }
                 else
                 {
-                    Console.WriteLine("No driver installed at instance number=0");
+                    Console.WriteLine("No driver installed at instance number={0}", instance);
                 }
 
             }
@@ -597,9 +597,8 @@ namespace DrariLioBridgeTool
             {
                 if (!args[i].StartsWith("-"))
                 {
-                    // The bound allows index MAX_ACTION_COUNTER, one past the end of Actions, so
-                    // an eleventh action word throws IndexOutOfRangeException.
-                    if (action_counter <= MAX_ACTION_COUNTER)
+                    // Only MAX_ACTION_COUNTER action words fit in Actions; the rest are dropped.
+                    if (action_counter < MAX_ACTION_COUNTER)
                         Actions[action_counter++] = args[i];
                     else
                         break;
@@ -785,8 +784,9 @@ namespace DrariLioBridgeTool
         }
 
         /// <summary>
-        /// Rereads the given arguments into the shared static options; the instance id must parse
-        /// as uint or an error is logged, and the result is always 0.
+        /// Rereads the given arguments into the shared static options and starts the bridge of
+        /// that device and driver instance in this process; the supervisor thread keeps the
+        /// process alive. Returns the code of TCP.Start.
         /// </summary>
         int Run(string[] args)
         {
@@ -795,15 +795,30 @@ namespace DrariLioBridgeTool
             if (uint.TryParse(_instanceId, out instance) == false)
             {
                 Logger.Error("Fails to parse instance ID");   
+                return ERROR_PARSE_ERROR;
             }
 
-            return 0;
+            if (_btAddress == null || _btAddress.Length == 0)
+            {
+                Logger.Error("BlueTooth address is null");
+                return ERROR_PARSE_ERROR;
+            }
+
+            TCP bridge = new TCP(instance, null);
+            bridge.SetDeviceAddr(_btAddress);
+            if (_auth_key != null)
+            {
+                TCP.AuthMode mode = (_auth_mode == "admin") ? TCP.AuthMode.Admin : TCP.AuthMode.User;
+                bridge.SetDeviceAuth(mode, System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse(_auth_key).Value);
+            }
+
+            return (int)bridge.Start();
         }
 
         /// <summary>
         /// With --all, every registered daemon whose second field contains ROOT#SMARTCARDREADER#
-        /// followed by an unsigned number is stopped by instance and device address; otherwise an
-        /// instance id is required.
+        /// followed by an unsigned number is stopped by instance and device address; otherwise the
+        /// bridge of the given instance id and device address is stopped.
         /// </summary>
         int Stop(string[] args)
         {
@@ -844,6 +859,12 @@ namespace DrariLioBridgeTool
                 if (_btAddress == null || _btAddress.Length == 0)
                 {
                     Logger.Error("BlueTooth address is null");
+                }
+                else
+                {
+                    TCP bridge = new TCP(instance, null);
+                    bridge.SetDeviceAddr(_btAddress);
+                    bridge.Stop(false);
                 }
             }
             else
