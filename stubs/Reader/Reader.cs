@@ -120,6 +120,8 @@ namespace Reader
 
         static void AcceptLoop(TcpListener listener, bool ble)
         {
+            // A reader restarted on the same port must not wait for the old link's TIME_WAIT.
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             while (true)
             {
