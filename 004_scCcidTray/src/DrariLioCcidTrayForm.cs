@@ -10,8 +10,9 @@ using VeldaNix.LibCs;
 using VeldaNix.LibCs.Windows;
 using VeldaNix.LibCs.Windows.Forms;
 using VeldaNix.PCSC;
-using VeldaNix.PCSC.DrariLio;
 using DrariLioBridge;
+using DrariLioBridge.Device;
+using daldaVan.Device;
 
 
 namespace scCcidTray
@@ -64,7 +65,7 @@ namespace scCcidTray
             miClose.Enabled = ((!Program.no_exit_menu) && (trayConfig.ShowExit));
 			
 			Logger.Debug("Init.RESTART ...");
-            // 16 bytes is the 128-bit length that authModeKEY128 expects.
+            // 16 bytes is the 128-bit length of the AES key the User mode expects.
             byte[] authentication_key = new byte[16];
             string device_addr;
             UInt32 device_reader_index;
@@ -80,6 +81,7 @@ namespace scCcidTray
 
                     // All callbacks are assigned before Start so no early event is raised without
                     // a handler.
+                    Bridge.Instance.OnBridgeStateChange = onSupervisorStateChange;
                     Bridge.Instance.OnDeviceStateChange = onDeviceStateChange;
                     Bridge.Instance.OnCardCommand = onCardCommand;
                     Bridge.Instance.OnCardResponse = onCardResponse;
@@ -92,7 +94,7 @@ namespace scCcidTray
                     Bridge.Instance.OnPowerOnResponse = onPowerOnResponse;
 
                     Bridge.Instance.SetDeviceAddr(device_addr);
-                    Bridge.Instance.SetDeviceAuth(TCP.AuthMode.authModeKEY128, authentication_key);
+                    Bridge.Instance.SetDeviceAuth(TCP.AuthMode.User, authentication_key);
 
                     Logger.Trace("Start Ble Bridge ...");
                     uint rc = Bridge.Instance.Start();
@@ -361,7 +363,14 @@ namespace scCcidTray
                 }
             }
             else
+            {
+                // The supervisor thread is a foreground thread: without this stop it keeps the
+                // process alive once the form has closed.
+                if (Bridge.Instance != null)
+                    Bridge.Instance.Stop(true);
+
                 stopEvent.Set();
+            }
         }
 
         private void contextMenuStrip_Opening(object sender, CancelEventArgs e)
@@ -492,6 +501,9 @@ namespace scCcidTray
         {
             if (disposing && (components != null))
             {
+                // Mono's NotifyIcon(IContainer) does not add the icon to the container: it is
+                // disposed here, as left to its finalizer it hangs the process at exit.
+                notifyIcon.Dispose();
                 components.Dispose();
             }
             base.Dispose(disposing);

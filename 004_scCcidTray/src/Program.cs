@@ -50,7 +50,7 @@ namespace scCcidTray
         [STAThread]
         static void Main(string[] args)
         {
-            DrariLioTcpTrayConfig config = new DrariLioTcpTrayConfig(false);
+            DrariLioTrayConfig config = new DrariLioTrayConfig(false);
 
             SystemConsole.ReadArgs(args);
             Logger.ReadArgs(args);
