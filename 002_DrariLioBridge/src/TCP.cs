@@ -1135,7 +1135,9 @@ namespace DrariLioBridge
                 TraceTcp("starting");
 
                 // supervisor_running is set before the thread starts. The thread checks it at the
-                // top of every pass and would exit at once if it were still false.
+                // top of every pass and would exit at once if it were still false. A signal left
+                // by a later pass of an earlier run is cleared first.
+                core_started.Reset();
                 coreBridgeThread = new Thread(CoreSupervisorTcpProc);
                 supervisor_running = true;
                 coreBridgeThread.Start();
@@ -1230,6 +1232,7 @@ namespace DrariLioBridge
             {
                 TraceTcp("starting");
 
+                core_started.Reset();
                 coreBridgeThread = new Thread(CoreSupervisorTcpProc);
                 supervisor_running = true;
                 coreBridgeThread.Start();

@@ -65,9 +65,13 @@ namespace Reader
 
             udp = new UdpClient(new IPEndPoint(ip, 3999));
             Start(() => LookupLoop());
-            Start(() => AcceptLoop(new TcpListener(ip, 3999), false));
+            TcpListener tcpListener = Listen(ip, 3999);
+            Start(() => AcceptLoop(tcpListener, false));
             if (blePort > 0)
-                Start(() => AcceptLoop(new TcpListener(ip, blePort), true));
+            {
+                TcpListener bleListener = Listen(ip, blePort);
+                Start(() => AcceptLoop(bleListener, true));
+            }
             Log("listening {0}:3999 mac={1} type={2} slots={3}{4}", address, mac, type, slots, blePort > 0 ? " ble-port=" + blePort : "");
 
             string line;
@@ -118,11 +122,17 @@ namespace Reader
             }
         }
 
-        static void AcceptLoop(TcpListener listener, bool ble)
+        static TcpListener Listen(IPAddress ip, int port)
         {
+            TcpListener listener = new TcpListener(ip, port);
             // A reader restarted on the same port must not wait for the old link's TIME_WAIT.
             listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
+            return listener;
+        }
+
+        static void AcceptLoop(TcpListener listener, bool ble)
+        {
             while (true)
             {
                 using (TcpClient client = listener.AcceptTcpClient())

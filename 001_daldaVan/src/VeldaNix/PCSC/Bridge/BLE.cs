@@ -301,7 +301,7 @@ namespace VeldaNix.PCSC.Bridge
                 return false;
             }
             // has it set up for bridge ?
-            string LocalDriverId = string.Format("ROOT#SMARTCARDREADER#000{0}", InstanceNumber);
+            string LocalDriverId = string.Format("ROOT#SMARTCARDREADER#{0:D4}", InstanceNumber);
             BleDriverConfig.DeviceConfig DriverBleConfig = new BleDriverConfig.DeviceConfig(config, LocalDriverId);
             if (DriverBleConfig.GetDeviceKey() == null)
             {
