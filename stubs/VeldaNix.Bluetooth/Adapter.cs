@@ -204,11 +204,6 @@ namespace VeldaNix.Bluetooth.BLE
             receiver.Start();
         }
 
-        public bool IsConnected
-        {
-            get { return !closed; }
-        }
-
         /// <summary>
         /// Writes one value to the service's write characteristic.
         /// </summary>
