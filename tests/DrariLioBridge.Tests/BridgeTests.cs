@@ -78,9 +78,19 @@ namespace DrariLioBridge.Tests
                     Assert.True(notified("02"));
                     bridge.InjectCardInsert(1);
                     Assert.True(notified("0C"));
-                    bridge.InjectCardResponse(0, World.Bytes("80 02 00 00 00 00 05 00 00 00 90 00"));
-                    bridge.InjectPowerOnResponse(1, World.Bytes("80 01 00 00 00 01 06 00 00 00 3B"));
-                    Assert.True(World.Until(() => World.DriverLines("Tcp").Contains("80 02 00 00 00 00 05 00 00 00 90 00") && World.DriverLines("Tcp").Contains("80 01 00 00 00 01 06 00 00 00 3B")));
+
+                    // driver commands, handed to the device as its slot link does (the driver stand-in's reads
+                    // cannot complete under Mono); the card response handler answers itself, as the tray's does
+                    Device.TcpDevice device = (Device.TcpDevice)typeof(TCP).GetField("streamDevice", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                    bridge.OnCardResponse = (sender, slot, rapdu) => { lock (events) events.Add("response " + World.Hex(rapdu)); sender.InjectCardResponse(slot, rapdu); return false; };
+                    device.DoBulkOut(0, World.Bytes("62 00 00 00 00 00 05 00 00 00"), 10);
+                    device.DoBulkOut(0, World.Bytes("6F 02 00 00 00 00 06 00 00 00 A4 00"), 12);
+                    bridge.InjectCardResponse(0, World.Bytes("90 00"));
+                    bridge.InjectPowerOnResponse(1, World.Bytes("3B 80 80 01 01"));
+                    string[] lines = World.DriverLines("Tcp");
+                    Assert.Single(lines, "80 04 00 00 00 00 06 00 00 00 00 A4 90 00");
+                    Assert.Contains("80 02 00 00 00 00 06 00 00 00 90 00", lines);
+                    Assert.Contains("80 05 00 00 00 01 00 00 00 00 3B 80 80 01 01", lines);
 
                     // a suspended bridge keeps its entry for the restart
                     bridge.Suspend();
@@ -103,6 +113,7 @@ namespace DrariLioBridge.Tests
                     Assert.Contains("Busy", events);
                     Assert.Contains("remove 1", events);
                     Assert.Contains("control FE FD FC", events);
+                    Assert.Contains("response 00 A4 90 00", events);
                 }
             }
         }

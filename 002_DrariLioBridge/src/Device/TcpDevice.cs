@@ -15,8 +15,8 @@ namespace DrariLioBridge.Device
     /// with the reader through this channel; one DriverSlotLink per slot and a DriverControlLink
     /// carry the frames to and from the virtual reader driver. Each relayed frame is shown to the
     /// owner's callbacks first, and a callback returning false keeps the device from passing that
-    /// frame on. The callbacks get the driver's CCID frames (the ATR alone for a power on
-    /// response) and, for Control, the Escape payloads.
+    /// frame on. The callbacks get the data of the frames: command and response APDUs, the ATR,
+    /// the Escape payloads.
     /// </summary>
     public class TcpDevice : DeviceChannel.DevicePcscServer
     {
@@ -71,6 +71,7 @@ namespace DrariLioBridge.Device
         private DriverControlLink controlLink;
         private DriverSlotLink[] slotLinks;
         private bool[] cardPresent;
+        private byte[][] lastCommand;
         private volatile DeviceState state = DeviceState.Missing;
         private volatile bool running;
         private volatile bool relayToDriver;
@@ -135,6 +136,7 @@ namespace DrariLioBridge.Device
             {
                 string deviceName = deviceConfig.DeviceName;
                 cardPresent = new bool[link.SlotCount];
+                lastCommand = new byte[link.SlotCount][];
                 controlLink = new DriverControlLink(this, 0, deviceName);
                 DriverSlotLink[] links = new DriverSlotLink[link.SlotCount];
                 for (int i = 0; i < links.Length; i++)
@@ -386,16 +388,29 @@ namespace DrariLioBridge.Device
 
         private byte[] Command(byte type, byte slot, byte[] data)
         {
+            return Frame(type, slot, sequence++, data);
+        }
+
+        private static byte[] Frame(byte type, byte slot, byte seq, byte[] data)
+        {
             int length = (data != null) ? data.Length : 0;
             byte[] frame = new byte[10 + length];
             frame[0] = type;
             frame[1] = (byte)(length % 256);
             frame[2] = (byte)(length / 256);
             frame[5] = slot;
-            frame[6] = sequence++;
+            frame[6] = seq;
             if (data != null)
                 Array.Copy(data, 0, frame, 10, length);
             return frame;
+        }
+
+        /// <summary>
+        /// The data after the 10-byte header, as long as dwLength says and the frame holds.
+        /// </summary>
+        private static byte[] Data(byte[] frame)
+        {
+            return frame.Skip(10).Take(BitConverter.ToInt32(frame, 1)).ToArray();
         }
 
         /// <summary>
@@ -466,6 +481,9 @@ namespace DrariLioBridge.Device
                 return;
             byte[] command = bulkData.Take(bytes).ToArray();
             command[5] = slotIndex;
+            byte[][] commands = lastCommand;
+            if ((commands != null) && (slotIndex < commands.Length))
+                commands[slotIndex] = command;
 
             bool passOn = true;
             switch (command[0])
@@ -477,10 +495,10 @@ namespace DrariLioBridge.Device
                     passOn = (OnDevicePowerOffCommand == null) || OnDevicePowerOffCommand(this, slotIndex);
                     break;
                 case 0x6F /* XfrBlock */:
-                    passOn = (OnDeviceCardCommand == null) || OnDeviceCardCommand(this, slotIndex, command);
+                    passOn = (OnDeviceCardCommand == null) || OnDeviceCardCommand(this, slotIndex, Data(command));
                     break;
                 case 0x6B /* Escape */:
-                    passOn = (OnDeviceControlCommand == null) || OnDeviceControlCommand(this, slotIndex, command);
+                    passOn = (OnDeviceControlCommand == null) || OnDeviceControlCommand(this, slotIndex, Data(command));
                     break;
             }
             if (!passOn)
@@ -523,8 +541,9 @@ namespace DrariLioBridge.Device
         #region Reader to driver
 
         /// <summary>
-        /// Bulk answers to the driver's commands go back to its slot interface, shown to the
-        /// callbacks first. Other answers (Control, own exchanges) stay with DeviceLink.
+        /// Bulk answers to the driver's commands go back to its slot interface, the data of a
+        /// successful one shown to the callbacks first. Other answers (Control, own exchanges)
+        /// stay with DeviceLink.
         /// </summary>
         private bool OnReaderBulkIn(byte[] answer)
         {
@@ -533,18 +552,21 @@ namespace DrariLioBridge.Device
 
             byte slot = pendingSlot;
             bool passOn = true;
-            switch (pendingCommand)
+            // A failed answer carries no data: it goes on as it is.
+            if ((answer[7] & 0x40) == 0)
             {
-                case 0x62 /* IccPowerOn */:
-                    if ((OnDevicePowerOnResponse != null) && ((answer[7] & 0x40) == 0))
-                        passOn = OnDevicePowerOnResponse(this, slot, answer.Skip(10).ToArray());
-                    break;
-                case 0x6F /* XfrBlock */:
-                    passOn = (OnDeviceCardResponse == null) || OnDeviceCardResponse(this, slot, answer);
-                    break;
-                case 0x6B /* Escape */:
-                    passOn = (OnDeviceControlResponse == null) || OnDeviceControlResponse(this, slot, answer);
-                    break;
+                switch (pendingCommand)
+                {
+                    case 0x62 /* IccPowerOn */:
+                        passOn = (OnDevicePowerOnResponse == null) || OnDevicePowerOnResponse(this, slot, Data(answer));
+                        break;
+                    case 0x6F /* XfrBlock */:
+                        passOn = (OnDeviceCardResponse == null) || OnDeviceCardResponse(this, slot, Data(answer));
+                        break;
+                    case 0x6B /* Escape */:
+                        passOn = (OnDeviceControlResponse == null) || OnDeviceControlResponse(this, slot, Data(answer));
+                        break;
+                }
             }
             if (passOn)
                 SendToSlot(slot, answer);
@@ -579,11 +601,17 @@ namespace DrariLioBridge.Device
         }
 
         /// <summary>
-        /// Hands a frame to the driver's slot interface as if the reader had sent it.
+        /// Answers the slot's last driver command with the data given (card answer or ATR), as
+        /// the reader would.
         /// </summary>
-        public void OnRawFakeBulkIn(byte slot, byte[] frame)
+        public void OnRawFakeBulkIn(byte slot, byte[] data)
         {
-            SendToSlot(slot, frame);
+            byte[][] commands = lastCommand;
+            byte[] command = ((commands != null) && (slot < commands.Length)) ? commands[slot] : null;
+            if (command == null)
+                command = Frame(0x6F /* XfrBlock */, slot, 0, null);
+            byte type = (byte)((command[0] == 0x6B) ? 0x83 : ((command[0] == 0x63) || (command[0] == 0x65)) ? 0x81 : 0x80);
+            SendToSlot(slot, Frame(type, slot, command[6], data));
         }
 
         /// <summary>
