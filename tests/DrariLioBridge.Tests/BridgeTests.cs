@@ -188,8 +188,13 @@ namespace DrariLioBridge.Tests
                     byte[] answer;
                     Assert.True((bool)bridge.Control(new byte[] { 0x10 }, out answer));
                     Assert.Equal("EF", World.Hex(answer));
-                    bridge.InjectCardRemove((byte)0);
-                    Assert.True(World.Until(() => World.DriverLines(name, "control.out").Contains("50 01 00 00 00 00 00 00 00 00 02")));
+                    // with cards in both slots, a change of one reports the other as it is
+                    bridge.InjectCardRemove((byte)1);
+                    bridge.InjectCardInsert((byte)1);
+                    Assert.Equal(new[] { "50 01 00 00 00 00 00 00 00 00 09", "50 01 00 00 00 00 00 00 00 00 0D" }, World.DriverLines(name, "control.out"));
+                    reader.Send("remove 1");
+                    Assert.True(World.Until(() => World.DriverLines(name, "control.out").Length == 3), reader.Output);
+                    Assert.Equal("50 01 00 00 00 00 00 00 00 00 09", World.DriverLines(name, "control.out")[2]);
                 }
                 finally
                 {

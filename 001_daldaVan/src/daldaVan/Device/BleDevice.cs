@@ -87,6 +87,7 @@ namespace daldaVan.Device
         private DriverControlLink _controlLink;
         private DriverSlotLink[] _slotLinks = new DriverSlotLink[0];
         private byte[][] _lastCommand;
+        private bool[] _present = new bool[0];
         private Timer _batteryTimer;
         private byte[] _pending = new byte[0];
         private byte[] _expected;
@@ -112,7 +113,8 @@ namespace daldaVan.Device
 
         /// <summary>
         /// Connects to the reader, authenticates when _secureConnectionParameters ask for AES-128,
-        /// reads the descriptors, opens the driver links (one per slot) and reports the battery.
+        /// reads the descriptors and the cards' presence, opens the driver links (one per slot) and
+        /// reports the battery.
         /// </summary>
         public bool Start()
         {
@@ -129,6 +131,14 @@ namespace daldaVan.Device
                 Disconnect();
                 return false;
             }
+
+            bool[] present = new bool[slotCount];
+            for (byte slot = 0; slot < slotCount; slot++)
+            {
+                byte[] status = Exchange(EndpointBulkOut, Frame(0x65, slot, (byte)Interlocked.Increment(ref _sequence), 0, new byte[0]), ControlTimeout, false);
+                present[slot] = status != null && (status[7] & 0x43) < 2;
+            }
+            _present = present;
 
             string name = _config.DeviceName;
             _controlLink = new DriverControlLink(this, 0, name);
@@ -549,24 +559,24 @@ namespace daldaVan.Device
         }
 
         /// <summary>
-        /// NotifySlotChange: two bits per slot (bit 0 present, bit 1 changed).
+        /// NotifySlotChange: two bits per slot (bit 0 present, bit 1 changed). Each changed slot is
+        /// shown to its insert/remove callback, then notified to the driver.
         /// </summary>
         private void OnSlotChange(byte[] frame)
         {
-            bool forward = true;
             int slotCount = _slotLinks.Length;
             for (int slot = 0; slot < slotCount && 10 + slot / 4 < frame.Length; slot++)
             {
                 int bits = frame[10 + slot / 4] >> (2 * (slot % 4));
                 if ((bits & 2) == 0)
                     continue;
-                TraceBleDevice(String.Format("Slot {0} card {1}", slot, (bits & 1) != 0 ? "inserted" : "removed"));
-                forward &= Raise((bits & 1) != 0 ? OnDeviceCardInsert : OnDeviceCardRemove, (byte)slot);
-            }
-            DriverControlLink link = _controlLink;
-            if (forward && link != null)
-            {
-                link.SendToDriver(frame);
+                bool inserted = (bits & 1) != 0;
+                TraceBleDevice(String.Format("Slot {0} card {1}", slot, inserted ? "inserted" : "removed"));
+                DriverControlLink link = _controlLink;
+                if (Raise(inserted ? OnDeviceCardInsert : OnDeviceCardRemove, (byte)slot) && link != null)
+                {
+                    link.SendToDriver(SlotChange(slot, inserted));
+                }
             }
         }
 
@@ -607,16 +617,21 @@ namespace daldaVan.Device
         }
 
         /// <summary>
-        /// NotifySlotChange for one slot, or for every slot when slot is -1.
+        /// NotifySlotChange for one slot, or for every slot when slot is -1; the other slots keep
+        /// their present bit.
         /// </summary>
         private byte[] SlotChange(int slot, bool present)
         {
-            int slotCount = Math.Max(_slotLinks.Length, slot + 1);
+            bool[] known = _present;
+            int slotCount = Math.Max(known.Length, slot + 1);
             byte[] bitmap = new byte[(slotCount + 3) / 4];
             for (int i = 0; i < slotCount; i++)
             {
-                if (slot < 0 || slot == i)
-                    bitmap[i / 4] |= (byte)((present ? 3 : 2) << (2 * (i % 4)));
+                bool changed = slot < 0 || slot == i;
+                if (changed && i < known.Length)
+                    known[i] = present;
+                bool card = changed ? present : known[i];
+                bitmap[i / 4] |= (byte)(((card ? 1 : 0) | (changed ? 2 : 0)) << (2 * (i % 4)));
             }
             return Frame(0x50, 0, 0, 0, bitmap);
         }
