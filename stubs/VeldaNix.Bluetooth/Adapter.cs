@@ -3,7 +3,8 @@
 // ("AA:BB:CC:DD:EE:01=127.0.0.1:4001[;...]", loopback hosts only). A scan finds each listed
 // peripheral whose endpoint accepts a TCP connection; a connection is a TCP link to that endpoint
 // speaking the reader stand-in's "BLE link" framing [op][len LE 2][payload]: 0x01 write,
-// 0x02 notify, 0x03 battery level read.
+// 0x02 notify, 0x03 battery level read. As the system's stack, the adapter keeps one link per
+// peripheral: a new connection ends the one an earlier owner left open.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -75,6 +76,7 @@ namespace VeldaNix.Bluetooth.BLE
         private const int ConnectTimeout = 5000;
         private volatile bool opened;
         private Dictionary<string, IPEndPoint> peripherals = new Dictionary<string, IPEndPoint>();
+        private readonly Dictionary<string, GattConnection> links = new Dictionary<string, GattConnection>();
 
         private WindowsAdapter()
         {
@@ -149,10 +151,17 @@ namespace VeldaNix.Bluetooth.BLE
                 return null;
             if (!peripherals.TryGetValue(address.ToString(), out endpoint))
                 return null;
+            GattConnection earlier;
+            lock (links)
+                if (links.TryGetValue(address.ToString(), out earlier))
+                    earlier.Disconnect();
             TcpClient client = Dial(endpoint, ConnectTimeout);
             if (client == null)
                 return null;
-            return new GattConnection(client, onNotification, onDisconnected);
+            GattConnection connection = new GattConnection(client, onNotification, onDisconnected);
+            lock (links)
+                links[address.ToString()] = connection;
+            return connection;
         }
 
         private static TcpClient Dial(IPEndPoint endpoint, int timeout)

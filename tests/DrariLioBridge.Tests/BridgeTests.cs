@@ -156,8 +156,9 @@ namespace DrariLioBridge.Tests
         }
 
         /// <summary>
-        /// The same bridge under both BLE class names: scan through the adapter stand-in, start,
-        /// relay a driver command to the reader and back, direct command, battery level, stop.
+        /// The same bridge under both BLE class names: scan through the adapter stand-in, start with
+        /// the reader's key, relay a driver command to the reader and back, direct command, battery
+        /// level, slot changes, suspend and restart, stop.
         /// </summary>
         [Theory]
         [InlineData(typeof(BLE), "31", "AA:BB:CC:DD:EE:31")]
@@ -165,7 +166,8 @@ namespace DrariLioBridge.Tests
         public void BleBridge_ScansRunsRelaysAndReportsBattery(Type ble, string host, string mac)
         {
             string address = World.Net + host;
-            using (Proc reader = Proc.Reader(address, mac, "--ble-port=4001 --battery=42"))
+            const string key = "00 11 22 33 44 55 66 77 88 99 AA BB CC DD EE FF";
+            using (Proc reader = Proc.Reader(address, mac, "--ble-port=4001 --battery=42 --key=" + key.Replace(" ", "")))
             {
                 Environment.SetEnvironmentVariable("VELDANIX_BLE_PERIPHERALS", String.Format("{0}={1}:4001", mac, address));
                 object[] scan = { 500u, null, null };
@@ -177,6 +179,7 @@ namespace DrariLioBridge.Tests
 
                 dynamic bridge = Activator.CreateInstance(ble, install[2], null);
                 bridge.SetDeviceAddr(new VeldaNix.Bluetooth.BluetoothAddress(mac));
+                bridge.SetDeviceAuth((dynamic)Enum.Parse(ble.GetNestedType("AuthMode"), "User"), World.Bytes(key));
                 try
                 {
                     Assert.Equal(0u, (uint)bridge.Start());
@@ -195,6 +198,14 @@ namespace DrariLioBridge.Tests
                     reader.Send("remove 1");
                     Assert.True(World.Until(() => World.DriverLines(name, "control.out").Length == 3), reader.Output);
                     Assert.Equal("50 01 00 00 00 00 00 00 00 00 09", World.DriverLines(name, "control.out")[2]);
+
+                    // a restart after a suspend connects and authenticates again
+                    bridge.Suspend();
+                    Assert.Equal("OFF", bridge.GetSupervisorState().ToString());
+                    bridge.Restart();
+                    Assert.True(World.Until(() => bridge.GetSupervisorState().ToString() == "RUN"), reader.Output);
+                    File.AppendAllText(Path.Combine(World.DriverDir, name, "slot0.in"), "62 00 00 00 00 00 08 00 00 00\n");
+                    Assert.True(World.Until(() => World.DriverLines(name, "slot0.out").Contains("80 05 00 00 00 00 08 00 00 00 3B 80 80 01 01")), reader.Output);
                 }
                 finally
                 {

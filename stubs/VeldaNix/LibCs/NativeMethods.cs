@@ -1,6 +1,7 @@
 // Replacement for the maker's VeldaNix.LibCs.NativeMethods (001's interface to the virtual reader driver)
 // and stand-in for that driver: the interface named N is the folder <DRARILIO_DRIVER_DIR>/N/ holding
 // hex lines, "slotS.out" (bridge to driver), "slotS.in" (driver to bridge) and "control.out" (control writes).
+// A slot's commands go to the newest handle reading it: an older one, still open in a link being closed, gets none.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -43,6 +44,7 @@ namespace VeldaNix.LibCs
         [ThreadStatic] private static byte[] deviceIoBuffer;
 
         private static readonly object fileLocker = new object();
+        private static readonly Dictionary<string, MySafeFileHandle> readers = new Dictionary<string, MySafeFileHandle>();
 
         private static string DriverDir
         {
@@ -92,14 +94,21 @@ namespace VeldaNix.LibCs
 
         /// <summary>
         /// Waits (polling every 50 ms) for a line in slotN.in, takes it out of the file and keeps its
-        /// bytes for GetInterfaceResult; false once the handle is closed.
+        /// bytes for GetInterfaceResult; false once the handle is closed. Only the newest handle reading
+        /// the slot takes lines.
         /// </summary>
         public static bool ReadInterface(MySafeFileHandle handle, byte slot)
         {
             string path = Path.Combine(handle.Folder ?? "", String.Format("slot{0}.in", slot));
+            MySafeFileHandle newest;
+            lock (readers)
+                if (!readers.TryGetValue(path, out newest) || (long)newest.DangerousGetHandle() < (long)handle.DangerousGetHandle())
+                    readers[path] = handle;
             while (!handle.IsInvalid && !handle.IsClosed)
             {
-                byte[] line = TakeLine(path);
+                byte[] line;
+                lock (readers)
+                    line = readers[path] == handle ? TakeLine(path) : null;
                 if (line != null)
                 {
                     if (readResults == null)
