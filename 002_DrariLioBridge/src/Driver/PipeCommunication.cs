@@ -76,15 +76,11 @@ namespace DrariLioBridge.Driver
                 _callback = callback;
 
                 m_ps = new PipeSecurity();
+                // Only this process's user (the pipe's owner), the driver host (LocalSystem) and the
+                // administrators may open the pipe, and only to read and write it.
                 m_ps.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.SelfSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AnonymousSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
+                m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
 
                 _pipelist = new List<PipeStream>();
                 OnPrepareHardware = false;
