@@ -105,9 +105,10 @@ namespace DrariLioBridge.Driver
 
             private void WaitForReadCallBack(IAsyncResult iar)
             {
+                Tuple<NamedPipeServerStream, object> connection = (Tuple<NamedPipeServerStream, object>)iar.AsyncState;
+                NamedPipeServerStream npss = connection.Item1;
                 try
                 {
-                    NamedPipeServerStream npss = (NamedPipeServerStream)iar.AsyncState;
                     int NumBytes = 0;
                     NumBytes = npss.EndRead(iar);
                     if (NumBytes > 0)
@@ -119,14 +120,14 @@ namespace DrariLioBridge.Driver
 
                         if (data[0] == 0x6B /* SCardControl command */)
                         {
-                            _callback.OnAsyncMessage(npss, data, NumBytes, null);
+                            _callback.OnAsyncMessage(npss, data, NumBytes, connection.Item2);
                         }
                         else
                         {
-                            _callback.OnAsyncRawControlIn(npss, data, NumBytes, null);
+                            _callback.OnAsyncRawControlIn(npss, data, NumBytes, connection.Item2);
                         }
 
-                        npss.BeginRead(buffer, 0, SERVER_IN_BUFFER_SIZE, new AsyncCallback(WaitForReadCallBack), npss);
+                        npss.BeginRead(buffer, 0, SERVER_IN_BUFFER_SIZE, new AsyncCallback(WaitForReadCallBack), connection);
                     }
                     else
                     {
@@ -150,7 +151,6 @@ namespace DrariLioBridge.Driver
                     OnPrepareHardware = true;
                     object state= new object();
                     _callback.OnAsyncConnect(npss, out state);
-                    state = null;
 
                     int NumBytes = 0;
                     NumBytes = npss.Read(buffer, 0, SERVER_IN_BUFFER_SIZE);
@@ -162,16 +162,16 @@ namespace DrariLioBridge.Driver
                     {
                         if (data[0] == 0x6B /* SCardControl command */)
                         {
-                            _callback.OnAsyncMessage(npss, data, NumBytes, null);
+                            _callback.OnAsyncMessage(npss, data, NumBytes, state);
                         }
                         else
                         {
-                            _callback.OnAsyncRawControlIn(npss, data, NumBytes, null);
+                            _callback.OnAsyncRawControlIn(npss, data, NumBytes, state);
                         }
                         
                     }
 
-                    npss.BeginRead(buffer, 0, SERVER_IN_BUFFER_SIZE, new AsyncCallback(WaitForReadCallBack), npss);
+                    npss.BeginRead(buffer, 0, SERVER_IN_BUFFER_SIZE, new AsyncCallback(WaitForReadCallBack), Tuple.Create(npss, state));
                 }
                 catch (System.IO.FileNotFoundException exct)
                 {

@@ -77,9 +77,10 @@ namespace daldaVan.Driver
 
       private void WaitForReadCallBack(IAsyncResult iar)
       {
+        Tuple<NamedPipeServerStream, object> connection = (Tuple<NamedPipeServerStream, object>) iar.AsyncState;
+        NamedPipeServerStream state = connection.Item1;
         try
         {
-          NamedPipeServerStream state = (NamedPipeServerStream) iar.AsyncState;
           int num = state.EndRead(iar);
           if (num > 0)
           {
@@ -88,13 +89,13 @@ namespace daldaVan.Driver
             Array.Copy((Array) this.buffer, 0, (Array) numArray, 0, num);
             if (numArray[0] == 107)
             {
-              this._callback.OnAsyncMessage((PipeStream) state, numArray, num, (object) null);
+              this._callback.OnAsyncMessage((PipeStream) state, numArray, num, connection.Item2);
             }
             else
             {
-              this._callback.OnAsyncRawControlIn((PipeStream) state, numArray, num, (object) null);
+              this._callback.OnAsyncRawControlIn((PipeStream) state, numArray, num, connection.Item2);
             }
-            state.BeginRead(this.buffer, 0, 4096, new AsyncCallback(this.WaitForReadCallBack), (object) state);
+            state.BeginRead(this.buffer, 0, 4096, new AsyncCallback(this.WaitForReadCallBack), (object) connection);
           }
           else
             TracePipeControl(string.Format("WaitForReadCallBack Error ### " + (object) num));
@@ -114,7 +115,6 @@ namespace daldaVan.Driver
           this.OnPrepareHardware = true;
           object state1 = new object();
           this._callback.OnAsyncConnect((PipeStream) state, out state1);
-          state1 = (object) null;
           int num = state.Read(this.buffer, 0, 4096);
           byte[] numArray = new byte[num];
           Array.Copy((Array) this.buffer, 0, (Array) numArray, 0, num);
@@ -122,14 +122,14 @@ namespace daldaVan.Driver
           {
             if (numArray[0] == 107)
             {
-              this._callback.OnAsyncMessage((PipeStream) state, numArray, num, (object) null);
+              this._callback.OnAsyncMessage((PipeStream) state, numArray, num, state1);
             }
             else
             {
-              this._callback.OnAsyncRawControlIn((PipeStream) state, numArray, num, (object) null);
+              this._callback.OnAsyncRawControlIn((PipeStream) state, numArray, num, state1);
             }
           }
-          state.BeginRead(this.buffer, 0, 4096, new AsyncCallback(this.WaitForReadCallBack), (object) state);
+          state.BeginRead(this.buffer, 0, 4096, new AsyncCallback(this.WaitForReadCallBack), (object) Tuple.Create(state, state1));
         }
         catch (System.IO.FileNotFoundException ex)
         {
