@@ -66,6 +66,7 @@ namespace DrariLioBridge.Driver
             }
 
             private volatile bool OnPrepareHardware;
+            private volatile bool _closed;
             public bool OnPrepareHardwareDriver { get { return OnPrepareHardware; } }
 
             private readonly byte[] buffer = new byte[4096];
@@ -132,12 +133,27 @@ namespace DrariLioBridge.Driver
                     else
                     {
                         TracePipeControl(String.Format("WaitForReadCallBack Error ### {0}", NumBytes));
+                        Disconnect(npss, connection.Item2);
                     }
                 }
                 catch (Exception exc)
                 {
                     TracePipeControl(String.Format("Fail WaitForReadCallBack " + exc.Message));
+                    Disconnect(npss, connection.Item2);
                 }
+            }
+
+            /// <summary>
+            /// The client has gone (a read of zero bytes) or the read failed: the pipe is closed,
+            /// the disconnect reported, and a new pipe listens for the next client, unless Close
+            /// ended the pipes.
+            /// </summary>
+            private void Disconnect(NamedPipeServerStream npss, object state)
+            {
+                npss.Close();
+                _callback.OnAsyncDisconnect(npss, state);
+                if (!_closed)
+                    Listen();
             }
 
             private void WaitForConnectionCallBack(IAsyncResult iar)
@@ -188,6 +204,7 @@ namespace DrariLioBridge.Driver
                 try
                 {
                     TracePipeControl(String.Format("Close {0}", _pipeName));
+                    _closed = true;
                     foreach (PipeStream pipe in _pipelist)
                         pipe.Close();
                 }

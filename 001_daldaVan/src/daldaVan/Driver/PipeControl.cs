@@ -29,6 +29,7 @@ namespace daldaVan.Driver
       private readonly PipeSecurity m_ps;
       private readonly IAsyncCallbacks _callback;
       private volatile bool OnPrepareHardware;
+      private volatile bool _closed;
       private List<PipeStream> _pipelist;
 
       private static void TracePipeControl(string message)
@@ -98,12 +99,28 @@ namespace daldaVan.Driver
             state.BeginRead(this.buffer, 0, 4096, new AsyncCallback(this.WaitForReadCallBack), (object) connection);
           }
           else
+          {
             TracePipeControl(string.Format("WaitForReadCallBack Error ### " + (object) num));
+            this.Disconnect(state, connection.Item2);
+          }
         }
         catch (Exception ex)
         {
           TracePipeControl(string.Format("Fail WaitForReadCallBack " + ex.Message));
+          this.Disconnect(state, connection.Item2);
         }
+      }
+
+      /// <summary>
+      /// The client has gone (a read of zero bytes) or the read failed: the pipe is closed, the
+      /// disconnect reported, and a new pipe listens for the next client, unless Close ended the pipes.
+      /// </summary>
+      private void Disconnect(NamedPipeServerStream pipe, object state)
+      {
+        pipe.Close();
+        this._callback.OnAsyncDisconnect((PipeStream) pipe, state);
+        if (!this._closed)
+          this.Listen();
       }
 
       private void WaitForConnectionCallBack(IAsyncResult iar)
@@ -146,6 +163,7 @@ namespace daldaVan.Driver
         try
         {
           TracePipeControl(string.Format("Close {0}", (object) this._pipeName));
+          this._closed = true;
           foreach (PipeStream pipe in this._pipelist)
             pipe.Close();
         }
