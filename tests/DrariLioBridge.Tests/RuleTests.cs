@@ -26,22 +26,23 @@ namespace DrariLioBridge.Tests
         /// <summary>
         /// Both DeviceChannel classes, their protected frame checks reached from a subclass.
         /// Result: -2 incomplete, else deal (0 one whole frame, n first frame ends at n, -1 bad length).
+        /// Bytes after a '|' are stale ones of a reused receive buffer, past the received count.
         /// </summary>
         private class Channel001 : daldaVan.Device.DeviceChannel.DevicePcscServer
         {
-            public int Check(bool incoming, byte[] b)
+            public int Check(bool incoming, byte[] b, int received)
             {
                 int offset, deal;
-                return (incoming ? CheckInCcidLength(b, b.Length, out deal) : CheckOutCcidLength(b, b.Length, out offset, out deal)) ? deal : -2;
+                return (incoming ? CheckInCcidLength(b, received, out deal) : CheckOutCcidLength(b, received, out offset, out deal)) ? deal : -2;
             }
         }
 
         private class Channel002 : Device.DeviceChannel.DevicePcscServer
         {
-            public int Check(bool incoming, byte[] b)
+            public int Check(bool incoming, byte[] b, int received)
             {
                 int offset, deal;
-                return (incoming ? CheckInCcidLength(b, b.Length, out deal) : CheckOutCcidLength(b, b.Length, out offset, out deal)) ? deal : -2;
+                return (incoming ? CheckInCcidLength(b, received, out deal) : CheckOutCcidLength(b, received, out offset, out deal)) ? deal : -2;
             }
         }
 
@@ -56,10 +57,12 @@ namespace DrariLioBridge.Tests
         [InlineData(true, "06 02 00 00 00 01 00 00 00 00 AA BB", -2, 0)]                        // control answer: 002 only
         [InlineData(false, "6F 03 00 00 00 00 01 00 00 00 01 02 03", 0, 0)]
         [InlineData(false, "6F 03 00 00 00 00 01 00 00 00 01", -2, -2)]
+        [InlineData(false, "6F 03 00 00 | FF 00 00 00 00 00 00 00", -2, -2)]                    // header still missing, stale bytes after it
         public void DeviceChannel_FrameCompleteness(bool incoming, string hex, int expected001, int expected002)
         {
-            Assert.Equal(expected001, new Channel001().Check(incoming, World.Bytes(hex)));
-            Assert.Equal(expected002, new Channel002().Check(incoming, World.Bytes(hex)));
+            int received = World.Bytes(hex.Split('|')[0]).Length;
+            Assert.Equal(expected001, new Channel001().Check(incoming, World.Bytes(hex.Replace("|", "")), received));
+            Assert.Equal(expected002, new Channel002().Check(incoming, World.Bytes(hex.Replace("|", "")), received));
         }
 
         [Theory]

@@ -246,7 +246,7 @@ namespace DrariLioBridge.Device
                 }
 
 
-                if (buffer.Length < ccid_offset + 10)
+                if (buffer_lenght < ccid_offset + 10)
                 {
                     TraceDevicePcscServer(String.Format("[ALERT] Lack buffer.Length: " + buffer.Length));
                     return false;

@@ -263,9 +263,9 @@ namespace daldaVan.Device
                     return false;
                 }
 
-                // This check uses the array's length, while the completeness checks below use
-                // buffer_lenght.
-                if (buffer.Length < offset + 10)
+                // The header needs 10 received bytes from its offset before the length bytes can
+                // be read.
+                if (buffer_lenght < offset + 10)
                 {
                     TraceDevicePcscServer("[ALERT] Lack buffer.Length: " + buffer.Length);
                     return false;
