@@ -155,6 +155,11 @@ namespace DrariLioBridge.Tests
             Assert.Equal(0x8010001Fu, link.Control(0, new byte[] { 0x01 }, out answer));
             Assert.Null(answer);
 
+            // a send that fails is no success
+            channel.Answer = t => { throw new IOException("broken"); };
+            Assert.False(link.RawDescriptor(new byte[10], out answer));
+            Assert.Equal(0x8010002Fu, link.Control(0, new byte[] { 0x01 }, out answer));
+
             // a reader that leaves a descriptor unanswered is closed again
             AnsweringChannel silent = new AnsweringChannel();
             silent.Answer = t => Descriptor(t, 0x0303);

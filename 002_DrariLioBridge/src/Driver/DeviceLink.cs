@@ -512,17 +512,18 @@ namespace DrariLioBridge.Driver
 
             try
             {
-                readerPipe.SendPcscDevice(buf, timeout, bFromDriver);
+                if (!readerPipe.SendPcscDevice(buf, timeout, bFromDriver))
+                    return false;
             }
             catch (System.IO.FileNotFoundException exct)
             {
                 TraceDeviceLink(string.Format(exct.ToString() + ": " + exct.Message, new object[0]));
-                return true;
+                return false;
             }
             catch (Exception exc)
             {
                 TraceDeviceLink(string.Format(exc.ToString() + ": " + exc.Message, new object[0]));
-                return true;
+                return false;
             }
             return true;
            
