@@ -409,7 +409,7 @@ namespace DrariLioBridge.Driver
                     byte value = abData[i];
                     int l = 0;
 
-                    while (i < 4)
+                    while (l < 4)
                     {
                         if (j > (SlotCount))
                             break;
