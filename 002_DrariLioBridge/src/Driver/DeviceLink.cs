@@ -108,7 +108,7 @@ namespace DrariLioBridge.Driver
                 ReadersReady = true;
 
                 if (!GetDescriptors())
-                    readerPipe.ClosePcscDevice(true);
+                    CloseReader(true);
             }
             catch (Exception exc)
             {
