@@ -317,7 +317,7 @@ namespace DrariLioBridge.Driver
                             if (abData.Length > 22)
                             {
                                 SlotCount = abData[22] + 1;
-                                TraceDeviceLink(String.Format("SlotCount {0:X} {1:X} {2:X}", (int)abData[21], (int)abData[22], (int)abData[23]));
+                                TraceDeviceLink(String.Format("SlotCount {0:X} {1:X}", (int)abData[21], (int)abData[22]));
                             }
                             break;
                         case (1 /* Vendor */ * 256) + 3 /* String */:
