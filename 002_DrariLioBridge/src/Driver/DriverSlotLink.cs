@@ -136,10 +136,12 @@ namespace DrariLioBridge.Driver
             catch (FileNotFoundException e)
             {
                 TraceSlotLink(string.Format(e.ToString() + ": " + e.Message));
+                return false;
             }
             catch (Exception e)
             {
                 TraceSlotLink(string.Format(e.ToString() + ": " + e.Message));
+                return false;
             }
 
             return true;

@@ -103,17 +103,18 @@ namespace daldaVan.Driver
 
             try
             {
-                _serverPipe.Write(data, 0, data.Length);
+                if (!_serverPipe.Write(data, 0, data.Length))
+                    return false;
             }
             catch (System.IO.FileNotFoundException fileEx)
             {
                 TraceSlotLink(string.Format("{0}: {1}", fileEx, fileEx.Message));
-                return true;
+                return false;
             }
             catch (Exception ex)
             {
                 TraceSlotLink(string.Format("{0}: {1}", ex, ex.Message));
-                return true;
+                return false;
             }
 
             return true;

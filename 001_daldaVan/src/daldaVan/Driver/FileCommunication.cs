@@ -122,7 +122,7 @@ namespace daldaVan.Driver
           this.writeEventTodo.Set();
           return true;
         }
-        return true;
+        return false;
       }
 
       private void ServerProc()
