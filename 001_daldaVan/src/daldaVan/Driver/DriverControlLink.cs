@@ -85,17 +85,18 @@ namespace daldaVan.Driver
             try
             {
                 // This Write overload takes an unsigned byte count, so the length is cast.
-                _driverPipe.Write(data, 0, (uint)data.Length);
+                if (!_driverPipe.Write(data, 0, (uint)data.Length))
+                    return false;
             }
             catch (System.IO.FileNotFoundException fileEx)
             {
                 TraceControlLink(string.Format("{0}: {1}", fileEx, fileEx.Message));
-                return true;
+                return false;
             }
             catch (Exception ex)
             {
                 TraceControlLink(string.Format("{0}: {1}", ex, ex.Message));
-                return true;
+                return false;
             }
 
             return true;
