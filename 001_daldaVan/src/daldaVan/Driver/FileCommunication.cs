@@ -269,6 +269,7 @@ namespace daldaVan.Driver
         if (_hpipe.IsInvalid)
         {
           TraceControlServer(string.Format("Connect Invalid handle {0}",  DeviceName));
+          return;
         }
 
         controlPcscState = ControlPcscServer.State.Run;
