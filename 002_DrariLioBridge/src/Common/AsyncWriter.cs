@@ -21,8 +21,8 @@ namespace DrariLioBridge.Common
 		private bool m_DeviceIOControl;
 		private int m_Length;
 		/// <summary>
-		/// Starts signaled so that the first frame is written at once. Completion callbacks set it
-		/// again.
+		/// Signaled while no write holds the buffer: it starts signaled so that the first frame is
+		/// written at once, a write resets it and its completion sets it again.
 		/// </summary>
 		private ManualResetEvent m_Flushed = new ManualResetEvent(true);
 		private byte[] m_Buffer = new byte[65564];
@@ -64,13 +64,13 @@ namespace DrariLioBridge.Common
 				// DoWriteOperation.
 				lock (this.Buffer)
 				{
+					// The buffer is pinned and read until the previous write completes, so the frame
+					// waits for m_Flushed before it is copied.
+					this.m_Flushed.WaitOne();
 					// offset plus count must fit in the 65564-byte buffer, or Array.Copy throws.
 					Array.Copy(buffer, offset, this.m_Buffer, offset, count);
 					this.Length = count;
-					// A write starts only while m_Flushed is signaled. Otherwise the copied frame
-					// stays in the buffer with its Length until a later call.
-					if (this.m_Flushed.WaitOne(0))
-						this.DoWriteOperation(ar);
+					this.DoWriteOperation(ar);
 				}
 			}
 			else
@@ -88,6 +88,8 @@ namespace DrariLioBridge.Common
 				// A Length of 0 means there is nothing pending, or the handle was found closed.
 				if (this.Length == 0)
 					return;
+				// The write holds the buffer until it completes.
+				this.m_Flushed.Reset();
 
 				// Pack pins m_Buffer and the AsyncResult until the chosen callback calls
 				// Overlapped.Free.
@@ -123,6 +125,11 @@ namespace DrariLioBridge.Common
 						WriteCompletionCallback((uint)errorCode, 0, overlapped);
 				}
 			}
+			else
+			{
+				// Written at once: the buffer is free again.
+				this.m_Flushed.Set();
+			}
 		}
 
 		/// <summary>
@@ -145,6 +152,7 @@ namespace DrariLioBridge.Common
 
 						sref.Length = 0;
 					}
+					sref.m_Flushed.Set();
 				}
 				else if ((UInt32)errorCode == UnsafeNativeMethods.ERROR_BROKEN_PIPE) // The pipe was closed (DATA CORRUPTION !)
 				{
@@ -168,7 +176,10 @@ namespace DrariLioBridge.Common
 					Trace.WriteLine(@"WriteCompletionCallback: close " + errorCode.ToString() + @" for ");
 				}
 				else
+				{
 					Trace.WriteLine(@"WriteCompletionCallback: error " + errorCode.ToString() + @" for ");
+					sref.m_Flushed.Set();
+				}
 			}
 			finally
 			{
@@ -231,11 +242,10 @@ namespace DrariLioBridge.Common
 						}
 						else
 							TraceWriter(string.Format("[IO to DRV] error numbytes less " + BinConvert.ToHex(buffer)));
-
-						// The event is set after any non-empty completion, whatever the checks
-						// found, so the next frame can be written.
-						sref.m_Flushed.Set();
 					}
+					// The event is set after any completion, whatever the checks found, so the
+					// next frame can be written.
+					sref.m_Flushed.Set();
 				}
 				else if ((UInt32)errorCode == UnsafeNativeMethods.ERROR_BROKEN_PIPE) // The pipe was closed (DATA CORRUPTION !)
 				{
@@ -258,6 +268,7 @@ namespace DrariLioBridge.Common
 				else
 				{
 					TraceWriter(string.Format("WriteCompletionCallback: error {0}", errorCode));
+					sref.m_Flushed.Set();
 				}
 			}
 			finally
