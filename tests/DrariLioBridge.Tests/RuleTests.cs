@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using DrariLioBridge.Config;
@@ -201,7 +202,13 @@ namespace DrariLioBridge.Tests
             read("6F 02 00 00 00 00 01 3D 00 00 AA");           // not whole yet
             read("6F 02 00 00 00 00 01 3D 00 00 AA BB");        // now whole
             Assert.Equal(new[] { "62 00 00 00 00 00 01 3C 00 00", "6F 02 00 00 00 00 01 3D 00 00 AA BB" }, sink.Frames);
+
+            // disposing the reader releases its driver handle; Close disposes the writer and its event
+            Func<object, string, object> field = (o, name) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+            ((IDisposable)reader).Dispose();
+            Assert.True(((SafeHandle)field(reader, "m_StreamHandle")).IsClosed);
             server.Close();
+            Assert.True(((WaitHandle)field(field(server, "m_StdWriteIO"), "m_Flushed")).SafeWaitHandle.IsClosed);
         }
 
         [Fact]

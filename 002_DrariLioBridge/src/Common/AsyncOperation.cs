@@ -27,6 +27,8 @@ namespace DrariLioBridge.Common
 
 		public void Dispose()
 		{
+			this.Dispose(true);
+			GC.SuppressFinalize(this);
 		}
 
 		protected bool IsDisposed

@@ -293,7 +293,8 @@ namespace DrariLioBridge.Common
 
 		public void Dispose()
 		{
-
+			this.Dispose(true);
+			GC.SuppressFinalize(this);
 		}
 
 		protected bool IsDisposed { get { return this.m_Buffer == null; } }
