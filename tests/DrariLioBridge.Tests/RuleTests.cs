@@ -396,6 +396,10 @@ namespace DrariLioBridge.Tests
             scBleService.Utils.ExecDetached("/bin/sh", String.Format("-c \"sleep 0.2; touch '{0}'\"", mark));
             Assert.False(File.Exists(mark));
             Assert.True(World.Until(() => File.Exists(mark), 5000));
+            // a detached child that writes more than a pipe holds still runs to its end
+            string loud = Path.Combine(World.Root, "detached-loud");
+            scBleService.Utils.ExecDetached("/bin/sh", String.Format("-c \"printf '%70000s'; touch '{0}'\"", loud));
+            Assert.True(World.Until(() => File.Exists(loud), 5000));
         }
     }
 }

@@ -47,7 +47,6 @@ namespace scBleService
             Process process = null;
             process = new Process();
             process.StartInfo.UseShellExecute = false;
-            process.StartInfo.RedirectStandardOutput = true;
             process.StartInfo.FileName = FileName;
             process.StartInfo.Arguments = Arguments;
             process.StartInfo.CreateNoWindow = true;
