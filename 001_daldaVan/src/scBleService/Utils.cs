@@ -36,6 +36,7 @@ namespace scBleService
             // buffer blocks until it is drained, and waiting first would then never return.
             string ret = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
+            process.Dispose();
             return ret;
         }
 
@@ -51,6 +52,7 @@ namespace scBleService
             process.StartInfo.Arguments = Arguments;
             process.StartInfo.CreateNoWindow = true;
             process.Start();
+            process.Dispose();
         }
     }
 }
