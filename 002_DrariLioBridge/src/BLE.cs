@@ -540,6 +540,7 @@ namespace DrariLioBridge
                 TraceBle(string.Format("Unable to create synchronisation event"));
                 if (_feedbackMsgToParent != null)
                     _feedbackMsgToParent.NotifyUser(1000, notify_title, notify_error[0], "error");
+                supervisor_running = false;
                 _BridgeState = BridgeState.ERROR;
                 if (OnBridgeStateChange != null)
                 {
@@ -560,6 +561,7 @@ namespace DrariLioBridge
                 Event.Close();
                 if (_feedbackMsgToParent != null)
                     _feedbackMsgToParent.NotifyUser(1000, notify_title, notify_error[1], "error");
+                supervisor_running = false;
                 _BridgeState = BridgeState.ERROR;
                 if (OnBridgeStateChange != null)
                 {
@@ -621,6 +623,7 @@ namespace DrariLioBridge
                     Event.Close();
                     if (_feedbackMsgToParent != null)
                         _feedbackMsgToParent.NotifyUser(1000, notify_title, notify_error[2], "error");
+                    supervisor_running = false;
                     _BridgeState = BridgeState.ERROR;
                     if (OnBridgeStateChange != null)
                     {

@@ -765,6 +765,7 @@ namespace DrariLioBridge
                     _feedbackMsgToParent.NotifyUser(1000, notify_title, notify_error[0], "error");
                 }
 
+                supervisor_running = false;
                 _BridgeState = BridgeState.ERROR;
                 if (OnBridgeStateChange != null)
                 {
@@ -788,6 +789,7 @@ namespace DrariLioBridge
                     _feedbackMsgToParent.NotifyUser(1000, notify_title, notify_error[1], "error");
                 }
 
+                supervisor_running = false;
                 _BridgeState = BridgeState.ERROR;
                 if (OnBridgeStateChange != null)
                 {

@@ -182,6 +182,10 @@ namespace DrariLioBridge.Tests
                 bridge.SetDeviceAuth((dynamic)Enum.Parse(ble.GetNestedType("AuthMode"), "User"), World.Bytes(key));
                 try
                 {
+                    // a supervisor that cannot open the adapter ends, and the next Start runs again
+                    Environment.SetEnvironmentVariable("VELDANIX_BLE_PERIPHERALS", "none");
+                    Assert.Equal(12u, (uint)bridge.Start());
+                    Environment.SetEnvironmentVariable("VELDANIX_BLE_PERIPHERALS", String.Format("{0}={1}:4001", mac, address));
                     Assert.Equal(0u, (uint)bridge.Start());
                     Assert.True(World.Until(() => bridge.GetSupervisorState().ToString() == "RUN"), reader.Output);
                     Assert.True(World.Until(() => (uint)bridge.GetDeviceBatteryLevel() == 42u), reader.Output);

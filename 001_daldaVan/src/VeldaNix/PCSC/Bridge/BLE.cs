@@ -751,6 +751,7 @@ namespace VeldaNix.PCSC.Bridge
                 TraceBle("Unable to create synchronisation event");
                 
                 if (_feedbackMsgToParent != null) _feedbackMsgToParent.NotifyUser(1000,notify_title, notify_error[0],"error");
+                supervisor_running = false;
                 _BridgeState = BridgeState.ERROR;
                 if (OnBridgeStateChange != null) OnBridgeStateChange(_BridgeState);
                 TraceBle("CORE ERROR EVENT");
@@ -768,6 +769,7 @@ namespace VeldaNix.PCSC.Bridge
                 TraceBle("unable to create device runtime registry.");
                 closeEvent.Close();
                 if (_feedbackMsgToParent != null) _feedbackMsgToParent.NotifyUser(1000,notify_title, notify_error[1], "error");
+                supervisor_running = false;
                 _BridgeState = BridgeState.ERROR;
                 if (OnBridgeStateChange != null) OnBridgeStateChange(_BridgeState);
                 TraceBle("CORE ERROR REGISTRY");
@@ -823,6 +825,7 @@ namespace VeldaNix.PCSC.Bridge
                     bleAdapter = null;
                     closeEvent.Close();
                     if (_feedbackMsgToParent != null) _feedbackMsgToParent.NotifyUser(1000,notify_title, notify_error[2], "error");
+                    supervisor_running = false;
                     _BridgeState = BridgeState.ERROR;
                     if (OnBridgeStateChange != null) OnBridgeStateChange(_BridgeState);
                     TraceBle("CORE ERROR BLE");
