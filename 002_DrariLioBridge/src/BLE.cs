@@ -582,8 +582,7 @@ namespace DrariLioBridge
                 if (!supervisor_running)
                 {
                     TraceBle("Exit from core supervisor");
-                    Event.Close();
-                    return;
+                    break;
                 }
                 bDriverFound = false;
                 _BridgeState = BridgeState.SCAN;

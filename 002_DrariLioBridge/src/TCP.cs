@@ -812,11 +812,9 @@ namespace DrariLioBridge
                 {
                     // someone has signalled us --> stop the process
                     TraceTcp("Exit from core supervisor");
-                    // This exit returns before the teardown after the loop. The device is not
-                    // stopped, the runtime entry is not removed and _BridgeState keeps its last
-                    // value.
-                    bt_event.Close();
-                    return;
+                    // The teardown after the loop stops the device, removes the runtime entry and
+                    // reports OFF.
+                    break;
                 }
 
                 // first, a TCP scan

@@ -98,6 +98,10 @@ namespace DrariLioBridge.Tests
                     Assert.Contains(entry, World.Bridges());
                     bridge.Restart();
                     Assert.Equal(TCP.BridgeState.RUN, bridge.GetSupervisorState());   // Start waits for the first pass
+
+                    // the reader goes away: the supervisor scans again until the stop below
+                    reader.Dispose();
+                    Assert.True(World.Until(() => bridge.GetSupervisorState() == TCP.BridgeState.SCAN));
                 }
                 finally
                 {

@@ -790,7 +790,6 @@ namespace VeldaNix.PCSC.Bridge
                 if (!supervisor_running)
                 {
                     TraceBle("Exit from core supervisor");
-                    closeEvent.Close();
                     break;
                 }
 
@@ -830,7 +829,7 @@ namespace VeldaNix.PCSC.Bridge
                     if (OnBridgeStateChange != null) OnBridgeStateChange(_BridgeState);
                     TraceBle("CORE ERROR BLE");
                     core_started.Set();
-                    break;
+                    return;
                 }
                 // Check if the BT address of the selected device matches one in the scan results
                 for (int i = 0; i < _deviceInfoList.Count; i++)
@@ -1002,39 +1001,38 @@ namespace VeldaNix.PCSC.Bridge
                     // A rescan skips the teardown. streamDevice and the runtime entry are replaced
                     // when the device is found again on the next pass.
                     if (rescan) continue;
-
-                    // stop device
-                    closeEvent.Close();
-                    if (streamDevice != null)
-                    {
-                        // While suspended, the device is stopped without disconnecting and without
-                        // a battery check. The runtime registry entry is also kept, and it is
-                        // removed only on a normal stop.
-                        if (!_bSuspend)
-                        {
-                            // The battery is read only when the device is Idle, just before
-                            // Stop(true).
-                            if (streamDevice.GetDeviceState() == BleDevice.DeviceState.Idle)
-                            {
-                                streamDevice.CheckBleBattery(true);
-                            }
-                            streamDevice.Stop(true);
-                            streamDevice.Disconnect();
-                        }
-                        else streamDevice.Stop(false);
-                    }
-                    if (bleAdapter != null)
-                    {
-                        bleAdapter.Close();
-                        bleAdapter = null;
-                    }
-                    if (!_bSuspend) config.UninstallRuntime(LocalDriverId);
-                    _BridgeState = BridgeState.OFF;
-                    if (OnBridgeStateChange != null) OnBridgeStateChange(_BridgeState);
-                    TraceBle("CoreSupervisorBleProc: exiting");
                     break;
                 }
             }
+            // stop device
+            closeEvent.Close();
+            if (streamDevice != null)
+            {
+                // While suspended, the device is stopped without disconnecting and without
+                // a battery check. The runtime registry entry is also kept, and it is
+                // removed only on a normal stop.
+                if (!_bSuspend)
+                {
+                    // The battery is read only when the device is Idle, just before
+                    // Stop(true).
+                    if (streamDevice.GetDeviceState() == BleDevice.DeviceState.Idle)
+                    {
+                        streamDevice.CheckBleBattery(true);
+                    }
+                    streamDevice.Stop(true);
+                    streamDevice.Disconnect();
+                }
+                else streamDevice.Stop(false);
+            }
+            if (bleAdapter != null)
+            {
+                bleAdapter.Close();
+                bleAdapter = null;
+            }
+            if (!_bSuspend) config.UninstallRuntime(LocalDriverId);
+            _BridgeState = BridgeState.OFF;
+            if (OnBridgeStateChange != null) OnBridgeStateChange(_BridgeState);
+            TraceBle("CoreSupervisorBleProc: exiting");
         }
 
         private bool check_driver_instance_status()
