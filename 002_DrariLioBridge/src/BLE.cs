@@ -915,6 +915,8 @@ namespace DrariLioBridge
             if (!supervisor_running)
             {
                 TraceBle("starting");
+                // A start signal left by a later pass of an earlier run is cleared first.
+                core_started.Reset();
                 coreBridgeThread = new Thread(CoreSupervisorBleProc);
                 supervisor_running = true;
                 coreBridgeThread.Start();
@@ -1001,6 +1003,7 @@ namespace DrariLioBridge
             if (!supervisor_running)
             {
                 TraceBle("starting");
+                core_started.Reset();
                 coreBridgeThread = new Thread(CoreSupervisorBleProc);
                 supervisor_running = true;
                 coreBridgeThread.Start();

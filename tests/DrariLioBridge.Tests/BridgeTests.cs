@@ -214,6 +214,17 @@ namespace DrariLioBridge.Tests
                     Assert.True(World.Until(() => bridge.GetSupervisorState().ToString() == "RUN"), reader.Output);
                     File.AppendAllText(Path.Combine(World.DriverDir, name, "slot0.in"), "62 00 00 00 00 00 08 00 00 00\n");
                     Assert.True(World.Until(() => World.DriverLines(name, "slot0.out").Contains("80 05 00 00 00 00 08 00 00 00 3B 80 80 01 01")), reader.Output);
+
+                    // scans that miss the reader end with the stop, and the next Start waits for its own first pass
+                    Assert.Equal(0u, (uint)bridge.Stop(true));
+                    Environment.SetEnvironmentVariable("VELDANIX_BLE_PERIPHERALS", String.Format("{0}={1}:4009", mac, address));
+                    Assert.Equal(0u, (uint)bridge.Start());
+                    Thread.Sleep(2500);
+                    Assert.Equal(0u, (uint)bridge.Stop(true));
+                    Assert.Equal("OFF", bridge.GetSupervisorState().ToString());
+                    Environment.SetEnvironmentVariable("VELDANIX_BLE_PERIPHERALS", String.Format("{0}={1}:4001", mac, address));
+                    Assert.Equal(0u, (uint)bridge.Start());
+                    Assert.Equal("RUN", bridge.GetSupervisorState().ToString());
                 }
                 finally
                 {

@@ -1125,6 +1125,8 @@ namespace VeldaNix.PCSC.Bridge
             if (!supervisor_running)
             {
                 TraceBle("starting");
+                // A start signal left by a later pass of an earlier run is cleared first.
+                core_started.Reset();
                 coreBridgeThread = new Thread(CoreSupervisorBleProc);
                 supervisor_running = true;
                 coreBridgeThread.Start();
@@ -1200,6 +1202,7 @@ namespace VeldaNix.PCSC.Bridge
             if (!supervisor_running)
             {
                 TraceBle("starting");
+                core_started.Reset();
                 coreBridgeThread = new Thread(CoreSupervisorBleProc);
                 supervisor_running = true;
                 coreBridgeThread.Start();
