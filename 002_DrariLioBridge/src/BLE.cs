@@ -1493,15 +1493,15 @@ namespace DrariLioBridge
                     }
                 }
 
-                // Meets the thread waiting in Scan, HiddenScan or the supervisor; the shared
-                // adapter is closed only after that.
+                // The shared adapter is closed before this meets the thread waiting in Scan,
+                // HiddenScan or the supervisor, which reopens it for the connection.
+                if (bleAdapter != null)
+                    bleAdapter.Close();
+
                 if (ble_scan_barrier.ParticipantsRemaining > 0)
                 {
                     ble_scan_barrier.SignalAndWait();
                 }
-
-                if (bleAdapter != null)
-                    bleAdapter.Close();
 
             }
             catch (Exception e)

@@ -484,11 +484,11 @@ namespace VeldaNix.PCSC.Bridge
                     TraceBle("No compliant BLE reader found. Please verify that your device is turned ON and not already connected to another host.");
                     scanErrorReason = (uint)BridgeErrorState.Scan_Ble_No_Compliant_Reader;
                 }
-                // The callback signals the barrier before closing the adapter. The caller can
-                // therefore resume while the adapter is still being closed. The supervisor reopens
-                // the adapter itself afterwards and does not reuse the scan's handle.
-                if (ble_scan_barrier.ParticipantsRemaining > 0) ble_scan_barrier.SignalAndWait();
+                // The callback closes the adapter before it signals the barrier, so the caller
+                // resumes with the adapter closed. The supervisor reopens the adapter itself
+                // afterwards, and no close from here follows that.
                 if (bleAdapter != null) bleAdapter.Close();
+                if (ble_scan_barrier.ParticipantsRemaining > 0) ble_scan_barrier.SignalAndWait();
             }
             catch (Exception e)
             {
