@@ -1095,7 +1095,7 @@ namespace DrariLioBridge
                 Process[] processList;
                 int count = 0;
 
-                processList = Process.GetProcessesByName(Assembly.GetExecutingAssembly().Location);
+                processList = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
                 if (processList.Length == 0)
                 {
                     TraceBle(string.Format("No backgroung BLE APP running"));
@@ -1216,7 +1216,7 @@ namespace DrariLioBridge
                 Process[] processList;
                 int count = 0;
 
-                processList = Process.GetProcessesByName(Assembly.GetExecutingAssembly().Location);
+                processList = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
                 if (processList.Length == 0)
                 {
                     TraceBle(string.Format("No backgroung BLE APP running"));

@@ -1326,7 +1326,7 @@ namespace DrariLioBridge
                 System.Diagnostics.Process[] ps;
 
                 int interval = 0;
-                ps = System.Diagnostics.Process.GetProcessesByName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                ps = System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetExecutingAssembly().Location));
                 if (ps.Length == 0)
                 {
                     TraceTcp("No backgroung BLE APP running");
@@ -1460,7 +1460,7 @@ namespace DrariLioBridge
             {
                 System.Diagnostics.Process[] ps;
                 int interval = 0;
-                ps = System.Diagnostics.Process.GetProcessesByName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                ps = System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetExecutingAssembly().Location));
                 if (ps.Length == 0)
                 {
                     TraceTcp("No backgroung BLE APP running");

@@ -1285,7 +1285,7 @@ namespace VeldaNix.PCSC.Bridge
             {
                 // This path does not wait for the thread. It polls the process registry entries
                 // instead.
-                Process[] currentProcess = Process.GetProcessesByName(Assembly.GetExecutingAssembly().Location);
+                Process[] currentProcess = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
                 int wait_count = 0;
 
                 if (currentProcess.Length == 0)
@@ -1411,7 +1411,7 @@ namespace VeldaNix.PCSC.Bridge
             }
             else
             {
-                Process[] currentProcess = Process.GetProcessesByName(Assembly.GetExecutingAssembly().Location);
+                Process[] currentProcess = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
                 int wait_count = 0;
 
                 if (currentProcess.Length == 0)
