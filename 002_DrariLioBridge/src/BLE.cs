@@ -1117,7 +1117,7 @@ namespace DrariLioBridge
                                 {
                                     if (_bt_address != null)
                                     {
-                                        if (words[0].Equals(_bt_address))
+                                        if (words[0].Equals(_bt_address.ToString()))
                                         {
                                             TraceBle("device background supervisor is not ended yet");
                                             System.Threading.Thread.Sleep(1);
@@ -1238,7 +1238,7 @@ namespace DrariLioBridge
                                 {
                                     if (_bt_address != null)
                                     {
-                                        if (words[0].Equals(_bt_address))
+                                        if (words[0].Equals(_bt_address.ToString()))
                                         {
                                             TraceBle("device background supervisor is not ended yet");
                                             System.Threading.Thread.Sleep(1);

@@ -1311,7 +1311,7 @@ namespace VeldaNix.PCSC.Bridge
 
                                 foreach (Process process in currentProcess)
                                 {
-                                    if (_bt_address != null && parameters[0].Equals(_bt_address))
+                                    if (_bt_address != null && parameters[0].Equals(_bt_address.ToString()))
                                     {
                                         TraceBle("device background supervisor is not ended yet");
                                         System.Threading.Thread.Sleep(1);
@@ -1435,7 +1435,7 @@ namespace VeldaNix.PCSC.Bridge
 
                                 foreach (Process process in currentProcess)
                                 {
-                                    if (_bt_address != null && parameters[0].Equals(_bt_address))
+                                    if (_bt_address != null && parameters[0].Equals(_bt_address.ToString()))
                                     {
                                         TraceBle("device background supervisor is not ended yet");
                                         System.Threading.Thread.Sleep(1);
