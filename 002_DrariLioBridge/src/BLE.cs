@@ -1088,6 +1088,7 @@ namespace DrariLioBridge
                 {
                     TraceBle("device background supervisor is OFFLINE");
                     _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Bridge_Off; // process off
+                    Event.Close();
                 }
             }
             else
@@ -1209,6 +1210,7 @@ namespace DrariLioBridge
                 else
                 {
                     TraceBle("device background supervisor is OFFLINE");
+                    Event.Close();
                 }
             }
             else

@@ -1318,7 +1318,7 @@ namespace DrariLioBridge
                 {
                     TraceTcp("device background supervisor is OFFLINE");
                     _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Bridge_Off;
-
+                    kEv.Close();
                 }
             }
             else
@@ -1454,6 +1454,7 @@ namespace DrariLioBridge
                 else
                 {
                     TraceTcp("device background supervisor is OFFLINE");
+                    kEv.Close();
                 }
             }
             else

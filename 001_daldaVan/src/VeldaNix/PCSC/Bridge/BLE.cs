@@ -1279,6 +1279,7 @@ namespace VeldaNix.PCSC.Bridge
                 {
                     TraceBle("device background supervisor is OFFLINE");
                     _bridge_state_error_code = (uint)BridgeErrorState.Error_Bridge_Off;
+                    closeEvent.Close();
                 }
             }
             else
@@ -1407,6 +1408,7 @@ namespace VeldaNix.PCSC.Bridge
                 else
                 {
                     TraceBle("device background supervisor is OFFLINE");
+                    closeEvent.Close();
                 }
             }
             else
