@@ -1293,9 +1293,9 @@ namespace DrariLioBridge
         }
 
         /// <summary>
-        /// Calls Start for each process-list entry, each time overwriting the shared address and
-        /// instance. Start's result is ignored, and once the first supervisor runs, later entries
-        /// get Error_Already_Running.
+        /// Calls Start for the process-list entries in turn, each time overwriting the shared
+        /// address and instance, until a supervisor runs; the later entries are left. Start's
+        /// result is ignored.
         /// </summary>
         public void Restart()
         {
@@ -1316,6 +1316,8 @@ namespace DrariLioBridge
                         index++;
                         index = Int32.Parse(words[1].Substring(index));
                         args[1] = string.Format("--instance={0}", index);
+                        if (supervisor_running)
+                            break;
                         TraceBle(string.Format("Resume {0} {1}", args[0], args[1]));
                         _bt_address = new BluetoothAddress(words[0]);
                         _instance_number = (uint)index;

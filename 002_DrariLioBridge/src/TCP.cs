@@ -1557,12 +1557,14 @@ namespace DrariLioBridge
                         id += 1;
                         id = int.Parse(Result[1].Substring(id));
                         args[1] = String.Format("--instance={0}", id);
+                        // Once a supervisor runs, the other entries are left, so its address and
+                        // instance are not overwritten.
+                        if (supervisor_running)
+                            break;
                         TraceTcp(String.Format("Resume {0} {1}", args[0], args[1]));
                         _mac_address = Result[0];
                         _instance_number = (uint)id;
-                        // Cleared so that a later stop removes the runtime entry again. Each entry
-                        // that parses calls Start; once one is running, the others get
-                        // Error_Already_Running.
+                        // Cleared so that a later stop removes the runtime entry again.
                         _bSuspend = false;
                         Start();
                     }

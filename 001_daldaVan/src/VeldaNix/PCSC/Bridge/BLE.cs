@@ -1519,13 +1519,14 @@ namespace VeldaNix.PCSC.Bridge
                     value = parameters[1].Substring(position);
                     position = int.Parse(value);
                     FuncArgs[1] = string.Format("--instance={0}", position);
+                    // Start is called for the usable entries in turn, and each call overwrites the
+                    // shared address and instance. Once the supervisor is running, the later
+                    // entries are left, so its address and instance stay as they are.
+                    if (supervisor_running) break;
                     TraceBle(string.Format("Resume {0} {1}", FuncArgs[0], FuncArgs[1]));
                     _bt_address = new BluetoothAddress(parameters[0]);
                     _instance_number = (uint)position;
                     _bSuspend = false;
-                    // Start is called once for every usable entry, and each call overwrites the
-                    // shared address and instance. Once the supervisor is running, later calls
-                    // return Error_Already_Running.
                     Start();
                 }
             }
