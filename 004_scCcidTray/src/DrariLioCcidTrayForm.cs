@@ -65,8 +65,8 @@ namespace scCcidTray
             miClose.Enabled = ((!Program.no_exit_menu) && (trayConfig.ShowExit));
 			
 			Logger.Debug("Init.RESTART ...");
-            // 16 bytes is the 128-bit length of the AES key the User mode expects.
-            byte[] authentication_key = new byte[16];
+            // The 128-bit AES key the User mode expects, from the settings.
+            byte[] authentication_key = trayConfig.AuthenticationKey;
             string device_addr;
             UInt32 device_reader_index;
             string reader_name;

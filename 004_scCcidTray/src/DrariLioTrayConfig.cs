@@ -1,3 +1,4 @@
+using System.Runtime.Remoting.Metadata.W3cXsd2001;
 using DrariLioBridge.Config;
 
 namespace scBleTray
@@ -13,6 +14,7 @@ namespace scBleTray
         public const string ShowExitKey = "ShowExit";
         public const string ShowSplashScreenKey = "ShowSplashScreen";
         public const string ConfirmExitKey = "ConfirmExit";
+        public const string AuthenticationKeyKey = "AuthenticationKey";
 
         public DrariLioTrayConfig(bool Global)
         {
@@ -60,6 +62,18 @@ namespace scBleTray
             get
             {
                 return ReadConfigBoolean(baseReadConfigMode, ConfirmExitKey, true);
+            }
+        }
+
+        /// <summary>
+        /// The 128-bit key the reader is authenticated with, stored as 32 hex digits; sixteen zero
+        /// bytes when unset.
+        /// </summary>
+        public byte[] AuthenticationKey
+        {
+            get
+            {
+                return SoapHexBinary.Parse(ReadConfigString(baseReadConfigMode, AuthenticationKeyKey, "00000000000000000000000000000000")).Value;
             }
         }
     }

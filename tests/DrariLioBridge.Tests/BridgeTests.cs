@@ -235,8 +235,8 @@ namespace DrariLioBridge.Tests
         }
 
         /// <summary>
-        /// The tray form in this process: it restarts the registered bridge, its Device Manager shows
-        /// the bridge's states as they change, and Exit closes it.
+        /// The tray form in this process: it restarts the registered bridge with the key of its
+        /// settings, its Device Manager shows the bridge's states as they change, and Exit closes it.
         /// </summary>
         [Fact]
         public void TrayForm_RestartsBridge_DeviceManagerFollowsStates_ExitCloses()
@@ -245,7 +245,11 @@ namespace DrariLioBridge.Tests
             uint instance = World.Install("Form");
             World.Register("Form", mac, instance);
             World.Lookup(World.Net + "61");
-            using (Proc reader = Proc.Reader(World.Net + "61", mac))
+            // the reader asks for the key stored in the tray's settings
+            const string key = "0123456789ABCDEF0123456789ABCDEF";
+            using (Microsoft.Win32.RegistryKey settings = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Config.TcpDriverConfig._ServiceConfigKey))
+                settings.SetValue("AuthenticationKey", key);
+            using (Proc reader = Proc.Reader(World.Net + "61", mac, "--key=" + key))
             {
                 scCcidTray.DrariLioCcidTrayForm form = null;
                 Exception failure = null;
