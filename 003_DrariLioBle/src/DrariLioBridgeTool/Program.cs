@@ -181,10 +181,8 @@ namespace DrariLioBridgeTool
                 }
                 else
                 {
-                    // uint.Parse throws on a negative or non-numeric value, so the check below can
-                    // never be reached with a negative number.
-                    instance = uint.Parse(_instanceId);
-                    if (instance < 0)
+                    // A negative or non-numeric value does not parse as uint.
+                    if (uint.TryParse(_instanceId, out instance) == false)
                     {
                         Logger.Error("Instance is not an uint");
                         return ERROR_READER_ERROR;
@@ -261,10 +259,9 @@ namespace DrariLioBridgeTool
                         return ERROR_READER_ERROR;
                     }
                     int instance = 99;
-                    // int.Parse throws on non-numeric input; a negative value is rejected here
-                    // before the cast to uint.
-                    instance = int.Parse(_instanceId);
-                    if (instance < 0)
+                    // Non-numeric input does not parse; a negative value is rejected here before
+                    // the cast to uint.
+                    if ((int.TryParse(_instanceId, out instance) == false) || (instance < 0))
                     {
                         Logger.Error("Instance is not an uint");
                         return ERROR_READER_ERROR;
@@ -718,9 +715,8 @@ namespace DrariLioBridgeTool
                         _instanceId = optarg;
                         break;
                     case 't': // --time
-                        // Only a value that fails to parse gives 300 here; a parsed value is
-                        // replaced by 300, so _timeOut is 300 in either case once --time is given.
-                        if (int.TryParse(optarg, out _timeOut) == false)
+                        // A value that fails to parse gives 300.
+                        if (int.TryParse(optarg, out _timeOut) == true)
                             break;
                         _timeOut = 300;
                         break;
