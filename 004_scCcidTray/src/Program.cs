@@ -299,7 +299,7 @@ namespace scCcidTray
             opts.Add(new LongOpt("pause", Argument.No, null, 'p'));
             opts.Add(new LongOpt("help", Argument.No, null, 'h'));
 
-            Getopt go = new Getopt("DrariLioTray.exe", args, "e:Q:X:C:vcph", opts.ToArray());
+            Getopt go = new Getopt("DrariLioTray.exe", args, "eQXCvcph", opts.ToArray());
             go.Opterr = true;
             while ((c = go.getopt()) != -1)
             {
