@@ -313,8 +313,8 @@ namespace scCcidTray
                 {
                     case 'v':
                         // --verbose with no level, or a level that does not parse as a number,
-                        // sets INFO; a number is mapped through IntToLevel.
-                        VeldaNix.LibCs.Logger.ConsoleLevel = VeldaNix.LibCs.Logger.Level.INFO;
+                        // sets Trace; a number is mapped through IntToLevel.
+                        VeldaNix.LibCs.Logger.ConsoleLevel = VeldaNix.LibCs.Logger.Level.Trace;
                         int level;
                         if ((arg != null) && Int32.TryParse(arg, out level))
                             VeldaNix.LibCs.Logger.ConsoleLevel = VeldaNix.LibCs.Logger.IntToLevel(level);
