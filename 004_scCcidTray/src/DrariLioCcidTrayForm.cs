@@ -148,6 +148,11 @@ namespace scCcidTray
             // Unsubscribed before closing so no power event reaches a form that is shutting down.
             Microsoft.Win32.SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
 
+            // The stop action of another process reaches the tray through this event alone, so the
+            // bridge, whose supervisor thread would keep the process alive, is stopped here too.
+            if (Bridge.Instance != null)
+                Bridge.Instance.Stop(true);
+
             // Close must run on the UI thread, so it is marshalled with Invoke.
             Invoke(new Action(() => { this.Close(); }));
         }

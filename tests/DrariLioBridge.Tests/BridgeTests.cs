@@ -304,5 +304,42 @@ namespace DrariLioBridge.Tests
                 }
             }
         }
+
+        /// <summary>
+        /// The stop event, which the tray's stop action sets, closes the tray form and stops its bridge.
+        /// </summary>
+        [Fact]
+        public void TrayForm_StopEvent_StopsBridgeAndCloses()
+        {
+            const string mac = "AA:BB:CC:DD:EE:62";
+            World.Register("Stop", mac, World.Install("Stop"));
+            World.Lookup(World.Net + "62");
+            using (Proc reader = Proc.Reader(World.Net + "62", mac))
+            {
+                EventWaitHandle stop = new EventWaitHandle(false, EventResetMode.ManualReset);
+                Exception failure = null;
+                Thread ui = new Thread(() =>
+                {
+                    try { Application.Run(new scCcidTray.DrariLioCcidTrayForm(stop)); }
+                    catch (Exception e) { failure = e; }
+                });
+                ui.SetApartmentState(ApartmentState.STA);
+                ui.Start();
+                try
+                {
+                    Assert.True(World.Until(() => scCcidTray.Bridge.Instance != null && scCcidTray.Bridge.Instance.GetSupervisorState() == TCP.BridgeState.RUN), reader.Output + failure);
+                    stop.Set();
+                    Assert.True(ui.Join(10000));
+                    Assert.Null(failure);
+                    Assert.Equal(TCP.BridgeState.OFF, scCcidTray.Bridge.Instance.GetSupervisorState());
+                }
+                finally
+                {
+                    if (scCcidTray.Bridge.Instance != null)
+                        scCcidTray.Bridge.Instance.Stop(true);
+                    scCcidTray.Bridge.Destroy();
+                }
+            }
+        }
     }
 }
