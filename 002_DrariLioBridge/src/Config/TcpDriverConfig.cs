@@ -41,13 +41,22 @@ namespace DrariLioBridge.Config
 			return;
 		}
 
-		private static RegistrySecurity SetSecurityRegistry()
+		/// <summary>
+		/// SYSTEM and the administrators get full control, everyone the given rights: read for the
+		/// settings and the devices, which the installer writes, RuntimeRights for the Runtime
+		/// entries, which the bridge writes and removes as the user who runs it.
+		/// </summary>
+		private static RegistrySecurity SetSecurityRegistry(RegistryRights rights = RegistryRights.ReadKey)
 		{
 			RegistrySecurity registrySecurity = new RegistrySecurity();
 			SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-			registrySecurity.AddAccessRule(new RegistryAccessRule(sid, RegistryRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
+			registrySecurity.AddAccessRule(new RegistryAccessRule(sid, rights, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
+			registrySecurity.AddAccessRule(new RegistryAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), RegistryRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
+			registrySecurity.AddAccessRule(new RegistryAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), RegistryRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
 			return registrySecurity;
 		}
+
+		private const RegistryRights RuntimeRights = RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.Delete;
 
 		public bool Create()
 		{
@@ -58,13 +67,13 @@ namespace DrariLioBridge.Config
 					this.baseKey64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 					if (this.mode == TcpDriverConfig.Mode.ReadOnly)
 					{
-						this.serviceKey = Registry.LocalMachine.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry());
+						this.serviceKey = Registry.LocalMachine.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, TcpDriverConfig.SetSecurityRegistry());
 					}
 					else
 					{
 						this.serviceKey = Registry.LocalMachine.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry());
 						this.baseKey64.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry()).Close();
-						this.baseKey64.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry()).Close();
+						this.baseKey64.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry(TcpDriverConfig.RuntimeRights)).Close();
 					}
 				}
 				else
@@ -72,13 +81,13 @@ namespace DrariLioBridge.Config
 					this.baseKey32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
 					if (this.mode == TcpDriverConfig.Mode.ReadOnly)
 					{
-						this.serviceKey = this.baseKey32.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry());
+						this.serviceKey = this.baseKey32.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, TcpDriverConfig.SetSecurityRegistry());
 					}
 					else
 					{
 						this.serviceKey = this.baseKey32.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry());
 						this.baseKey32.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry()).Close();
-						this.baseKey32.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry()).Close();
+						this.baseKey32.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry(TcpDriverConfig.RuntimeRights)).Close();
 					}
 				}
 				return true;
@@ -106,7 +115,7 @@ namespace DrariLioBridge.Config
 					}
 					else if (this.baseKey32 != null)
 					{
-						registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+						registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 					}
 					return registryKey.GetSubKeyNames();
 				}
@@ -126,11 +135,11 @@ namespace DrariLioBridge.Config
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+					registryKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+					registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
 				if (mode == TcpDriverConfig.Mode.ReadOnly && registryKey != null)
 				{
@@ -166,11 +175,11 @@ namespace DrariLioBridge.Config
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+					registryKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+					registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
 				if (registryKey != null)
 				{
@@ -207,11 +216,11 @@ namespace DrariLioBridge.Config
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+					registryKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+					registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
 				if (mode == TcpDriverConfig.Mode.ReadOnly && registryKey != null)
 				{
@@ -246,11 +255,11 @@ namespace DrariLioBridge.Config
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+					registryKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+					registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
 				return registryKey;
 			}
@@ -366,15 +375,15 @@ namespace DrariLioBridge.Config
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					registryKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					registryKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
 				}
 				if (registryKey != null)
 				{
-					RegistryKey registryKey2 = registryKey.CreateSubKey(instance_driver, RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry());
+					RegistryKey registryKey2 = registryKey.CreateSubKey(instance_driver, RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry(TcpDriverConfig.RuntimeRights));
 					if (registryKey2 != null)
 					{
 						registryKey2.SetValue("DeviceName", device_name, RegistryValueKind.String);
@@ -433,11 +442,11 @@ namespace DrariLioBridge.Config
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					registryKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					registryKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
 				}
 				if (registryKey != null)
 				{

@@ -38,16 +38,31 @@ namespace daldaVan.Config
         {
             Logger.Trace("[BLECONFIG]: {0} ...", message);
         }
-        private static RegistrySecurity SetSecurityRegistry()
+        /// <summary>
+        /// SYSTEM and the administrators get full control, everyone the given rights: read for the
+        /// settings and the devices, which the installer writes, RuntimeRights for the Runtime
+        /// entries, which the bridge writes and removes as the user who runs it.
+        /// </summary>
+        private static RegistrySecurity SetSecurityRegistry(RegistryRights rights = RegistryRights.ReadKey)
         {
             RegistrySecurity regSecurity = new RegistrySecurity();
             SecurityIdentifier securiyIdentifier = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
             regSecurity.AddAccessRule(new RegistryAccessRule(securiyIdentifier, 
+                rights,
+                InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
+                PropagationFlags.None, AccessControlType.Allow));
+            regSecurity.AddAccessRule(new RegistryAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
+                RegistryRights.FullControl,
+                InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
+                PropagationFlags.None, AccessControlType.Allow));
+            regSecurity.AddAccessRule(new RegistryAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null),
                 RegistryRights.FullControl,
                 InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit,
                 PropagationFlags.None, AccessControlType.Allow));
             return regSecurity;
         }
+
+        private const RegistryRights RuntimeRights = RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.Delete;
 
         public bool Create()
         {
@@ -59,7 +74,7 @@ namespace daldaVan.Config
 
                     if (mode == Mode.ReadOnly)
                     {
-                        serviceKey = Registry.LocalMachine.CreateSubKey(_ServiceConfigKey, RegistryKeyPermissionCheck.Default, SetSecurityRegistry());
+                        serviceKey = Registry.LocalMachine.CreateSubKey(_ServiceConfigKey, RegistryKeyPermissionCheck.ReadSubTree, SetSecurityRegistry());
                     }
                     else
                     {
@@ -69,7 +84,7 @@ namespace daldaVan.Config
                         subKey = baseKey64.CreateSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.Default, SetSecurityRegistry());
                         subKey.Close();
                         subKey = null;
-                        subKey = baseKey64.CreateSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.Default, SetSecurityRegistry());
+                        subKey = baseKey64.CreateSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.Default, SetSecurityRegistry(RuntimeRights));
                         subKey.Close();
                         subKey = null;
                     }
@@ -80,7 +95,7 @@ namespace daldaVan.Config
 
                     if (mode == Mode.ReadOnly)
                     {
-                        serviceKey = baseKey32.CreateSubKey(_ServiceConfigKey, RegistryKeyPermissionCheck.Default, SetSecurityRegistry());
+                        serviceKey = baseKey32.CreateSubKey(_ServiceConfigKey, RegistryKeyPermissionCheck.ReadSubTree, SetSecurityRegistry());
                     }
                     else
                     {
@@ -90,7 +105,7 @@ namespace daldaVan.Config
                         subKey = baseKey32.CreateSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.Default, SetSecurityRegistry());
                         subKey.Close();
                         subKey = null;
-                        subKey = baseKey32.CreateSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.Default, SetSecurityRegistry());
+                        subKey = baseKey32.CreateSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.Default, SetSecurityRegistry(RuntimeRights));
                         subKey.Close();
                         subKey = null;
                     }
@@ -120,7 +135,7 @@ namespace daldaVan.Config
                     }
                     else if (baseKey32 != null)
                     {
-                        deviceKey = baseKey32.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+                        deviceKey = baseKey32.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
                     }
                     return deviceKey.GetSubKeyNames();
                 }
@@ -140,11 +155,11 @@ namespace daldaVan.Config
             {
                 if (baseKey64 != null)
                 {
-                    deviceKey = baseKey64.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+                    deviceKey = baseKey64.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
                 }
                 else if (baseKey32 != null)
                 {
-                    deviceKey = baseKey32.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+                    deviceKey = baseKey32.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
                 }
                 if (mode == Mode.ReadOnly && deviceKey != null)
                 {
@@ -177,11 +192,11 @@ namespace daldaVan.Config
             {
                 if (baseKey64 != null)
                 {
-                    deviceKey = baseKey64.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+                    deviceKey = baseKey64.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
                 }
                 else if (baseKey32 != null)
                 {
-                    deviceKey = baseKey32.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+                    deviceKey = baseKey32.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
                 }
                 if (deviceKey != null)
                 {
@@ -216,11 +231,11 @@ namespace daldaVan.Config
             {
                 if (baseKey64 != null)
                 {
-                    deviceKey = baseKey64.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+                    deviceKey = baseKey64.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
                 }
                 else if (baseKey32 != null)
                 {
-                    deviceKey = baseKey32.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+                    deviceKey = baseKey32.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
                 }
                 if (mode == Mode.ReadOnly && deviceKey != null)
                 {
@@ -252,11 +267,11 @@ namespace daldaVan.Config
             {
                 if (baseKey64 != null)
                 {
-                    deviceKey = baseKey64.OpenSubKey(_ServiceConfigDebugSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+                    deviceKey = baseKey64.OpenSubKey(_ServiceConfigDebugSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
                 }
                 else if (baseKey32 != null)
                 {
-                    deviceKey = baseKey32.OpenSubKey(_ServiceConfigDebugSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.FullControl);
+                    deviceKey = baseKey32.OpenSubKey(_ServiceConfigDebugSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
                 }
                 return deviceKey;
             }
@@ -381,15 +396,15 @@ namespace daldaVan.Config
             {
                 if (baseKey64 != null)
                 {
-                    runtimeKey = baseKey64.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                    runtimeKey = baseKey64.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RuntimeRights);
                 }
                 else if (baseKey32 != null)
                 {
-                    runtimeKey = baseKey32.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                    runtimeKey = baseKey32.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RuntimeRights);
                 }
                 if (runtimeKey != null)
                 {
-                    RegistryKey subKey = runtimeKey.CreateSubKey(instance_driver, RegistryKeyPermissionCheck.Default, SetSecurityRegistry());
+                    RegistryKey subKey = runtimeKey.CreateSubKey(instance_driver, RegistryKeyPermissionCheck.Default, SetSecurityRegistry(RuntimeRights));
                     if (subKey != null)
                     {
                         subKey.SetValue("DeviceName", device_name, RegistryValueKind.String);
@@ -448,11 +463,11 @@ namespace daldaVan.Config
             {
                 if (baseKey64 != null)
                 {
-                    runtimeKey = baseKey64.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                    runtimeKey = baseKey64.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RuntimeRights);
                 }
                 else if (baseKey32 != null)
                 {
-                    runtimeKey = baseKey32.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                    runtimeKey = baseKey32.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RuntimeRights);
                 }
                 if (runtimeKey != null)
                 {
