@@ -67,11 +67,11 @@ namespace DrariLioBridge.Config
 					this.baseKey64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 					if (this.mode == TcpDriverConfig.Mode.ReadOnly)
 					{
-						this.serviceKey = Registry.LocalMachine.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, TcpDriverConfig.SetSecurityRegistry());
+						this.serviceKey = this.baseKey64.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, TcpDriverConfig.SetSecurityRegistry());
 					}
 					else
 					{
-						this.serviceKey = Registry.LocalMachine.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry());
+						this.serviceKey = this.baseKey64.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry());
 						this.baseKey64.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry()).Close();
 						this.baseKey64.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry(TcpDriverConfig.RuntimeRights)).Close();
 					}

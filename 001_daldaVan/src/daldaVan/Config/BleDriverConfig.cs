@@ -74,11 +74,11 @@ namespace daldaVan.Config
 
                     if (mode == Mode.ReadOnly)
                     {
-                        serviceKey = Registry.LocalMachine.CreateSubKey(_ServiceConfigKey, RegistryKeyPermissionCheck.ReadSubTree, SetSecurityRegistry());
+                        serviceKey = baseKey64.CreateSubKey(_ServiceConfigKey, RegistryKeyPermissionCheck.ReadSubTree, SetSecurityRegistry());
                     }
                     else
                     {
-                        serviceKey = Registry.LocalMachine.CreateSubKey(_ServiceConfigKey, RegistryKeyPermissionCheck.Default, SetSecurityRegistry());
+                        serviceKey = baseKey64.CreateSubKey(_ServiceConfigKey, RegistryKeyPermissionCheck.Default, SetSecurityRegistry());
 
                         RegistryKey subKey = null;
                         subKey = baseKey64.CreateSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.Default, SetSecurityRegistry());
