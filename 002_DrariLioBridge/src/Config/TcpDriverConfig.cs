@@ -117,7 +117,8 @@ namespace DrariLioBridge.Config
 					{
 						registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 					}
-					return registryKey.GetSubKeyNames();
+					using (registryKey)
+						return registryKey.GetSubKeyNames();
 				}
 				catch (Exception ex)
 				{
@@ -143,13 +144,15 @@ namespace DrariLioBridge.Config
 				}
 				if (mode == TcpDriverConfig.Mode.ReadOnly && registryKey != null)
 				{
-					registryKey = registryKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+					using (RegistryKey parentKey = registryKey)
+						registryKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
 				}
 				else
 				{
 					if (registryKey != null)
 					{
-						registryKey = registryKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+						using (RegistryKey parentKey = registryKey)
+							registryKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 					}
 				}
 				return registryKey;
@@ -194,10 +197,14 @@ namespace DrariLioBridge.Config
 							if (deviceName.Equals(driverId))
 							{
 								string text = registryKey2.GetValue("DeviceName").ToString();
+								registryKey2.Close();
+								registryKey.Close();
 								return name + "@" + text;
 							}
+							registryKey2.Close();
 						}
 					}
+					registryKey.Close();
 				}
 				return "unknown";
 			}
@@ -224,13 +231,15 @@ namespace DrariLioBridge.Config
 				}
 				if (mode == TcpDriverConfig.Mode.ReadOnly && registryKey != null)
 				{
-					registryKey = registryKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+					using (RegistryKey parentKey = registryKey)
+						registryKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
 				}
 				else
 				{
 					if (registryKey != null)
 					{
-						registryKey = registryKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+						using (RegistryKey parentKey = registryKey)
+							registryKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 					}
 				}
 				return registryKey;

@@ -137,7 +137,8 @@ namespace daldaVan.Config
                     {
                         deviceKey = baseKey32.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
                     }
-                    return deviceKey.GetSubKeyNames();
+                    using (deviceKey)
+                        return deviceKey.GetSubKeyNames();
                 }
                 catch (Exception ex)
                 {
@@ -163,11 +164,13 @@ namespace daldaVan.Config
                 }
                 if (mode == Mode.ReadOnly && deviceKey != null)
                 {
-                    deviceKey = deviceKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                    using (RegistryKey parentKey = deviceKey)
+                        deviceKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
                 }
                 else if (deviceKey != null)
                 {
-                    deviceKey = deviceKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                    using (RegistryKey parentKey = deviceKey)
+                        deviceKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
                 }
                 return deviceKey;
             }
@@ -209,10 +212,14 @@ namespace daldaVan.Config
                             if (deviceName.Equals(driverId))
                             {
                                 string deviceNameValue = subDeviceKey.GetValue("DeviceName").ToString();
+                                subDeviceKey.Close();
+                                deviceKey.Close();
                                 return keyName + "@" + deviceNameValue;
                             }
+                            subDeviceKey.Close();
                         }
                     }
+                    deviceKey.Close();
                 }
                 return "unknown";
             }
@@ -239,11 +246,13 @@ namespace daldaVan.Config
                 }
                 if (mode == Mode.ReadOnly && deviceKey != null)
                 {
-                    deviceKey = deviceKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                    using (RegistryKey parentKey = deviceKey)
+                        deviceKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
                 }
                 else if (deviceKey != null)
                 {
-                    deviceKey = deviceKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                    using (RegistryKey parentKey = deviceKey)
+                        deviceKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
                 }
                 return deviceKey;
             }
