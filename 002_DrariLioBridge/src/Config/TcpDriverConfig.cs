@@ -196,7 +196,7 @@ namespace DrariLioBridge.Config
 							string driverId = registryKey2.GetValue("DriverId").ToString();
 							if (deviceName.Equals(driverId))
 							{
-								string text = registryKey2.GetValue("DeviceName").ToString();
+								string text = registryKey2.GetValue("DeviceName", "").ToString();
 								registryKey2.Close();
 								registryKey.Close();
 								return name + "@" + text;

@@ -211,7 +211,7 @@ namespace daldaVan.Config
                             string driverId = subDeviceKey.GetValue("DriverId").ToString();
                             if (deviceName.Equals(driverId))
                             {
-                                string deviceNameValue = subDeviceKey.GetValue("DeviceName").ToString();
+                                string deviceNameValue = subDeviceKey.GetValue("DeviceName", "").ToString();
                                 subDeviceKey.Close();
                                 deviceKey.Close();
                                 return keyName + "@" + deviceNameValue;
