@@ -195,7 +195,8 @@ namespace DrariLioBridge.Config
 
                 // A non-string registry value makes the cast throw and the catch returns
                 // DefaultValue instead.
-                return (string)config.GetValue(Name, DefaultValue);
+                using (config)
+                    return (string)config.GetValue(Name, DefaultValue);
             }
             catch
             {
@@ -279,7 +280,8 @@ namespace DrariLioBridge.Config
 
                 // A value stored as a string or other non-DWORD type makes the cast throw, which
                 // is swallowed and yields DefaultValue, so a mistyped entry reads as absent.
-                return (int)config.GetValue(Name, DefaultValue);
+                using (config)
+                    return (int)config.GetValue(Name, DefaultValue);
             }
             catch
             {

@@ -141,7 +141,8 @@ namespace daldaVan.Config
 
 				// If the stored value is not a string, the cast throws and the catch returns
 				// DefaultValue.
-				return (string)key.GetValue(Name, DefaultValue);
+				using (key)
+					return (string)key.GetValue(Name, DefaultValue);
 			}
 			catch {
 				// fail silently
@@ -210,7 +211,8 @@ namespace daldaVan.Config
 					return DefaultValue;
 				// If the stored value is not a DWORD, for example a string, the cast throws and
 				// the default is returned.
-				return (int)key.GetValue(Name, DefaultValue);
+				using (key)
+					return (int)key.GetValue(Name, DefaultValue);
 			}
 			catch {
 				// fail silently
