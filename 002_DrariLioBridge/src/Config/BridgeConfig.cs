@@ -165,17 +165,16 @@ namespace DrariLioBridge.Config
 
             try
             {
-                RegistryKey config = OpenKey(Branch, true);
-
-                // Writing null removes the value, so a later read falls back to the other branch
-                // or the default. Deleting a name that does not exist throws and the write reports
-                // false.
-                if (Value != null)
-                    config.SetValue(Name, Value);
-                else
-                    config.DeleteValue(Name);
-
-                config.Close();
+                using (RegistryKey config = OpenKey(Branch, true))
+                {
+                    // Writing null removes the value, so a later read falls back to the other branch
+                    // or the default. Deleting a name that does not exist throws and the write reports
+                    // false.
+                    if (Value != null)
+                        config.SetValue(Name, Value);
+                    else
+                        config.DeleteValue(Name);
+                }
                 return true;
             }
             catch

@@ -117,14 +117,14 @@ namespace daldaVan.Config
 			// Any failure returns false instead of throwing, such as denied access to the machine
 			// branch or deleting a value that does not exist.
 			try {
-				RegistryKey key = OpenKey(Branch, true);
-				// A null Value deletes the setting, so later reads fall back to the other branch
-				// or to the default.
-				if (Value != null)
-					key.SetValue(Name, Value);
-				else
-					key.DeleteValue(Name);
-				key.Close();
+				using (RegistryKey key = OpenKey(Branch, true)) {
+					// A null Value deletes the setting, so later reads fall back to the other branch
+					// or to the default.
+					if (Value != null)
+						key.SetValue(Name, Value);
+					else
+						key.DeleteValue(Name);
+				}
 				return true;
 			}
 			catch {
