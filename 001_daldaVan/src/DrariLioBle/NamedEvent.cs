@@ -65,9 +65,12 @@ namespace DrariLioBle
 				}
 				else{
 					Logger.Error("[EVENT] Unable to create the event.");
+					ewh.Close();
 					return null;
 				}
 			}
+			if (ewh != null)
+				ewh.Close();
 			return null;
 		}
 
@@ -101,6 +104,7 @@ namespace DrariLioBle
 					// ChangePermissions and then opened again with default rights. Either call
 					// failing with UnauthorizedAccessException returns null.
 					ewh = EventWaitHandle.OpenExisting(ewhName, EventWaitHandleRights.ReadPermissions | EventWaitHandleRights.ChangePermissions);
+					ewh.Close();
 					ewh = EventWaitHandle.OpenExisting(ewhName);
 					return ewh;
 				}

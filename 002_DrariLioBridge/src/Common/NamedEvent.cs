@@ -94,9 +94,12 @@ namespace DrariLioBridge.Common
 				else
 				{
 					Logger.Error("[EVENT] Unable to create the event.");
+					namedEvent.Close();
 					return null;
 				}
 			}
+			if (namedEvent != null)
+				namedEvent.Close();
 			return null;
 		}
 
@@ -136,9 +139,10 @@ namespace DrariLioBridge.Common
 				try
 				{
 					// This first open only checks that permission rights can be obtained. Its
-					// handle is replaced by the full-rights open on the next line, which can still
+					// handle is closed before the full-rights open that follows, which can still
 					// fail and give null.
 					namedEvent = EventWaitHandle.OpenExisting(ewhName, EventWaitHandleRights.ReadPermissions | EventWaitHandleRights.ChangePermissions);
+					namedEvent.Close();
 					namedEvent = EventWaitHandle.OpenExisting(ewhName);
 					return namedEvent;
 				}
