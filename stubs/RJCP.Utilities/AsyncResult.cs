@@ -1,4 +1,4 @@
-// Stand-in for RJCP.Utilities' AsyncResult: the IAsyncResult that 002's AsyncReader/AsyncWriter
+// Stand-in for RJCP.Utilities' AsyncResult: the IAsyncResult that DrariLioBridge.Common's AsyncReader/AsyncWriter
 // hand to Overlapped, carrying the reader or writer as AsyncState. Nobody waits on it.
 using System;
 using System.Threading;

@@ -1,5 +1,5 @@
 // Stand-in for RJCP.Utilities' Win32 layer (UnsafeNativeMethods, NativeMethods, SafeNativeMethods,
-// Win32) as 002's driver I/O (Driver/FileCommunication.cs, Common/AsyncReader.cs, AsyncWriter.cs)
+// Win32) as DrariLioBridge's driver I/O (Driver/FileCommunication.cs, Common/AsyncReader.cs, AsyncWriter.cs)
 // calls it. Instead of the virtual reader driver it talks to the driver stand-in folder
 // DRARILIO_DRIVER_DIR/<interface name>/: each WriteFile / DeviceIoControl appends its bytes as a hex
 // line to out.txt (DeviceIoControl lines prefixed "ioctl ") and completes synchronously; ReadFile

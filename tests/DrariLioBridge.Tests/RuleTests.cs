@@ -55,7 +55,7 @@ namespace DrariLioBridge.Tests
         [InlineData(true, "FF 83 00 00 00 00 00 00 00 00 00", 0, 0)]                            // leading garbage skipped
         [InlineData(true, "80 00 00 02 00 00 00 00 00 00", -1, -1)]                             // length out of range
         [InlineData(true, "11 22 33 44", -2, -2)]                                               // no frame start
-        [InlineData(true, "06 02 00 00 00 01 00 00 00 00 AA BB", -2, 0)]                        // control answer: 002 only
+        [InlineData(true, "06 02 00 00 00 01 00 00 00 00 AA BB", -2, 0)]                        // control answer: DrariLioBridge.Device only
         [InlineData(false, "6F 03 00 00 00 00 01 00 00 00 01 02 03", 0, 0)]
         [InlineData(false, "6F 03 00 00 00 00 01 00 00 00 01", -2, -2)]
         [InlineData(false, "6F 03 00 00 | FF 00 00 00 00 00 00 00", -2, -2)]                    // header still missing, stale bytes after it
@@ -177,7 +177,7 @@ namespace DrariLioBridge.Tests
         }
 
         /// <summary>
-        /// A read completed by the 002 driver (Mono never completes them: its AsyncReader is fed here
+        /// A read completed by the DrariLioBridge.Driver I/O (Mono never completes them: its AsyncReader is fed here
         /// the way its completion would) reaches the slot only as one whole, new command.
         /// </summary>
         [Fact]

@@ -1,4 +1,4 @@
-// Replacement for the maker's VeldaNix.LibCs.NativeMethods (001's interface to the virtual reader driver)
+// Replacement for the maker's VeldaNix.LibCs.NativeMethods (daldaVan.Driver's interface to the virtual reader driver)
 // and stand-in for that driver: the interface named N is the folder <DRARILIO_DRIVER_DIR>/N/ holding
 // hex lines, "slotS.out" (bridge to driver), "slotS.in" (driver to bridge) and "control.out" (control writes).
 // A slot's commands go to the newest handle reading it: an older one, still open in a link being closed, gets none.
