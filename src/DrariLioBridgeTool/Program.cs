@@ -29,7 +29,7 @@ namespace DrariLioBridgeTool
         static string _slotNames;
         static string _instanceId;
         static int _timeOut;
-        static string _btAddress;
+        static string _macAddress;
         static string _auth_mode;
         static string _auth_key;
         static string _scDaemon = "DrariLioTray";
@@ -721,7 +721,7 @@ namespace DrariLioBridgeTool
                         _timeOut = 300;
                         break;
                     case 'd': // --device            
-                        _btAddress = optarg;
+                        _macAddress = optarg;
                         break;
                     case 'm': // auth-mode               
                         _auth_mode = optarg;
@@ -794,14 +794,14 @@ namespace DrariLioBridgeTool
                 return ERROR_PARSE_ERROR;
             }
 
-            if (_btAddress == null || _btAddress.Length == 0)
+            if (_macAddress == null || _macAddress.Length == 0)
             {
                 Logger.Error("BlueTooth address is null");
                 return ERROR_PARSE_ERROR;
             }
 
             TCP bridge = new TCP(instance, null);
-            bridge.SetDeviceAddr(_btAddress);
+            bridge.SetDeviceAddr(_macAddress);
             if (_auth_key != null)
             {
                 TCP.AuthMode mode = (_auth_mode == "admin") ? TCP.AuthMode.Admin : TCP.AuthMode.User;
@@ -852,14 +852,14 @@ namespace DrariLioBridgeTool
             }
             else if (uint.TryParse(_instanceId, out instance))
             {
-                if (_btAddress == null || _btAddress.Length == 0)
+                if (_macAddress == null || _macAddress.Length == 0)
                 {
                     Logger.Error("BlueTooth address is null");
                 }
                 else
                 {
                     TCP bridge = new TCP(instance, null);
-                    bridge.SetDeviceAddr(_btAddress);
+                    bridge.SetDeviceAddr(_macAddress);
                     bridge.Stop(false);
                 }
             }
