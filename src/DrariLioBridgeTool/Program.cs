@@ -122,15 +122,15 @@ namespace DrariLioBridgeTool
             }
 
             // The scan waits 3000 ms; on failure the out value printed as the error code is the
-            // security_sequence returned by TCP.Scan.
+            // error_reason returned by TCP.Scan.
             if ((_actions_to_do & ActionToDo.actListBle) == ActionToDo.actListBle)
             {
                 Console.WriteLine("Looking for TCP devices, please wait 3s...");
                 DrariLioBridge.Common.Nddu.Device[] devices;
-                uint security_sequence;
-                if (TCP.Scan(3000, out devices, out security_sequence) == false)
+                uint error_reason;
+                if (TCP.Scan(3000, out devices, out error_reason) == false)
                 {
-                    Console.WriteLine("Scan failed, error {0}", security_sequence);
+                    Console.WriteLine("Scan failed, error {0}", error_reason);
                 }
                 else
                 {
@@ -232,10 +232,10 @@ namespace DrariLioBridgeTool
 
                 Console.WriteLine("Installing the PC/SC driver, please wait...");
                 uint instance;
-                uint security_sequence;
-                if (TCP.DriverInstall(_deviceName, slot_names, out instance, out security_sequence) == false)
+                uint error_reason;
+                if (TCP.DriverInstall(_deviceName, slot_names, out instance, out error_reason) == false)
                 {
-                    Console.WriteLine("Failed to install the PC/SC driver, error {0}", security_sequence);
+                    Console.WriteLine("Failed to install the PC/SC driver, error {0}", error_reason);
                 }
                 else
                 {
@@ -249,7 +249,7 @@ namespace DrariLioBridgeTool
                 Logger.Info("Removing Driver Instance {0}", _instanceId);
 
                 // Without --all, one instance is removed and the program returns the driver's
-                // security_sequence as its exit code, so the later run/stop/check actions are
+                // error_reason as its exit code, so the later run/stop/check actions are
                 // skipped.
                 if (_all == false)
                 {
@@ -268,16 +268,16 @@ namespace DrariLioBridgeTool
                     }
 
                     Console.WriteLine("Removing the PC/SC driver, please wait...");
-                    uint security_sequence;
-                    if (TCP.DriverUninstall((uint)instance, out security_sequence) == false)
+                    uint error_reason;
+                    if (TCP.DriverUninstall((uint)instance, out error_reason) == false)
                     {
-                        Console.WriteLine("Failed to remove the PC/SC driver, error {0}", security_sequence);
+                        Console.WriteLine("Failed to remove the PC/SC driver, error {0}", error_reason);
                     }
                     else
                     {
                         Console.WriteLine("Success");
                     }
-                    return (int)security_sequence;
+                    return (int)error_reason;
 
 
                 }
@@ -294,13 +294,13 @@ namespace DrariLioBridgeTool
                         if (TCP.IsDriverInstalled(index, out dev_name, out slots))
                         {
                             Console.WriteLine("\tDeviceName={0}", dev_name);
-                            uint security;
-                            if (TCP.DriverUninstall(index, out security) == false)
+                            uint error_reason;
+                            if (TCP.DriverUninstall(index, out error_reason) == false)
                             {
-                                Console.WriteLine("Failed to remove the PC/SC driver, error {0}", security);
+                                Console.WriteLine("Failed to remove the PC/SC driver, error {0}", error_reason);
                                 // Removal stops at the first failing instance and returns its
                                 // error, leaving any later instances installed.
-                                return (int)security;
+                                return (int)error_reason;
                             }
                             else
                             {
@@ -360,10 +360,10 @@ namespace DrariLioBridgeTool
             
 
             /* retrieve process with the given name */
-            Process[] p = Process.GetProcessesByName(_scDaemon);
+            Process[] daemons = Process.GetProcessesByName(_scDaemon);
             // When no daemon process is running, nothing is printed from the registry list even if
             // entries exist.
-            if (p.Length == 0)
+            if (daemons.Length == 0)
             {
                 Logger.Error("No BT daemon running");
                 return;
@@ -382,7 +382,7 @@ namespace DrariLioBridgeTool
                    // Each line needs at least four '@' fields; a shorter one throws, is caught
                    // below and ends the whole listing.
                    string[] dev_parameters = System.Text.RegularExpressions.Regex.Split(line, strRegex);
-                    foreach (Process proc in p)
+                    foreach (Process proc in daemons)
                     {
                         if (dev_parameters[3].Equals(proc.Id.ToString()))
                         {
@@ -689,9 +689,9 @@ namespace DrariLioBridgeTool
                         // picks the level through Logger.IntToLevel.
                         Logger.ConsoleLevel = Logger.Level.Trace;
 
-                        int level1;
-                        if ((optarg != null) && int.TryParse(optarg, out level1))
-                            Logger.ConsoleLevel = Logger.IntToLevel(level1);
+                        int level;
+                        if ((optarg != null) && int.TryParse(optarg, out level))
+                            Logger.ConsoleLevel = Logger.IntToLevel(level);
 
                         break;
                     case 'q': // --quiet
@@ -828,7 +828,7 @@ namespace DrariLioBridgeTool
                 List<string> devices = new List<string>();
                 DevconInstaller.Get_Processes_List_From_Registry(devices);
                 string strRegex = "[@]+";
-                string intRegex = "ROOT#SMARTCARDREADER#";
+                string instance_marker = "ROOT#SMARTCARDREADER#";
                 foreach (string line in devices)
                 {
                    
@@ -836,9 +836,9 @@ namespace DrariLioBridgeTool
                     // The instance is the text after the marker, e.g. "ROOT#SMARTCARDREADER#0003"
                     // gives 3; any trailing non-digit text makes the parse fail and the line is
                     // skipped.
-                    if (dev_parameters[1].IndexOf(intRegex) >= 0)
+                    if (dev_parameters[1].IndexOf(instance_marker) >= 0)
                     {
-                        if (uint.TryParse(dev_parameters[1].Substring(dev_parameters[1].IndexOf(intRegex) + intRegex.Length), out instance))
+                        if (uint.TryParse(dev_parameters[1].Substring(dev_parameters[1].IndexOf(instance_marker) + instance_marker.Length), out instance))
                         {
                             /* stopping current daemon. */
                             TCP bridge = new TCP(instance, null);
