@@ -287,7 +287,7 @@ namespace DrariLioBridgeTool
                     Console.WriteLine("Removing all PC/SC driver, please wait...");
                     // --all only probes instances 0 to 9; drivers installed at a higher instance
                     // number are not removed.
-                    for (uint index = 0; index < (uint)10; index++)
+                    for (uint index = 0; index < 10; index++)
                     {
                         string dev_name;
                         string[] slots;
