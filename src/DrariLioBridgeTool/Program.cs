@@ -227,8 +227,7 @@ namespace DrariLioBridgeTool
                 // Slot names are separated by one or more '|' characters, e.g.
                 // "Contactless|Contact" gives two slots, and "A||B" also gives two because the run
                 // of bars counts as one separator.
-                string strRegex = "[|]+";
-                string[] slot_names = System.Text.RegularExpressions.Regex.Split(_slotNames, strRegex);
+                string[] slot_names = System.Text.RegularExpressions.Regex.Split(_slotNames, "[|]+");
 
                 Console.WriteLine("Installing the PC/SC driver, please wait...");
                 uint instance;
@@ -375,13 +374,12 @@ namespace DrariLioBridgeTool
             {
                 List<string> devices = new List<string>();
                 DevconInstaller.Get_Processes_List_From_Registry(devices);
-                string strRegex = "[@]+";
 
                 foreach (string line in devices)
                 {
                    // Each line needs at least four '@' fields; a shorter one throws, is caught
                    // below and ends the whole listing.
-                   string[] dev_parameters = System.Text.RegularExpressions.Regex.Split(line, strRegex);
+                   string[] dev_parameters = System.Text.RegularExpressions.Regex.Split(line, "[@]+");
                     foreach (Process proc in daemons)
                     {
                         if (dev_parameters[3].Equals(proc.Id.ToString()))
@@ -412,11 +410,10 @@ namespace DrariLioBridgeTool
             {
                 List<string> devices = new List<string>();
                 DevconInstaller.Get_Processes_List_From_Registry(devices);
-                string strRegex = "[@]+";
 
                 foreach (string line in devices)
                 {
-                    string[] dev_parameters = System.Text.RegularExpressions.Regex.Split(line, strRegex);
+                    string[] dev_parameters = System.Text.RegularExpressions.Regex.Split(line, "[@]+");
 
                     string[] cmd_str = new string[3];
                     cmd_str[2] = String.Format("run");
@@ -458,11 +455,10 @@ namespace DrariLioBridgeTool
             {
                 List<string> devices = new List<string>();
                 DevconInstaller.Get_Processes_List_From_Registry(devices);
-                string strRegex = "[@]+";
 
                 foreach (string line in devices)
                 {
-                    string[] dev_parameters = System.Text.RegularExpressions.Regex.Split(line, strRegex);
+                    string[] dev_parameters = System.Text.RegularExpressions.Regex.Split(line, "[@]+");
                     string[] cmd_str = new string[3];
                     cmd_str[2] = String.Format("stop");
                     cmd_str[0] = String.Format("--device={0}", dev_parameters[0]);
@@ -827,12 +823,11 @@ namespace DrariLioBridgeTool
             {
                 List<string> devices = new List<string>();
                 DevconInstaller.Get_Processes_List_From_Registry(devices);
-                string strRegex = "[@]+";
                 string instance_marker = "ROOT#SMARTCARDREADER#";
                 foreach (string line in devices)
                 {
                    
-                    string[] dev_parameters = System.Text.RegularExpressions.Regex.Split(line, strRegex);
+                    string[] dev_parameters = System.Text.RegularExpressions.Regex.Split(line, "[@]+");
                     // The instance is the text after the marker, e.g. "ROOT#SMARTCARDREADER#0003"
                     // gives 3; any trailing non-digit text makes the parse fail and the line is
                     // skipped.
