@@ -416,7 +416,7 @@ namespace DrariLioBridgeTool
                     string[] dev_parameters = System.Text.RegularExpressions.Regex.Split(line, "[@]+");
 
                     string[] cmd_str = new string[3];
-                    cmd_str[2] = String.Format("run");
+                    cmd_str[2] = "run";
                     cmd_str[0] = String.Format("--device={0}", dev_parameters[0]);
                     // Lines whose second field has no '#' are skipped silently; a non-numeric tail
                     // after '#' throws and stops the rest of the loop.
@@ -460,7 +460,7 @@ namespace DrariLioBridgeTool
                 {
                     string[] dev_parameters = System.Text.RegularExpressions.Regex.Split(line, "[@]+");
                     string[] cmd_str = new string[3];
-                    cmd_str[2] = String.Format("stop");
+                    cmd_str[2] = "stop";
                     cmd_str[0] = String.Format("--device={0}", dev_parameters[0]);
                     int find = dev_parameters[1].LastIndexOf('#');
                     if (find != -1)
