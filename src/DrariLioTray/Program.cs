@@ -25,7 +25,7 @@ namespace scCcidTray
             TrayStop
         }
 
-        static Program.Mode mode = Program.Mode.None;
+        static Mode mode = Mode.None;
         static bool elevate = false;
         static bool pause = false;
 
@@ -191,7 +191,7 @@ namespace scCcidTray
             {
                 Logger.Trace("Launching VeldaNix Tcp Tray");
 
-                Application.Run(new scCcidTray.DrariLioCcidTrayForm(globalExitEvent));
+                Application.Run(new DrariLioCcidTrayForm(globalExitEvent));
 
                 Logger.Trace("VeldaNix Tcp Tray exited");
             }
@@ -314,10 +314,10 @@ namespace scCcidTray
                     case 'v':
                         // --verbose with no level, or a level that does not parse as a number,
                         // sets Trace; a number is mapped through IntToLevel.
-                        VeldaNix.LibCs.Logger.ConsoleLevel = VeldaNix.LibCs.Logger.Level.Trace;
+                        Logger.ConsoleLevel = Logger.Level.Trace;
                         int level;
                         if ((arg != null) && Int32.TryParse(arg, out level))
-                            VeldaNix.LibCs.Logger.ConsoleLevel = VeldaNix.LibCs.Logger.IntToLevel(level);
+                            Logger.ConsoleLevel = Logger.IntToLevel(level);
                         break;
 
                     case 'e':
