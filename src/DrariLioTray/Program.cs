@@ -294,7 +294,7 @@ namespace scCcidTray
             opts.Add(new LongOpt("no-splash", Argument.No, null, 'Q'));
             opts.Add(new LongOpt("no-exit-menu", Argument.No, null, 'X'));
             opts.Add(new LongOpt("no-exit-confirm", Argument.No, null, 'C'));
-            opts.Add(new LongOpt("verbose", Argument.Maybe, null, 'v'));
+            opts.Add(new LongOpt("verbose", Argument.Optional, null, 'v'));
             opts.Add(new LongOpt("console", Argument.No, null, 'c'));
             opts.Add(new LongOpt("pause", Argument.No, null, 'p'));
             opts.Add(new LongOpt("help", Argument.No, null, 'h'));

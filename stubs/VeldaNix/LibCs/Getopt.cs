@@ -6,14 +6,13 @@ using System.Text;
 namespace VeldaNix.LibCs
 {
     /// <summary>
-    /// Whether a long option takes an argument; Optional and Maybe only accept "--name=value".
+    /// Whether a long option takes an argument; Optional only accepts "--name=value".
     /// </summary>
     public enum Argument
     {
         No = 0,
         Required = 1,
-        Optional = 2,
-        Maybe = 2
+        Optional = 2
     }
 
     /// <summary>
