@@ -199,9 +199,9 @@ namespace scCcidTray
         {
         }
 
-        private void WriteText(string str_)
+        private void WriteText(string text)
         {
-            Logger.Trace(str_);
+            Logger.Trace(text);
         }
         #endregion
 
