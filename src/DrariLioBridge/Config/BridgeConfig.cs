@@ -125,30 +125,30 @@ namespace DrariLioBridge.Config
         /// not exist. Branch None yields null, which callers treat as "no value". The caller owns
         /// the returned key and must close it.
         /// </summary>
-        protected RegistryKey OpenKey(BridgeConfig.RegistryBranch Branch, bool Writable)
+        protected RegistryKey OpenKey(RegistryBranch Branch, bool Writable)
         {
             RegistryKey config = null;
 
             switch (Branch)
             {
-                case BridgeConfig.RegistryBranch.AppUser:
+                case RegistryBranch.AppUser:
                     if (Writable)
                         config = Registry.CurrentUser.CreateSubKey(
-                            BridgeConfig.ApplicationRegistrySubKey, Writable);
+                            ApplicationRegistrySubKey, Writable);
                     else
                         config = Registry.CurrentUser.OpenSubKey(
-                            BridgeConfig.ApplicationRegistrySubKey);
+                            ApplicationRegistrySubKey);
                     break;
 
-                case BridgeConfig.RegistryBranch.AppGlobal:
+                case RegistryBranch.AppGlobal:
                     // Creating under LocalMachine normally needs administrative rights; without
                     // them this throws and the write methods return false.
                     if (Writable)
                         config = Registry.LocalMachine.CreateSubKey(
-                            BridgeConfig.ApplicationRegistrySubKey, Writable);
+                            ApplicationRegistrySubKey, Writable);
                     else
                         config = Registry.LocalMachine.OpenSubKey(
-                            BridgeConfig.ApplicationRegistrySubKey);
+                            ApplicationRegistrySubKey);
                     break;
             }
 
