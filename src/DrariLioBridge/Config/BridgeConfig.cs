@@ -127,16 +127,16 @@ namespace DrariLioBridge.Config
         /// </summary>
         protected RegistryKey OpenKey(RegistryBranch Branch, bool Writable)
         {
-            RegistryKey config = null;
+            RegistryKey key = null;
 
             switch (Branch)
             {
                 case RegistryBranch.AppUser:
                     if (Writable)
-                        config = Registry.CurrentUser.CreateSubKey(
+                        key = Registry.CurrentUser.CreateSubKey(
                             ApplicationRegistrySubKey, Writable);
                     else
-                        config = Registry.CurrentUser.OpenSubKey(
+                        key = Registry.CurrentUser.OpenSubKey(
                             ApplicationRegistrySubKey);
                     break;
 
@@ -144,15 +144,15 @@ namespace DrariLioBridge.Config
                     // Creating under LocalMachine normally needs administrative rights; without
                     // them this throws and the write methods return false.
                     if (Writable)
-                        config = Registry.LocalMachine.CreateSubKey(
+                        key = Registry.LocalMachine.CreateSubKey(
                             ApplicationRegistrySubKey, Writable);
                     else
-                        config = Registry.LocalMachine.OpenSubKey(
+                        key = Registry.LocalMachine.OpenSubKey(
                             ApplicationRegistrySubKey);
                     break;
             }
 
-            return config;
+            return key;
         }
         /// <summary>
         /// Returns false for branch None or any registry failure, such as lacking rights to create
@@ -165,15 +165,15 @@ namespace DrariLioBridge.Config
 
             try
             {
-                using (RegistryKey config = OpenKey(Branch, true))
+                using (RegistryKey key = OpenKey(Branch, true))
                 {
                     // Writing null removes the value, so a later read falls back to the other branch
                     // or the default. Deleting a name that does not exist throws and the write reports
                     // false.
                     if (Value != null)
-                        config.SetValue(Name, Value);
+                        key.SetValue(Name, Value);
                     else
-                        config.DeleteValue(Name);
+                        key.DeleteValue(Name);
                 }
                 return true;
             }
@@ -187,15 +187,15 @@ namespace DrariLioBridge.Config
         {
             try
             {
-                RegistryKey config = OpenKey(Branch, false);
+                RegistryKey key = OpenKey(Branch, false);
 
-                if (config == null)
+                if (key == null)
                     return DefaultValue;
 
                 // A non-string registry value makes the cast throw and the catch returns
                 // DefaultValue instead.
-                using (config)
-                    return (string)config.GetValue(Name, DefaultValue);
+                using (key)
+                    return (string)key.GetValue(Name, DefaultValue);
             }
             catch
             {
@@ -256,10 +256,10 @@ namespace DrariLioBridge.Config
 
             try
             {
-                RegistryKey config = OpenKey(Branch, true);
+                RegistryKey key = OpenKey(Branch, true);
 
-                config.SetValue(Name, Value);
-                config.Close();
+                key.SetValue(Name, Value);
+                key.Close();
                 return true;
             }
             catch
@@ -272,15 +272,15 @@ namespace DrariLioBridge.Config
         {
             try
             {
-                RegistryKey config = OpenKey(Branch, false);
+                RegistryKey key = OpenKey(Branch, false);
 
-                if (config == null)
+                if (key == null)
                     return DefaultValue;
 
                 // A value stored as a string or other non-DWORD type makes the cast throw, which
                 // is swallowed and yields DefaultValue, so a mistyped entry reads as absent.
-                using (config)
-                    return (int)config.GetValue(Name, DefaultValue);
+                using (key)
+                    return (int)key.GetValue(Name, DefaultValue);
             }
             catch
             {

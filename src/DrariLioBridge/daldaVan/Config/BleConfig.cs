@@ -86,24 +86,24 @@ namespace daldaVan.Config
 		/// </summary>
 		protected RegistryKey OpenKey(RegistryBranch Branch, bool Writable)
 		{
-			RegistryKey r = null;
+			RegistryKey key = null;
 
 			switch (Branch) {
 				case RegistryBranch.AppUser:
 					if (Writable)
-						r = Registry.CurrentUser.CreateSubKey(ApplicationRegistrySubKey, Writable);
+						key = Registry.CurrentUser.CreateSubKey(ApplicationRegistrySubKey, Writable);
 					else
-						r = Registry.CurrentUser.OpenSubKey(ApplicationRegistrySubKey);
+						key = Registry.CurrentUser.OpenSubKey(ApplicationRegistrySubKey);
 					break;
 				case RegistryBranch.AppGlobal:
 					if (Writable)
-						r = Registry.LocalMachine.CreateSubKey(ApplicationRegistrySubKey, Writable);
+						key = Registry.LocalMachine.CreateSubKey(ApplicationRegistrySubKey, Writable);
 					else
-						r = Registry.LocalMachine.OpenSubKey(ApplicationRegistrySubKey);
+						key = Registry.LocalMachine.OpenSubKey(ApplicationRegistrySubKey);
 					break;
 			}
 
-			return r;
+			return key;
 		}
 
 		/* Registry I/O */
