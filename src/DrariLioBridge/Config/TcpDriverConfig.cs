@@ -106,23 +106,23 @@ namespace DrariLioBridge.Config
 		{
 			get
 			{
-				RegistryKey registryKey = null;
+				RegistryKey deviceKey = null;
 				try
 				{
 					if (this.baseKey64 != null)
 					{
-						registryKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree);
+						deviceKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree);
 					}
 					else if (this.baseKey32 != null)
 					{
-						registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
+						deviceKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 					}
-					using (registryKey)
-						return registryKey.GetSubKeyNames();
+					using (deviceKey)
+						return deviceKey.GetSubKeyNames();
 				}
 				catch (Exception ex)
 				{
-					registryKey = null;
+					deviceKey = null;
 					TcpDriverConfig.TraceTcpConfig(string.Format("Exception : fails to open LOCAL_MACHINE DeviceNames {0}", ex.Message));
 				}
 				return null;
@@ -131,35 +131,35 @@ namespace DrariLioBridge.Config
 
 		public RegistryKey DeviceKey(string deviceName, TcpDriverConfig.Mode mode)
 		{
-			RegistryKey registryKey = null;
+			RegistryKey deviceKey = null;
 			try
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
+					deviceKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
+					deviceKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
-				if (mode == TcpDriverConfig.Mode.ReadOnly && registryKey != null)
+				if (mode == TcpDriverConfig.Mode.ReadOnly && deviceKey != null)
 				{
-					using (RegistryKey parentKey = registryKey)
-						registryKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+					using (RegistryKey parentKey = deviceKey)
+						deviceKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
 				}
 				else
 				{
-					if (registryKey != null)
+					if (deviceKey != null)
 					{
-						using (RegistryKey parentKey = registryKey)
-							registryKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+						using (RegistryKey parentKey = deviceKey)
+							deviceKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 					}
 				}
-				return registryKey;
+				return deviceKey;
 			}
 			catch (Exception ex)
 			{
-				registryKey = null;
+				deviceKey = null;
 				TcpDriverConfig.TraceTcpConfig(string.Format("Exception : fails to open LOCAL_MACHINE DeviceKey {0} {1}", deviceName, ex.Message));
 				return null;
 			}
@@ -172,45 +172,45 @@ namespace DrariLioBridge.Config
 
 		public string EnumDeviceKey(string deviceName)
 		{
-			RegistryKey registryKey = null;
-			RegistryKey registryKey2 = null;
+			RegistryKey deviceKey = null;
+			RegistryKey subDeviceKey = null;
 			try
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
+					deviceKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
+					deviceKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
-				if (registryKey != null)
+				if (deviceKey != null)
 				{
-					string[] subKeyNames = registryKey.GetSubKeyNames();
+					string[] subKeyNames = deviceKey.GetSubKeyNames();
 					for (int i = 0; i < subKeyNames.Length; i++)
 					{
 						string name = subKeyNames[i];
-						registryKey2 = registryKey.OpenSubKey(name, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
-						if (registryKey2 != null)
+						subDeviceKey = deviceKey.OpenSubKey(name, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+						if (subDeviceKey != null)
 						{
-							string driverId = registryKey2.GetValue("DriverId").ToString();
+							string driverId = subDeviceKey.GetValue("DriverId").ToString();
 							if (deviceName.Equals(driverId))
 							{
-								string text = registryKey2.GetValue("DeviceName", "").ToString();
-								registryKey2.Close();
-								registryKey.Close();
-								return name + "@" + text;
+								string deviceNameValue = subDeviceKey.GetValue("DeviceName", "").ToString();
+								subDeviceKey.Close();
+								deviceKey.Close();
+								return name + "@" + deviceNameValue;
 							}
-							registryKey2.Close();
+							subDeviceKey.Close();
 						}
 					}
-					registryKey.Close();
+					deviceKey.Close();
 				}
 				return "unknown";
 			}
 			catch (Exception ex)
 			{
-				registryKey = null;
+				deviceKey = null;
 				TcpDriverConfig.TraceTcpConfig(string.Format("Exception : fails to open LOCAL_MACHINE DeviceKey {0} {1}", deviceName, ex.Message));
 				return null;
 			}
@@ -218,35 +218,35 @@ namespace DrariLioBridge.Config
 
 		public RegistryKey RuntimeKey(string deviceName, TcpDriverConfig.Mode mode)
 		{
-			RegistryKey registryKey = null;
+			RegistryKey runtimeKey = null;
 			try
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
+					runtimeKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
+					runtimeKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
-				if (mode == TcpDriverConfig.Mode.ReadOnly && registryKey != null)
+				if (mode == TcpDriverConfig.Mode.ReadOnly && runtimeKey != null)
 				{
-					using (RegistryKey parentKey = registryKey)
-						registryKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+					using (RegistryKey parentKey = runtimeKey)
+						runtimeKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
 				}
 				else
 				{
-					if (registryKey != null)
+					if (runtimeKey != null)
 					{
-						using (RegistryKey parentKey = registryKey)
-							registryKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+						using (RegistryKey parentKey = runtimeKey)
+							runtimeKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 					}
 				}
-				return registryKey;
+				return runtimeKey;
 			}
 			catch (Exception ex)
 			{
-				registryKey = null;
+				runtimeKey = null;
 				TcpDriverConfig.TraceTcpConfig(string.Format("Exception : fails to open LOCAL_MACHINE RuntimeKey {0}", ex.Message));
 				return null;
 			}
@@ -259,22 +259,22 @@ namespace DrariLioBridge.Config
 
 		public RegistryKey DebugKey(TcpDriverConfig.Mode mode)
 		{
-			RegistryKey registryKey = null;
+			RegistryKey debugKey = null;
 			try
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
+					debugKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
+					debugKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
-				return registryKey;
+				return debugKey;
 			}
 			catch (Exception ex)
 			{
-				registryKey = null;
+				debugKey = null;
 				TcpDriverConfig.TraceTcpConfig(string.Format("Exception : fails to open LOCAL_MACHINE DebugKey {0}", ex.Message));
 				return null;
 			}
@@ -295,32 +295,32 @@ namespace DrariLioBridge.Config
 
 		public bool InstallDevice(string DeviceName, string HostName, string FriendlyName, string DriverId)
 		{
-			RegistryKey registryKey = null;
+			RegistryKey deviceKey = null;
 			try
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					deviceKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					deviceKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 				}
-				if (registryKey != null)
+				if (deviceKey != null)
 				{
-					RegistryKey registryKey2 = registryKey.CreateSubKey(DeviceName, RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry());
-					if (registryKey2 != null)
+					RegistryKey subKey = deviceKey.CreateSubKey(DeviceName, RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry());
+					if (subKey != null)
 					{
-						registryKey2.SetValue("HostName", HostName, RegistryValueKind.String);
-						registryKey2.SetValue("TcpPort", 3999, RegistryValueKind.DWord);
-						registryKey2.SetValue("FriendlyName", FriendlyName, RegistryValueKind.String);
-						registryKey2.SetValue("SecureMode", 0, RegistryValueKind.DWord);
-						registryKey2.SetValue("DriverId", DriverId, RegistryValueKind.String);
-						registryKey2.Close();
-						registryKey.Close();
+						subKey.SetValue("HostName", HostName, RegistryValueKind.String);
+						subKey.SetValue("TcpPort", 3999, RegistryValueKind.DWord);
+						subKey.SetValue("FriendlyName", FriendlyName, RegistryValueKind.String);
+						subKey.SetValue("SecureMode", 0, RegistryValueKind.DWord);
+						subKey.SetValue("DriverId", DriverId, RegistryValueKind.String);
+						subKey.Close();
+						deviceKey.Close();
 						return true;
 					}
-					registryKey.Close();
+					deviceKey.Close();
 				}
 			}
 			catch (Exception ex)
@@ -332,42 +332,42 @@ namespace DrariLioBridge.Config
 
 		public bool InstallDevice(string DeviceName, string[] SlotNames, string DriverId, string Instance)
 		{
-			RegistryKey registryKey = null;
+			RegistryKey deviceKey = null;
 			try
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					deviceKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					deviceKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 				}
-				if (registryKey != null)
+				if (deviceKey != null)
 				{
-					RegistryKey registryKey2 = registryKey.CreateSubKey(DriverId, RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry());
-					if (registryKey2 != null)
+					RegistryKey subKey = deviceKey.CreateSubKey(DriverId, RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry());
+					if (subKey != null)
 					{
-						registryKey2.SetValue("DeviceName", DeviceName, RegistryValueKind.String);
-						int num = 0;
-						foreach (string value in SlotNames)
+						subKey.SetValue("DeviceName", DeviceName, RegistryValueKind.String);
+						int i = 0;
+						foreach (string SlotName in SlotNames)
 						{
-							string text = string.Format("SlotName{0}", num);
-							registryKey2.SetValue(text, value, RegistryValueKind.String);
-							num++;
+							string name = string.Format("SlotName{0}", i);
+							subKey.SetValue(name, SlotName, RegistryValueKind.String);
+							i++;
 						}
-						registryKey2.SetValue("SecureMode", 0, RegistryValueKind.DWord);
-						registryKey2.SetValue("SlotCount", num, RegistryValueKind.DWord);
-						registryKey2.SetValue("DriverId", DriverId, RegistryValueKind.String);
-						registryKey2.SetValue("Instance", Instance, RegistryValueKind.String);
-						registryKey2.SetValue("MinimumScanTime", 1000, RegistryValueKind.DWord);
-						registryKey2.SetValue("TimeBeforeNextScan", 100, RegistryValueKind.DWord);
-						registryKey2.SetValue("TimerTimeout", 1200, RegistryValueKind.DWord);
-						registryKey2.Close();
-						registryKey.Close();
+						subKey.SetValue("SecureMode", 0, RegistryValueKind.DWord);
+						subKey.SetValue("SlotCount", i, RegistryValueKind.DWord);
+						subKey.SetValue("DriverId", DriverId, RegistryValueKind.String);
+						subKey.SetValue("Instance", Instance, RegistryValueKind.String);
+						subKey.SetValue("MinimumScanTime", 1000, RegistryValueKind.DWord);
+						subKey.SetValue("TimeBeforeNextScan", 100, RegistryValueKind.DWord);
+						subKey.SetValue("TimerTimeout", 1200, RegistryValueKind.DWord);
+						subKey.Close();
+						deviceKey.Close();
 						return true;
 					}
-					registryKey.Close();
+					deviceKey.Close();
 				}
 			}
 			catch (Exception ex)
@@ -379,36 +379,36 @@ namespace DrariLioBridge.Config
 
 		public void InstallRuntime(string device_name, string device_address, string instance_driver, string process_id, string device_uuid)
 		{
-			RegistryKey registryKey = null;
+			RegistryKey runtimeKey = null;
 			try
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
+					runtimeKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
+					runtimeKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
 				}
-				if (registryKey != null)
+				if (runtimeKey != null)
 				{
-					RegistryKey registryKey2 = registryKey.CreateSubKey(instance_driver, RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry(TcpDriverConfig.RuntimeRights));
-					if (registryKey2 != null)
+					RegistryKey subKey = runtimeKey.CreateSubKey(instance_driver, RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry(TcpDriverConfig.RuntimeRights));
+					if (subKey != null)
 					{
-						registryKey2.SetValue("DeviceName", device_name, RegistryValueKind.String);
-						registryKey2.SetValue("DeviceAddress", device_address, RegistryValueKind.String);
-						registryKey2.SetValue("DeviceUUID", device_uuid, RegistryValueKind.String);
-						registryKey2.SetValue("ProcessId", process_id, RegistryValueKind.DWord);
-						registryKey2.SetValue("ProbeAfterConnection", 1000, RegistryValueKind.DWord);
-						registryKey2.SetValue("ProbeInterval", 100, RegistryValueKind.DWord);
-						registryKey2.SetValue("ProbeIdle", 100, RegistryValueKind.DWord);
-						registryKey2.SetValue("ProbeBattery", 180, RegistryValueKind.DWord);
-						registryKey2.SetValue("WaitAfterWakeUp", 1000, RegistryValueKind.DWord);
-						registryKey2.SetValue("EnumInterfaceTimeout", 120, RegistryValueKind.DWord);
-						registryKey2.SetValue("BleTimeout", 90000, RegistryValueKind.DWord);
-						registryKey2.Close();
+						subKey.SetValue("DeviceName", device_name, RegistryValueKind.String);
+						subKey.SetValue("DeviceAddress", device_address, RegistryValueKind.String);
+						subKey.SetValue("DeviceUUID", device_uuid, RegistryValueKind.String);
+						subKey.SetValue("ProcessId", process_id, RegistryValueKind.DWord);
+						subKey.SetValue("ProbeAfterConnection", 1000, RegistryValueKind.DWord);
+						subKey.SetValue("ProbeInterval", 100, RegistryValueKind.DWord);
+						subKey.SetValue("ProbeIdle", 100, RegistryValueKind.DWord);
+						subKey.SetValue("ProbeBattery", 180, RegistryValueKind.DWord);
+						subKey.SetValue("WaitAfterWakeUp", 1000, RegistryValueKind.DWord);
+						subKey.SetValue("EnumInterfaceTimeout", 120, RegistryValueKind.DWord);
+						subKey.SetValue("BleTimeout", 90000, RegistryValueKind.DWord);
+						subKey.Close();
 					}
-					registryKey.Close();
+					runtimeKey.Close();
 				}
 			}
 			catch (Exception ex)
@@ -419,21 +419,21 @@ namespace DrariLioBridge.Config
 
 		public bool UninstallDevice(string deviceName)
 		{
-			RegistryKey registryKey = null;
+			RegistryKey deviceKey = null;
 			try
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					deviceKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					deviceKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 				}
-				if (registryKey != null)
+				if (deviceKey != null)
 				{
-					registryKey.DeleteSubKeyTree(deviceName);
-					registryKey.Close();
+					deviceKey.DeleteSubKeyTree(deviceName);
+					deviceKey.Close();
 					return true;
 				}
 			}
@@ -446,21 +446,21 @@ namespace DrariLioBridge.Config
 
 		public void UninstallRuntime(string deviceName)
 		{
-			RegistryKey registryKey = null;
+			RegistryKey runtimeKey = null;
 			try
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
+					runtimeKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
+					runtimeKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
 				}
-				if (registryKey != null)
+				if (runtimeKey != null)
 				{
-					registryKey.DeleteSubKeyTree(deviceName);
-					registryKey.Close();
+					runtimeKey.DeleteSubKeyTree(deviceName);
+					runtimeKey.Close();
 				}
 			}
 			catch (Exception ex)
@@ -471,25 +471,25 @@ namespace DrariLioBridge.Config
 
 		public void InstallDebug()
 		{
-			RegistryKey registryKey = null;
+			RegistryKey debugKey = null;
 			try
 			{
 				if (this.baseKey64 != null)
 				{
-					registryKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					debugKey = this.baseKey64.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 				}
 				else if (this.baseKey32 != null)
 				{
-					registryKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					debugKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 				}
-				if (registryKey != null)
+				if (debugKey != null)
 				{
-					if ((string)registryKey.GetValue("IPSysLog", "null") == "null")
+					if ((string)debugKey.GetValue("IPSysLog", "null") == "null")
 					{
-						registryKey.SetValue("IPSysLog", "0.0.0.0", RegistryValueKind.String);
-						registryKey.SetValue("debugCode", 3, RegistryValueKind.DWord);
+						debugKey.SetValue("IPSysLog", "0.0.0.0", RegistryValueKind.String);
+						debugKey.SetValue("debugCode", 3, RegistryValueKind.DWord);
 					}
-					registryKey.Close();
+					debugKey.Close();
 				}
 			}
 			catch (Exception ex)
