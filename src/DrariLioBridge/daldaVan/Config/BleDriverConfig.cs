@@ -233,32 +233,32 @@ namespace daldaVan.Config
 
         public RegistryKey RuntimeKey(string deviceName, Mode mode)
         {
-            RegistryKey deviceKey = null;
+            RegistryKey runtimeKey = null;
             try
             {
                 if (baseKey64 != null)
                 {
-                    deviceKey = baseKey64.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
+                    runtimeKey = baseKey64.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
                 }
                 else if (baseKey32 != null)
                 {
-                    deviceKey = baseKey32.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
+                    runtimeKey = baseKey32.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
                 }
-                if (mode == Mode.ReadOnly && deviceKey != null)
+                if (mode == Mode.ReadOnly && runtimeKey != null)
                 {
-                    using (RegistryKey parentKey = deviceKey)
-                        deviceKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
+                    using (RegistryKey parentKey = runtimeKey)
+                        runtimeKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
                 }
-                else if (deviceKey != null)
+                else if (runtimeKey != null)
                 {
-                    using (RegistryKey parentKey = deviceKey)
-                        deviceKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                    using (RegistryKey parentKey = runtimeKey)
+                        runtimeKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
                 }
-                return deviceKey;
+                return runtimeKey;
             }
             catch (Exception ex)
             {
-                deviceKey = null;
+                runtimeKey = null;
                 TraceBleConfig(String.Format("Exception : fails to open LOCAL_MACHINE RuntimeKey {0}", ex.Message));
                 return null;
             }
@@ -271,22 +271,22 @@ namespace daldaVan.Config
 
         public RegistryKey DebugKey(Mode mode)
         {
-            RegistryKey deviceKey = null;
+            RegistryKey debugKey = null;
             try
             {
                 if (baseKey64 != null)
                 {
-                    deviceKey = baseKey64.OpenSubKey(_ServiceConfigDebugSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
+                    debugKey = baseKey64.OpenSubKey(_ServiceConfigDebugSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
                 }
                 else if (baseKey32 != null)
                 {
-                    deviceKey = baseKey32.OpenSubKey(_ServiceConfigDebugSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
+                    debugKey = baseKey32.OpenSubKey(_ServiceConfigDebugSubKey64, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
                 }
-                return deviceKey;
+                return debugKey;
             }
             catch (Exception ex)
             {
-                deviceKey = null;
+                debugKey = null;
                 TraceBleConfig(String.Format("Exception : fails to open LOCAL_MACHINE DebugKey {0}", ex.Message));
                 return null;
             }
@@ -492,26 +492,26 @@ namespace daldaVan.Config
 
         public void InstallDebug()
         {
-            RegistryKey runtimeKey = null;
+            RegistryKey debugKey = null;
             try
             {
                 if (baseKey64 != null)
                 {
-                    runtimeKey = baseKey64.OpenSubKey(_ServiceConfigDebugSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                    debugKey = baseKey64.OpenSubKey(_ServiceConfigDebugSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
                 }
                 else if (baseKey32 != null)
                 {
-                    runtimeKey = baseKey32.OpenSubKey(_ServiceConfigDebugSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                    debugKey = baseKey32.OpenSubKey(_ServiceConfigDebugSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
                 }
-                if (runtimeKey != null)
+                if (debugKey != null)
                 {
-                    string value = (string)runtimeKey.GetValue("IPSysLog", "null");
+                    string value = (string)debugKey.GetValue("IPSysLog", "null");
                     if (value == "null")
                     {
-                        runtimeKey.SetValue("IPSysLog", "0.0.0.0", RegistryValueKind.String);
-                        runtimeKey.SetValue("debugCode", 0x3, RegistryValueKind.DWord);
+                        debugKey.SetValue("IPSysLog", "0.0.0.0", RegistryValueKind.String);
+                        debugKey.SetValue("debugCode", 0x3, RegistryValueKind.DWord);
                     }
-                    runtimeKey.Close();
+                    debugKey.Close();
                 }
             }
             catch (Exception ex)
