@@ -22,13 +22,13 @@ namespace DrariLioBridge.Config
 		public const string _ServiceConfigRuntimeSubKey64 = "Software\\VeldaNix\\DrariLioTcpTray\\Runtime";
 		public const string _ServiceConfigDebugSubKey64 = "Software\\VeldaNix\\DrariLioTcpTray";
 		public object LocalMachine { get; private set; }
-		private TcpDriverConfig.Mode mode;
+		private Mode mode;
 		private bool is64bit;
 		private RegistryKey baseKey64;
 		private RegistryKey baseKey32;
 		private RegistryKey serviceKey;
 
-		public TcpDriverConfig(TcpDriverConfig.Mode mode)
+		public TcpDriverConfig(Mode mode)
 		{
 			this.mode = mode;
 			this.is64bit = AppUtils.Is64BitOperatingSystem();
@@ -65,29 +65,29 @@ namespace DrariLioBridge.Config
 				if (this.is64bit)
 				{
 					this.baseKey64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-					if (this.mode == TcpDriverConfig.Mode.ReadOnly)
+					if (this.mode == Mode.ReadOnly)
 					{
-						this.serviceKey = this.baseKey64.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, TcpDriverConfig.SetSecurityRegistry());
+						this.serviceKey = this.baseKey64.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, SetSecurityRegistry());
 					}
 					else
 					{
-						this.serviceKey = this.baseKey64.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry());
-						this.baseKey64.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry()).Close();
-						this.baseKey64.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry(TcpDriverConfig.RuntimeRights)).Close();
+						this.serviceKey = this.baseKey64.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.Default, SetSecurityRegistry());
+						this.baseKey64.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.Default, SetSecurityRegistry()).Close();
+						this.baseKey64.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.Default, SetSecurityRegistry(RuntimeRights)).Close();
 					}
 				}
 				else
 				{
 					this.baseKey32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-					if (this.mode == TcpDriverConfig.Mode.ReadOnly)
+					if (this.mode == Mode.ReadOnly)
 					{
-						this.serviceKey = this.baseKey32.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, TcpDriverConfig.SetSecurityRegistry());
+						this.serviceKey = this.baseKey32.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.ReadSubTree, SetSecurityRegistry());
 					}
 					else
 					{
-						this.serviceKey = this.baseKey32.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry());
-						this.baseKey32.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry()).Close();
-						this.baseKey32.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry(TcpDriverConfig.RuntimeRights)).Close();
+						this.serviceKey = this.baseKey32.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray", RegistryKeyPermissionCheck.Default, SetSecurityRegistry());
+						this.baseKey32.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.Default, SetSecurityRegistry()).Close();
+						this.baseKey32.CreateSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.Default, SetSecurityRegistry(RuntimeRights)).Close();
 					}
 				}
 				return true;
@@ -95,7 +95,7 @@ namespace DrariLioBridge.Config
 			catch (Exception ex)
 			{
 				this.serviceKey = null;
-				TcpDriverConfig.TraceTcpConfig(string.Format("Exception : fails to create LOCAL_MACHINE KEY {0}", ex.Message));
+				TraceTcpConfig(string.Format("Exception : fails to create LOCAL_MACHINE KEY {0}", ex.Message));
 				this.baseKey32 = null;
 				this.baseKey64 = null;
 				return false;
@@ -123,13 +123,13 @@ namespace DrariLioBridge.Config
 				catch (Exception ex)
 				{
 					deviceKey = null;
-					TcpDriverConfig.TraceTcpConfig(string.Format("Exception : fails to open LOCAL_MACHINE DeviceNames {0}", ex.Message));
+					TraceTcpConfig(string.Format("Exception : fails to open LOCAL_MACHINE DeviceNames {0}", ex.Message));
 				}
 				return null;
 			}
 		}
 
-		public RegistryKey DeviceKey(string deviceName, TcpDriverConfig.Mode mode)
+		public RegistryKey DeviceKey(string deviceName, Mode mode)
 		{
 			RegistryKey deviceKey = null;
 			try
@@ -142,7 +142,7 @@ namespace DrariLioBridge.Config
 				{
 					deviceKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Devices", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
-				if (mode == TcpDriverConfig.Mode.ReadOnly && deviceKey != null)
+				if (mode == Mode.ReadOnly && deviceKey != null)
 				{
 					using (RegistryKey parentKey = deviceKey)
 						deviceKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
@@ -160,7 +160,7 @@ namespace DrariLioBridge.Config
 			catch (Exception ex)
 			{
 				deviceKey = null;
-				TcpDriverConfig.TraceTcpConfig(string.Format("Exception : fails to open LOCAL_MACHINE DeviceKey {0} {1}", deviceName, ex.Message));
+				TraceTcpConfig(string.Format("Exception : fails to open LOCAL_MACHINE DeviceKey {0} {1}", deviceName, ex.Message));
 				return null;
 			}
 		}
@@ -211,12 +211,12 @@ namespace DrariLioBridge.Config
 			catch (Exception ex)
 			{
 				deviceKey = null;
-				TcpDriverConfig.TraceTcpConfig(string.Format("Exception : fails to open LOCAL_MACHINE DeviceKey {0} {1}", deviceName, ex.Message));
+				TraceTcpConfig(string.Format("Exception : fails to open LOCAL_MACHINE DeviceKey {0} {1}", deviceName, ex.Message));
 				return null;
 			}
 		}
 
-		public RegistryKey RuntimeKey(string deviceName, TcpDriverConfig.Mode mode)
+		public RegistryKey RuntimeKey(string deviceName, Mode mode)
 		{
 			RegistryKey runtimeKey = null;
 			try
@@ -229,7 +229,7 @@ namespace DrariLioBridge.Config
 				{
 					runtimeKey = this.baseKey32.OpenSubKey("Software\\VeldaNix\\DrariLioTcpTray\\Runtime", RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ReadKey);
 				}
-				if (mode == TcpDriverConfig.Mode.ReadOnly && runtimeKey != null)
+				if (mode == Mode.ReadOnly && runtimeKey != null)
 				{
 					using (RegistryKey parentKey = runtimeKey)
 						runtimeKey = parentKey.OpenSubKey(deviceName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
@@ -247,7 +247,7 @@ namespace DrariLioBridge.Config
 			catch (Exception ex)
 			{
 				runtimeKey = null;
-				TcpDriverConfig.TraceTcpConfig(string.Format("Exception : fails to open LOCAL_MACHINE RuntimeKey {0}", ex.Message));
+				TraceTcpConfig(string.Format("Exception : fails to open LOCAL_MACHINE RuntimeKey {0}", ex.Message));
 				return null;
 			}
 		}
@@ -257,7 +257,7 @@ namespace DrariLioBridge.Config
 			return this.RuntimeKey(deviceName, this.mode);
 		}
 
-		public RegistryKey DebugKey(TcpDriverConfig.Mode mode)
+		public RegistryKey DebugKey(Mode mode)
 		{
 			RegistryKey debugKey = null;
 			try
@@ -275,7 +275,7 @@ namespace DrariLioBridge.Config
 			catch (Exception ex)
 			{
 				debugKey = null;
-				TcpDriverConfig.TraceTcpConfig(string.Format("Exception : fails to open LOCAL_MACHINE DebugKey {0}", ex.Message));
+				TraceTcpConfig(string.Format("Exception : fails to open LOCAL_MACHINE DebugKey {0}", ex.Message));
 				return null;
 			}
 		}
@@ -300,15 +300,15 @@ namespace DrariLioBridge.Config
 			{
 				if (this.baseKey64 != null)
 				{
-					deviceKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					deviceKey = this.baseKey64.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 				}
 				else if (this.baseKey32 != null)
 				{
-					deviceKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					deviceKey = this.baseKey32.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 				}
 				if (deviceKey != null)
 				{
-					RegistryKey subKey = deviceKey.CreateSubKey(DeviceName, RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry());
+					RegistryKey subKey = deviceKey.CreateSubKey(DeviceName, RegistryKeyPermissionCheck.Default, SetSecurityRegistry());
 					if (subKey != null)
 					{
 						subKey.SetValue("HostName", HostName, RegistryValueKind.String);
@@ -325,7 +325,7 @@ namespace DrariLioBridge.Config
 			}
 			catch (Exception ex)
 			{
-				TcpDriverConfig.TraceTcpConfig(string.Format("UninstallDevice : {0}", ex.Message));
+				TraceTcpConfig(string.Format("UninstallDevice : {0}", ex.Message));
 			}
 			return false;
 		}
@@ -337,15 +337,15 @@ namespace DrariLioBridge.Config
 			{
 				if (this.baseKey64 != null)
 				{
-					deviceKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					deviceKey = this.baseKey64.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 				}
 				else if (this.baseKey32 != null)
 				{
-					deviceKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					deviceKey = this.baseKey32.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 				}
 				if (deviceKey != null)
 				{
-					RegistryKey subKey = deviceKey.CreateSubKey(DriverId, RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry());
+					RegistryKey subKey = deviceKey.CreateSubKey(DriverId, RegistryKeyPermissionCheck.Default, SetSecurityRegistry());
 					if (subKey != null)
 					{
 						subKey.SetValue("DeviceName", DeviceName, RegistryValueKind.String);
@@ -372,7 +372,7 @@ namespace DrariLioBridge.Config
 			}
 			catch (Exception ex)
 			{
-				TcpDriverConfig.TraceTcpConfig(string.Format("UninstallDevice : {0}", ex.Message));
+				TraceTcpConfig(string.Format("UninstallDevice : {0}", ex.Message));
 			}
 			return false;
 		}
@@ -384,15 +384,15 @@ namespace DrariLioBridge.Config
 			{
 				if (this.baseKey64 != null)
 				{
-					runtimeKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
+					runtimeKey = this.baseKey64.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RuntimeRights);
 				}
 				else if (this.baseKey32 != null)
 				{
-					runtimeKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
+					runtimeKey = this.baseKey32.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RuntimeRights);
 				}
 				if (runtimeKey != null)
 				{
-					RegistryKey subKey = runtimeKey.CreateSubKey(instance_driver, RegistryKeyPermissionCheck.Default, TcpDriverConfig.SetSecurityRegistry(TcpDriverConfig.RuntimeRights));
+					RegistryKey subKey = runtimeKey.CreateSubKey(instance_driver, RegistryKeyPermissionCheck.Default, SetSecurityRegistry(RuntimeRights));
 					if (subKey != null)
 					{
 						subKey.SetValue("DeviceName", device_name, RegistryValueKind.String);
@@ -413,7 +413,7 @@ namespace DrariLioBridge.Config
 			}
 			catch (Exception ex)
 			{
-				TcpDriverConfig.TraceTcpConfig(string.Format("InstallRuntime : {0}", ex.Message));
+				TraceTcpConfig(string.Format("InstallRuntime : {0}", ex.Message));
 			}
 		}
 
@@ -424,11 +424,11 @@ namespace DrariLioBridge.Config
 			{
 				if (this.baseKey64 != null)
 				{
-					deviceKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					deviceKey = this.baseKey64.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 				}
 				else if (this.baseKey32 != null)
 				{
-					deviceKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+					deviceKey = this.baseKey32.OpenSubKey(_ServiceConfigDevicesSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
 				}
 				if (deviceKey != null)
 				{
@@ -439,7 +439,7 @@ namespace DrariLioBridge.Config
 			}
 			catch (Exception ex)
 			{
-				TcpDriverConfig.TraceTcpConfig(string.Format("UninstallDevice : {0}", ex.Message));
+				TraceTcpConfig(string.Format("UninstallDevice : {0}", ex.Message));
 			}
 			return false;
 		}
@@ -451,11 +451,11 @@ namespace DrariLioBridge.Config
 			{
 				if (this.baseKey64 != null)
 				{
-					runtimeKey = this.baseKey64.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
+					runtimeKey = this.baseKey64.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RuntimeRights);
 				}
 				else if (this.baseKey32 != null)
 				{
-					runtimeKey = this.baseKey32.OpenSubKey(TcpDriverConfig._ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, TcpDriverConfig.RuntimeRights);
+					runtimeKey = this.baseKey32.OpenSubKey(_ServiceConfigRuntimeSubKey64, RegistryKeyPermissionCheck.ReadWriteSubTree, RuntimeRights);
 				}
 				if (runtimeKey != null)
 				{
@@ -465,7 +465,7 @@ namespace DrariLioBridge.Config
 			}
 			catch (Exception ex)
 			{
-				TcpDriverConfig.TraceTcpConfig(string.Format("UninstallRuntime : {0}", ex.Message));
+				TraceTcpConfig(string.Format("UninstallRuntime : {0}", ex.Message));
 			}
 		}
 
@@ -494,7 +494,7 @@ namespace DrariLioBridge.Config
 			}
 			catch (Exception ex)
 			{
-				TcpDriverConfig.TraceTcpConfig(string.Format("InstallDebug : {0}", ex.Message));
+				TraceTcpConfig(string.Format("InstallDebug : {0}", ex.Message));
 			}
 		}
 
