@@ -193,8 +193,7 @@ namespace DrariLioBridge.Config
 						subDeviceKey = deviceKey.OpenSubKey(name, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
 						if (subDeviceKey != null)
 						{
-							string driverId = subDeviceKey.GetValue("DriverId").ToString();
-							if (deviceName.Equals(driverId))
+							if (deviceName.Equals(subDeviceKey.GetValue("DriverId").ToString()))
 							{
 								string deviceNameValue = subDeviceKey.GetValue("DeviceName", "").ToString();
 								subDeviceKey.Close();
@@ -352,8 +351,7 @@ namespace DrariLioBridge.Config
 						int i = 0;
 						foreach (string SlotName in SlotNames)
 						{
-							string name = string.Format("SlotName{0}", i);
-							subKey.SetValue(name, SlotName, RegistryValueKind.String);
+							subKey.SetValue(string.Format("SlotName{0}", i), SlotName, RegistryValueKind.String);
 							i++;
 						}
 						subKey.SetValue("SecureMode", 0, RegistryValueKind.DWord);

@@ -208,8 +208,7 @@ namespace daldaVan.Config
                         subDeviceKey = deviceKey.OpenSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ExecuteKey);
                         if (subDeviceKey != null)
                         {
-                            string driverId = subDeviceKey.GetValue("DriverId").ToString();
-                            if (deviceName.Equals(driverId))
+                            if (deviceName.Equals(subDeviceKey.GetValue("DriverId").ToString()))
                             {
                                 string deviceNameValue = subDeviceKey.GetValue("DeviceName", "").ToString();
                                 subDeviceKey.Close();
@@ -372,8 +371,7 @@ namespace daldaVan.Config
                         int i = 0;
                         foreach (string SlotName in SlotNames)
                         {
-                            string name = string.Format("SlotName{0}", i);
-                            subKey.SetValue(name, SlotName, RegistryValueKind.String);
+                            subKey.SetValue(string.Format("SlotName{0}", i), SlotName, RegistryValueKind.String);
                             i += 1;
                         }
                         subKey.SetValue("SecureMode", 0, RegistryValueKind.DWord);
@@ -505,8 +503,7 @@ namespace daldaVan.Config
                 }
                 if (debugKey != null)
                 {
-                    string value = (string)debugKey.GetValue("IPSysLog", "null");
-                    if (value == "null")
+                    if ((string)debugKey.GetValue("IPSysLog", "null") == "null")
                     {
                         debugKey.SetValue("IPSysLog", "0.0.0.0", RegistryValueKind.String);
                         debugKey.SetValue("debugCode", 0x3, RegistryValueKind.DWord);
