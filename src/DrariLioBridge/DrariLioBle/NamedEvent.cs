@@ -17,11 +17,9 @@ namespace DrariLioBle
 			SecurityIdentifier sidAdmin = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
 			SecurityIdentifier sidEveryone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
-			EventWaitHandleRights everyDroits= EventWaitHandleRights.Synchronize | EventWaitHandleRights.Modify;
-			EventWaitHandleAccessRule ewhEveryDroit = new EventWaitHandleAccessRule(sidEveryone, everyDroits, AccessControlType.Allow);
+			EventWaitHandleAccessRule ewhEveryDroit = new EventWaitHandleAccessRule(sidEveryone, EventWaitHandleRights.Synchronize | EventWaitHandleRights.Modify, AccessControlType.Allow);
 
-			EventWaitHandleRights systemDroits = EventWaitHandleRights.FullControl;
-			EventWaitHandleAccessRule ewhSystemDroit = new EventWaitHandleAccessRule(sidSystem, systemDroits, AccessControlType.Allow);
+			EventWaitHandleAccessRule ewhSystemDroit = new EventWaitHandleAccessRule(sidSystem, EventWaitHandleRights.FullControl, AccessControlType.Allow);
 
 			EventWaitHandleAccessRule ewhAdminCreator = new EventWaitHandleAccessRule(sidAdmin, EventWaitHandleRights.FullControl,
 				AccessControlType.Allow);
