@@ -18,35 +18,34 @@ namespace DrariLioBridge.Common
 		/// </summary>
 		private static EventWaitHandleSecurity SetSecurityEvent()
 		{
-			// This holds the LocalSystem SID, which gets full control below.
-			SecurityIdentifier sidAuthenticatedUsers = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+			SecurityIdentifier sidSystem = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
 			SecurityIdentifier sidBuiltinAdministrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
 			SecurityIdentifier sidEveryone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
 			EventWaitHandleRights eventRights = EventWaitHandleRights.FullControl;
 
 			// Everyone may wait on, set and reset the event, but gets no other rights.
-			EventWaitHandleAccessRule rule1 = new EventWaitHandleAccessRule(
+			EventWaitHandleAccessRule everyoneRule = new EventWaitHandleAccessRule(
 			sidEveryone,
 			EventWaitHandleRights.Synchronize | EventWaitHandleRights.Modify,
 			AccessControlType.Allow
 			);
-			EventWaitHandleAccessRule rule3 = new EventWaitHandleAccessRule(
-			sidAuthenticatedUsers,
+			EventWaitHandleAccessRule systemRule = new EventWaitHandleAccessRule(
+			sidSystem,
 			eventRights,
 			AccessControlType.Allow
 			);
 
-			EventWaitHandleAccessRule rule = new EventWaitHandleAccessRule(
+			EventWaitHandleAccessRule adminRule = new EventWaitHandleAccessRule(
 			sidBuiltinAdministrators,
 			EventWaitHandleRights.FullControl,
 			AccessControlType.Allow
 			);
 
 			EventWaitHandleSecurity eventws_security = new EventWaitHandleSecurity();
-			eventws_security.AddAccessRule(rule3);
-			eventws_security.AddAccessRule(rule);
-			eventws_security.AddAccessRule(rule1);
+			eventws_security.AddAccessRule(systemRule);
+			eventws_security.AddAccessRule(adminRule);
+			eventws_security.AddAccessRule(everyoneRule);
 			return eventws_security;
 		}
 

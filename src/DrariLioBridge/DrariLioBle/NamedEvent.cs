@@ -17,17 +17,17 @@ namespace DrariLioBle
 			SecurityIdentifier sidAdmin = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
 			SecurityIdentifier sidEveryone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
 
-			EventWaitHandleAccessRule ewhEveryDroit = new EventWaitHandleAccessRule(sidEveryone, EventWaitHandleRights.Synchronize | EventWaitHandleRights.Modify, AccessControlType.Allow);
+			EventWaitHandleAccessRule everyoneRule = new EventWaitHandleAccessRule(sidEveryone, EventWaitHandleRights.Synchronize | EventWaitHandleRights.Modify, AccessControlType.Allow);
 
-			EventWaitHandleAccessRule ewhSystemDroit = new EventWaitHandleAccessRule(sidSystem, EventWaitHandleRights.FullControl, AccessControlType.Allow);
+			EventWaitHandleAccessRule systemRule = new EventWaitHandleAccessRule(sidSystem, EventWaitHandleRights.FullControl, AccessControlType.Allow);
 
-			EventWaitHandleAccessRule ewhAdminCreator = new EventWaitHandleAccessRule(sidAdmin, EventWaitHandleRights.FullControl,
+			EventWaitHandleAccessRule adminRule = new EventWaitHandleAccessRule(sidAdmin, EventWaitHandleRights.FullControl,
 				AccessControlType.Allow);
 
 			EventWaitHandleSecurity ewhaccess = new EventWaitHandleSecurity();
-			ewhaccess.AddAccessRule(ewhSystemDroit);
-			ewhaccess.AddAccessRule(ewhAdminCreator);
-			ewhaccess.AddAccessRule(ewhEveryDroit);
+			ewhaccess.AddAccessRule(systemRule);
+			ewhaccess.AddAccessRule(adminRule);
+			ewhaccess.AddAccessRule(everyoneRule);
 
 			return ewhaccess;
 		}
