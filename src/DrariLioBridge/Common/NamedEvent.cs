@@ -63,8 +63,8 @@ namespace DrariLioBridge.Common
 			// Create returns a handle only when this call created the event. An existing event,
 			// whether it was opened or access was denied, gives null.
 			EventWaitHandle namedEvent = null;
-			bool eventResult;
-			bool bCreate = false;
+			bool createdNew;
+			bool notFound = false;
 			try
 			{
 				// Open an existing event                
@@ -73,20 +73,20 @@ namespace DrariLioBridge.Common
 			catch (WaitHandleCannotBeOpenedException)
 			{
 				Logger.Trace("[EVENT] Named event does not exist.");
-				bCreate = true;
+				notFound = true;
 			}
 			catch (UnauthorizedAccessException ex)
 			{
 				Logger.Trace(@"[EVENT] Unauthorized access: {0}", ex.Message);
 			}
-			if (bCreate)
+			if (notFound)
 			{
 				// The security settings take effect only when the event is newly created. An
 				// existing event keeps its own access rules.
-				namedEvent = new EventWaitHandle(initialState, mode, ewhName, out eventResult, SetSecurityEvent());
+				namedEvent = new EventWaitHandle(initialState, mode, ewhName, out createdNew, SetSecurityEvent());
 				// false means another process created the same name between the open attempt and
 				// this call.
-				if (eventResult)
+				if (createdNew)
 				{
 					return namedEvent;
 				}
@@ -110,8 +110,8 @@ namespace DrariLioBridge.Common
 		public static EventWaitHandle Open(string ewhName, bool initialState, EventResetMode mode)
 		{
 			EventWaitHandle namedEvent = null;
-			bool blnCreateExist = false;
-			bool isSecurity = false;
+			bool notFound = false;
+			bool unauthorized = false;
 			try
 			{
 				// Open an existing event                
@@ -120,20 +120,20 @@ namespace DrariLioBridge.Common
 			catch (WaitHandleCannotBeOpenedException)
 			{
 				Logger.Trace("[EVENT] Named event does not exist.");
-				blnCreateExist = true;
+				notFound = true;
 			}
 			catch (UnauthorizedAccessException ex)
 			{
 				Logger.Trace(@"[EVENT] Unauthorized access: {0}", ex.Message);
-				isSecurity = true;
+				unauthorized = true;
 			}
 			// Open never creates the event, so a missing name gives null.
-			if(blnCreateExist)
+			if(notFound)
 			{
 				Logger.Warning("[EVENT] Unable to open the event.");
 				return null;
 			}
-			if (isSecurity)
+			if (unauthorized)
 			{
 				try
 				{

@@ -38,14 +38,14 @@ namespace DrariLioBle
 			EventWaitHandle ewh = null;
 			// This flag is set when OpenExisting reports that the event does not exist, and only
 			// then is a new event created.
-			bool exists = false;
+			bool notFound = false;
 
 			try{
 				ewh = EventWaitHandle.OpenExisting(ewhName);
 			}
 			catch (WaitHandleCannotBeOpenedException ){
 				Logger.Trace("[EVENT] Named event does not exist.");
-				exists = true;
+				notFound = true;
 			}
 			catch (System.UnauthorizedAccessException e){
 				Logger.Trace("[EVENT] Unauthorized access: {0}", e.Message);
@@ -53,7 +53,7 @@ namespace DrariLioBle
 			
 			// If the event already exists, or opening it was denied, nothing is created and null
 			// is returned.
-			if (exists ){
+			if (notFound ){
 				bool createdNew;
 				ewh = new EventWaitHandle(initialState, mode, ewhName, out createdNew, SetSecurityEvent());
 				// createdNew is false when another process created the same name in the meantime.
@@ -76,7 +76,7 @@ namespace DrariLioBle
 		public static EventWaitHandle Open(string ewhName, bool initialState, EventResetMode mode)
 		{
 			EventWaitHandle ewh = null;
-			bool exists = false;
+			bool notFound = false;
 			bool unauthorized = false;
 
 			try{
@@ -84,7 +84,7 @@ namespace DrariLioBle
 			}
 			catch (WaitHandleCannotBeOpenedException){
 				Logger.Trace("[EVENT] Named event does not exist.");
-				exists = true;
+				notFound = true;
 			}
 			catch (System.UnauthorizedAccessException e){
 				Logger.Trace("[EVENT] Unauthorized access: {0}", e.Message);
@@ -92,7 +92,7 @@ namespace DrariLioBle
 			}
 
 			// Here the flag means the name was not found. Open never creates the event.
-			if (exists){
+			if (notFound){
 				Logger.Warning("[EVENT] Unable to open the event.");
 				return null;
 			}
