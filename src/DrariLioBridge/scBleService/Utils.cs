@@ -10,14 +10,12 @@ namespace scBleService
         /// </summary>
         public static string ComputeId(byte[] data)
         {
-            byte[] hash = MD5.Hash(data);
-            return StrUtils.Base64UrlEncode(hash);
+            return StrUtils.Base64UrlEncode(MD5.Hash(data));
         }
 
         public static string ComputeId(string data)
         {
-            byte[] hash = MD5.Hash(data);
-            return StrUtils.Base64UrlEncode(hash);
+            return StrUtils.Base64UrlEncode(MD5.Hash(data));
         }       
 
         public static string ExecToString(string FileName, string Arguments = null)
