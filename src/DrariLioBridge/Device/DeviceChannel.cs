@@ -172,7 +172,7 @@ namespace DrariLioBridge.Device
                 // The ten-byte header must be present before its length bytes are read.
                 if (buffer_lenght < inspect_offset + 10)
                 {
-                    TraceDevicePcscServer(String.Format("IsInBufferComplete: IsBufferComplete Lack Error buffer.Length: " + buffer.Length));
+                    TraceDevicePcscServer("IsInBufferComplete: IsBufferComplete Lack Error buffer.Length: " + buffer.Length);
                     return false;
                 }
                 // Length is little-endian in bytes 1 to 4 after the start, with the top byte
@@ -185,7 +185,7 @@ namespace DrariLioBridge.Device
                 if (dataLength < 0 || dataLength > 65536)
                 {
                     deal = -1;
-                    TraceDevicePcscServer(String.Format("IsInBufferComplete: IsBufferComplete Error buffer.Length: " + buffer_lenght + " dataLength: " + dataLength));
+                    TraceDevicePcscServer("IsInBufferComplete: IsBufferComplete Error buffer.Length: " + buffer_lenght + " dataLength: " + dataLength);
                     return true;
                 }
                 if (buffer_lenght == inspect_offset + 10 + dataLength)
@@ -194,7 +194,7 @@ namespace DrariLioBridge.Device
                 }
                 if (buffer_lenght > inspect_offset + 10 + dataLength)
                 {
-                    TraceDevicePcscServer(String.Format("IsInBufferComplete: + IsBufferComplete buffer.Length: " + buffer_lenght + " dataLength: " + dataLength));
+                    TraceDevicePcscServer("IsInBufferComplete: + IsBufferComplete buffer.Length: " + buffer_lenght + " dataLength: " + dataLength);
                     deal = inspect_offset + 10 + dataLength;
                     return true;
                 }
@@ -248,7 +248,7 @@ namespace DrariLioBridge.Device
 
                 if (buffer_lenght < ccid_offset + 10)
                 {
-                    TraceDevicePcscServer(String.Format("[ALERT] Lack buffer.Length: " + buffer.Length));
+                    TraceDevicePcscServer("[ALERT] Lack buffer.Length: " + buffer.Length);
                     return false;
                 }
                 int dataLength = buffer[4 + ccid_offset] & 0x4F;
@@ -258,7 +258,7 @@ namespace DrariLioBridge.Device
                 if (dataLength < 0 || dataLength > 65536)
                 {
                     deal = -1;
-                    TraceDevicePcscServer(String.Format("[ALERT] dataLength buffer.Length: " + buffer_lenght + " dataLength: " + dataLength));
+                    TraceDevicePcscServer("[ALERT] dataLength buffer.Length: " + buffer_lenght + " dataLength: " + dataLength);
                     return true;
                 }
                 if (buffer_lenght == ccid_offset + 10 + dataLength)
@@ -267,14 +267,14 @@ namespace DrariLioBridge.Device
                 }
                 if (buffer_lenght > ccid_offset + 10 + dataLength)
                 {
-                    TraceDevicePcscServer(String.Format("[ALERT] concatenated buffer.Length: " + buffer_lenght + " dataLength: " + dataLength));
+                    TraceDevicePcscServer("[ALERT] concatenated buffer.Length: " + buffer_lenght + " dataLength: " + dataLength);
                     deal = ccid_offset + 10 + dataLength;
 
                     TraceDevicePcscServer(BinConvert.ToHex(buffer, buffer_lenght));
 
                     return true;
                 }
-                TraceDevicePcscServer(String.Format("[ALERT]  ?????? buffer.Length: " + buffer_lenght + " dataLength: " + dataLength));
+                TraceDevicePcscServer("[ALERT]  ?????? buffer.Length: " + buffer_lenght + " dataLength: " + dataLength);
                 TraceDevicePcscServer(BinConvert.ToHex(buffer, buffer_lenght));
                 return false;
             }
@@ -330,7 +330,7 @@ namespace DrariLioBridge.Device
             /// </summary>
             public void force_answer(ref byte[] t)
             {
-                TraceDevicePcscServer(String.Format("[force_answer]" + BinConvert.ToHex(t, t.Length)));
+                TraceDevicePcscServer("[force_answer]" + BinConvert.ToHex(t, t.Length));
 
                 if (t[1] == 0x6B)
                 { // RDR_to_PC_Escape

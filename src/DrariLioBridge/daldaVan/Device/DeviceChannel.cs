@@ -350,39 +350,39 @@ namespace daldaVan.Device
                 // only, so they must stay after them. At least 2 bytes must be present.
                 if (t[0] == 0x00 && t[1] == 0x00)
                 {
-                    TraceDevicePcscServer(string.Format("[PC_to_RDR_GetStatus]" + BinConvert.ToHex(t, 10)));
+                    TraceDevicePcscServer("[PC_to_RDR_GetStatus]" + BinConvert.ToHex(t, 10));
                 }
                 else if (t[0] == 0x00 && t[1] == 0x06)
                 {
-                    TraceDevicePcscServer(string.Format("[PC_to_RDR_GetDescriptor]" + BinConvert.ToHex(t, 10)));
+                    TraceDevicePcscServer("[PC_to_RDR_GetDescriptor]" + BinConvert.ToHex(t, 10));
                 }
                 else if (t[0] == 0x00 && t[1] == 0x09)
                 {
-                    TraceDevicePcscServer(string.Format("[PC_to_RDR_SetConfiguration]" + BinConvert.ToHex(t, 10)));
+                    TraceDevicePcscServer("[PC_to_RDR_SetConfiguration]" + BinConvert.ToHex(t, 10));
                 }
                 else if (t[1] == 0x6B)
                 {
-                    TraceDevicePcscServer(string.Format("[PC_to_RDR_Escape]" + BinConvert.ToHex(t, 10)));
+                    TraceDevicePcscServer("[PC_to_RDR_Escape]" + BinConvert.ToHex(t, 10));
                 }
                 else if (t[1] == 0x65)
                 {
-                    TraceDevicePcscServer(string.Format("[PC_to_RDR_GetSlotStatus]" + BinConvert.ToHex(t, 10)));
+                    TraceDevicePcscServer("[PC_to_RDR_GetSlotStatus]" + BinConvert.ToHex(t, 10));
                 }
                 else if (t[1] == 0x63)
                 {
-                    TraceDevicePcscServer(string.Format("[PC_toRDR_IccPowerOff]" + BinConvert.ToHex(t, 10)));
+                    TraceDevicePcscServer("[PC_toRDR_IccPowerOff]" + BinConvert.ToHex(t, 10));
                 }
                 else if (t[1] == 0x62)
                 {
-                    TraceDevicePcscServer(string.Format("[PC_to_RDR_IccPowerOn]" + BinConvert.ToHex(t, 10)));
+                    TraceDevicePcscServer("[PC_to_RDR_IccPowerOn]" + BinConvert.ToHex(t, 10));
                 }
                 else if (t[1] == 0x6F)
                 {
-                    TraceDevicePcscServer(string.Format("[PC_to_RDR_XfrBlock]" + BinConvert.ToHex(t, 10)));
+                    TraceDevicePcscServer("[PC_to_RDR_XfrBlock]" + BinConvert.ToHex(t, 10));
                 }
                 else
                 {
-                    TraceDevicePcscServer(string.Format("[PC_to_RDR_Unknow]" + BinConvert.ToHex(t, 10)));
+                    TraceDevicePcscServer("[PC_to_RDR_Unknow]" + BinConvert.ToHex(t, 10));
                 }
             }
 
@@ -392,35 +392,35 @@ namespace daldaVan.Device
                 // Escape before the NotifySlotChange test is reached.
                 if (r[0] == 0x80 && r[1] == 0x00)
                 {
-                    TraceDevicePcscServer(string.Format("[RDR_to_PC_GetStatus]" + BinConvert.ToHex(r, 10)));
+                    TraceDevicePcscServer("[RDR_to_PC_GetStatus]" + BinConvert.ToHex(r, 10));
                 }
                 else if (r[0] == 0x80 && r[1] == 0x06)
                 {
-                    TraceDevicePcscServer(string.Format("[RDR_to_PC_GetDescriptor]" + BinConvert.ToHex(r, 10)));
+                    TraceDevicePcscServer("[RDR_to_PC_GetDescriptor]" + BinConvert.ToHex(r, 10));
                 }
                 else if (r[0] == 0x80 && r[1] == 0x09)
                 {
-                    TraceDevicePcscServer(string.Format("[RDR_to_PC_SetConfiguration]" + BinConvert.ToHex(r, 10)));
+                    TraceDevicePcscServer("[RDR_to_PC_SetConfiguration]" + BinConvert.ToHex(r, 10));
                 }
                 else if (r[1] == 0x80)
                 {
-                    TraceDevicePcscServer(string.Format("[RDR_to_PC_DataBlock]" + BinConvert.ToHex(r, 10)));
+                    TraceDevicePcscServer("[RDR_to_PC_DataBlock]" + BinConvert.ToHex(r, 10));
                 }
                 else if (r[1] == 0x81)
                 {
-                    TraceDevicePcscServer(string.Format("[RDR_to_PC_SlotStatus]" + BinConvert.ToHex(r, 10)));
+                    TraceDevicePcscServer("[RDR_to_PC_SlotStatus]" + BinConvert.ToHex(r, 10));
                 }
                 else if (r[1] == 0x83)
                 {
-                    TraceDevicePcscServer(string.Format("[RDR_to_PC_Escape]" + BinConvert.ToHex(r, 10)));
+                    TraceDevicePcscServer("[RDR_to_PC_Escape]" + BinConvert.ToHex(r, 10));
                 }
                 else if (r[0] == 0x83 && r[1] == 0x50)
                 {
-                    TraceDevicePcscServer(string.Format("[RDR_to_PC_NotifySlotChange]" + BinConvert.ToHex(r, 10)));
+                    TraceDevicePcscServer("[RDR_to_PC_NotifySlotChange]" + BinConvert.ToHex(r, 10));
                 }
                 else
                 {
-                    TraceDevicePcscServer(string.Format("[RDR_to_PC_Unknow]" + BinConvert.ToHex(r, 10)));
+                    TraceDevicePcscServer("[RDR_to_PC_Unknow]" + BinConvert.ToHex(r, 10));
                 }
             }
 
@@ -432,7 +432,7 @@ namespace daldaVan.Device
             /// </summary>
             public void force_answer(ref byte[] t)
             {
-                TraceDevicePcscServer(string.Format("[force_answer]" + BinConvert.ToHex(t, t.Length)));
+                TraceDevicePcscServer("[force_answer]" + BinConvert.ToHex(t, t.Length));
                 // Escape and XfrBlock replies carry two payload bytes, so the length field is set
                 // to 2 and bytes 11 and 12 are filled. This is why 13 bytes are required.
                 if (t[1] == 0x6B)
