@@ -116,7 +116,6 @@ namespace DrariLioBridge.Device
             /// </summary>
             public bool AbortExchange()
             {
-                byte[] t = new byte[64];
                 syncEventWriteRead.Set();
                 return true;
             }
