@@ -13,7 +13,7 @@ namespace DrariLioBridge.Driver
     {
         private DevicePcscServer remoteDevice;
 
-        public DriverControlLink(DevicePcscServer OTADevice, byte slot, string deviceName)
+        public DriverControlLink(DevicePcscServer deviceChannel, byte slot, string deviceName)
         {
             // The pipe name is "VeldaNix-CCID-TCP-" plus the slot number, so slot 3 gives
             // "VeldaNix-CCID-TCP-3". This is the same pattern DriverSlotLink uses.
@@ -21,7 +21,7 @@ namespace DrariLioBridge.Driver
 
             _driverPipe = new ControlPcscServer(".", slotLinkName, deviceName);
 
-            remoteDevice = OTADevice;
+            remoteDevice = deviceChannel;
         }
         #region IDisposable
 

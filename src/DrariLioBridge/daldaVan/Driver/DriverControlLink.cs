@@ -14,13 +14,13 @@ namespace daldaVan.Driver
         private FileCommunication.ControlPcscServer _driverPipe;
         private daldaVan.Device.DeviceChannel.DevicePcscServer remoteDevice;
 
-        public DriverControlLink(daldaVan.Device.DeviceChannel.DevicePcscServer OTADevice, byte slot, string deviceName)
+        public DriverControlLink(daldaVan.Device.DeviceChannel.DevicePcscServer deviceChannel, byte slot, string deviceName)
         {
             // The pipe name comes from the slot number, so slot 2 gives "VeldaNix-CCID-BLE-2". The
             // "." server name opens the pipe on the local machine.
             var name = string.Format("VeldaNix-CCID-BLE-{0}", slot);
             _driverPipe = new FileCommunication.ControlPcscServer(".", name, deviceName);
-            remoteDevice = OTADevice;
+            remoteDevice = deviceChannel;
         }
 
         private bool disposed = false;
