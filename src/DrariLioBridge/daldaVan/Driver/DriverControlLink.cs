@@ -11,7 +11,7 @@ namespace daldaVan.Driver
     /// </summary>
     public class DriverControlLink : IAsyncCallbacks, IDisposable
     {
-        private FileCommunication.ControlPcscServer _driverPipe;
+        private ControlPcscServer _driverPipe;
         private daldaVan.Device.DeviceChannel.DevicePcscServer remoteDevice;
 
         public DriverControlLink(daldaVan.Device.DeviceChannel.DevicePcscServer deviceChannel, byte slot, string deviceName)
@@ -19,7 +19,7 @@ namespace daldaVan.Driver
             // The pipe name comes from the slot number, so slot 2 gives "VeldaNix-CCID-BLE-2". The
             // "." server name opens the pipe on the local machine.
             var name = string.Format("VeldaNix-CCID-BLE-{0}", slot);
-            _driverPipe = new FileCommunication.ControlPcscServer(".", name, deviceName);
+            _driverPipe = new ControlPcscServer(".", name, deviceName);
             remoteDevice = deviceChannel;
         }
 
