@@ -17,9 +17,7 @@ namespace DrariLioBridge.Driver
         {
             // The pipe name is "VeldaNix-CCID-TCP-" plus the slot number, so slot 3 gives
             // "VeldaNix-CCID-TCP-3". This is the same pattern DriverSlotLink uses.
-            string slotLinkName = string.Format("VeldaNix-CCID-TCP-{0}", slot);
-
-            _driverPipe = new ControlPcscServer(".", slotLinkName, deviceName);
+            _driverPipe = new ControlPcscServer(".", string.Format("VeldaNix-CCID-TCP-{0}", slot), deviceName);
 
             remoteDevice = deviceChannel;
         }

@@ -18,8 +18,7 @@ namespace daldaVan.Driver
         {
             // The pipe name comes from the slot number, so slot 2 gives "VeldaNix-CCID-BLE-2". The
             // "." server name opens the pipe on the local machine.
-            var name = string.Format("VeldaNix-CCID-BLE-{0}", slot);
-            _driverPipe = new ControlPcscServer(".", name, deviceName);
+            _driverPipe = new ControlPcscServer(".", string.Format("VeldaNix-CCID-BLE-{0}", slot), deviceName);
             remoteDevice = deviceChannel;
         }
 
