@@ -109,12 +109,12 @@ namespace DrariLioBridge.Driver
             }
             catch (FileNotFoundException e)
             {
-                TraceControlLink(string.Format(e.ToString() + ": " + e.Message));
+                TraceControlLink(e.ToString() + ": " + e.Message);
                 return false;
             }
             catch (Exception e)
             {
-                TraceControlLink(string.Format(e.ToString() + ": " + e.Message));
+                TraceControlLink(e.ToString() + ": " + e.Message);
                 return false;
             }
 
