@@ -88,12 +88,12 @@ namespace DrariLioBridge.Driver
 
         public void OnAsyncDriverDisconnect(DataPcscServer pipe)
         {
-            TraceSlotLink(string.Format(string.Format("DriveSlotLink: OnAsyncDisconnect DataPcscServer{0}", readerSlot)));
+            TraceSlotLink(string.Format("DriveSlotLink: OnAsyncDisconnect DataPcscServer{0}", readerSlot));
         }
 
         public void OnAsyncDriverDisconnect(ControlPcscServer pipe)
         {
-            TraceSlotLink(string.Format(string.Format("DriveSlotLink: OnAsyncDisconnect ControlPcscServer{0}", readerSlot)));
+            TraceSlotLink(string.Format("DriveSlotLink: OnAsyncDisconnect ControlPcscServer{0}", readerSlot));
         }
 
         /// <summary>
@@ -135,12 +135,12 @@ namespace DrariLioBridge.Driver
             }
             catch (FileNotFoundException e)
             {
-                TraceSlotLink(string.Format(e.ToString() + ": " + e.Message));
+                TraceSlotLink(e.ToString() + ": " + e.Message);
                 return false;
             }
             catch (Exception e)
             {
-                TraceSlotLink(string.Format(e.ToString() + ": " + e.Message));
+                TraceSlotLink(e.ToString() + ": " + e.Message);
                 return false;
             }
 
