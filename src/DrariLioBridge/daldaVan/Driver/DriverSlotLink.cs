@@ -13,12 +13,12 @@ namespace daldaVan.Driver
     /// </summary>
     public class DriverSlotLink : IAsyncCallbacks, IDisposable
     {
-        private daldaVan.Device.DeviceChannel.DevicePcscServer streamDevice;
+        private DevicePcscServer streamDevice;
         byte readerSlot;
         string pipeName;
-        private FileCommunication.DataPcscServer _serverPipe;
+        private DataPcscServer _serverPipe;
 
-        public DriverSlotLink(daldaVan.Device.DeviceChannel.DevicePcscServer deviceChannel, byte readerSlot, string deviceName)
+        public DriverSlotLink(DevicePcscServer deviceChannel, byte readerSlot, string deviceName)
         {
             // Uses the same naming rule as the control link, so slot 1 gives
             // "VeldaNix-CCID-BLE-1".
@@ -31,7 +31,7 @@ namespace daldaVan.Driver
 
             // Passing this makes the link the pipe's callback target. Driver messages and
             // disconnects then arrive in the methods below.
-            _serverPipe = new FileCommunication.DataPcscServer(".", name, this, deviceName, readerSlot);
+            _serverPipe = new DataPcscServer(".", name, this, deviceName, readerSlot);
 
         }
 
