@@ -23,14 +23,14 @@ namespace daldaVan.Driver
       private MySafeFileHandle _hpipe;
       private readonly string serverName;
       private Thread serverThread;
-      private volatile DataPcscServer.State dataPcscState;
+      private volatile State dataPcscState;
       private readonly IAsyncCallbacks m_callback;
       private byte Slot;
       public bool DataPcscServerState
       {
         get
         {
-          return this.dataPcscState != DataPcscServer.State.Stop;
+          return this.dataPcscState != State.Stop;
         }
       }
       private const uint EXT_APDU_SIZE = 65600;
@@ -133,7 +133,7 @@ namespace daldaVan.Driver
         {
           readerlink_started.Set();
 
-          while (this.dataPcscState != DataPcscServer.State.Stop)
+          while (this.dataPcscState != State.Stop)
           {
             if (NativeMethods.ReadInterface(this._hpipe, this.Slot))
             {
@@ -143,7 +143,7 @@ namespace daldaVan.Driver
             else
             {
               TraceDataServer("ReaderLink: ReadInterface fails !!!");
-              this.dataPcscState = DataPcscServer.State.Stop;
+              this.dataPcscState = State.Stop;
             }
           }
         }
@@ -155,10 +155,10 @@ namespace daldaVan.Driver
         {
           TraceDataServer(string.Format("ReaderLink: Exception !!!" + ex.Message));
         }
-        if (this.dataPcscState != DataPcscServer.State.Stop)
+        if (this.dataPcscState != State.Stop)
         {
           TraceDataServer("ReaderLink: State stop !!!");
-          this.dataPcscState = DataPcscServer.State.Stop;
+          this.dataPcscState = State.Stop;
         }
         this.m_callback.OnAsyncDriverDisconnect(this);
       }
@@ -167,7 +167,7 @@ namespace daldaVan.Driver
       {
         TraceDataServer(String.Format("ReaderLink start {0} ", serverName));
         this.serverThread = new Thread(new ThreadStart(this.ServerProc));
-        this.dataPcscState = DataPcscServer.State.Run;
+        this.dataPcscState = State.Run;
         this.serverThread.Start();
 
         TraceDataServer("ReaderLink wait");
@@ -178,9 +178,9 @@ namespace daldaVan.Driver
       public void Stop()
       {
         TraceDataServer(String.Format("ReaderLink stop {0} ", serverName));
-        if (this.dataPcscState != DataPcscServer.State.Stop)
+        if (this.dataPcscState != State.Stop)
         {
-          this.dataPcscState = DataPcscServer.State.Stop;
+          this.dataPcscState = State.Stop;
           this.writeEventTodo.Set();
           if (!this.serverThread.Join(10000))
           {
@@ -201,12 +201,12 @@ namespace daldaVan.Driver
     {
       public string DeviceName { get; set; }
       private MySafeFileHandle _hpipe;
-      private volatile ControlPcscServer.State controlPcscState;
+      private volatile State controlPcscState;
       public bool ControlPcscServerState
       {
         get
         {
-          return this.controlPcscState != ControlPcscServer.State.Stop;
+          return this.controlPcscState != State.Stop;
         }
       }
 
@@ -237,7 +237,7 @@ namespace daldaVan.Driver
         if (this._hpipe != null && !this._hpipe.IsInvalid)
         {
           this._hpipe.Dispose();
-          this.controlPcscState = ControlPcscServer.State.Stop;
+          this.controlPcscState = State.Stop;
         }
 
         disposed = true;
@@ -258,7 +258,7 @@ namespace daldaVan.Driver
         NativeMethods.SetInterfaceDeviceIoBuffer(data, offset, count);
         if (NativeMethods.DeviceIoInterface(this._hpipe))
           return true;
-        this.controlPcscState = ControlPcscServer.State.Stop;
+        this.controlPcscState = State.Stop;
         return false;
       }
 
@@ -272,13 +272,13 @@ namespace daldaVan.Driver
           return;
         }
 
-        controlPcscState = ControlPcscServer.State.Run;
+        controlPcscState = State.Run;
       }
 
       public void Close()
       {
         TraceControlServer(String.Format("Close {0}", DeviceName));
-        this.controlPcscState = ControlPcscServer.State.Stop;
+        this.controlPcscState = State.Stop;
       }
 
       private enum State
