@@ -186,7 +186,7 @@ namespace daldaVan.Driver
           {
             TraceDataServer(String.Format("ReaderLink stop {0} Join Error", serverName));
           }
-          this.serverThread = (Thread) null;
+          this.serverThread = null;
         }
       }
 
