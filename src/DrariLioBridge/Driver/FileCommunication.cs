@@ -196,7 +196,7 @@ namespace DrariLioBridge.Driver
                 Byte[] Read = ((Byte[])sender);
                 m_callback.OnAsyncDriverMessage(
                             Slot,
-                            (Byte[])Read,
+                            Read,
                             Read.Length);
                 return;
             }
