@@ -216,7 +216,7 @@ namespace DrariLioBridge.Driver
 
             public ControlPcscServer(string serverName,string pipename, string DeviceFriendlyName)
             {
-                string ban = String.Format("VeldaNix-CCID-TCP-", new object[] { });
+                string ban = "VeldaNix-CCID-TCP-";
                 string name = pipename;
 
                 IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);

@@ -128,7 +128,7 @@ namespace daldaVan.Driver
       private void ServerProc()
       {
         if (Thread.CurrentThread.Name == null)
-          Thread.CurrentThread.Name = string.Format("DrariLioBleRead");
+          Thread.CurrentThread.Name = "DrariLioBleRead";
         try
         {
           readerlink_started.Set();
@@ -149,11 +149,11 @@ namespace daldaVan.Driver
         }
         catch (ThreadInterruptedException ex)
         {
-          TraceDataServer(string.Format("ReaderLink: ThreadInterruptedException !!!!" + ex.Message));
+          TraceDataServer("ReaderLink: ThreadInterruptedException !!!!" + ex.Message);
         }
         catch (Exception ex)
         {
-          TraceDataServer(string.Format("ReaderLink: Exception !!!" + ex.Message));
+          TraceDataServer("ReaderLink: Exception !!!" + ex.Message);
         }
         if (this.dataPcscState != State.Stop)
         {
@@ -213,7 +213,7 @@ namespace daldaVan.Driver
       private bool disposed = false;
       public ControlPcscServer(string serverName, string pipename, string DeviceFriendlyName)
       {
-        string str1 = string.Format("VeldaNix-CCID-BLE-");
+        string str1 = "VeldaNix-CCID-BLE-";
         string str2 = pipename;
         TraceControlServer(string.Format("ControlPcscServer start {0} ", DeviceFriendlyName));
         str2 = str2.Substring(str1.Length, 1);
