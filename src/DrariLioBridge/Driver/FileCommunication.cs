@@ -216,14 +216,14 @@ namespace DrariLioBridge.Driver
 
             public ControlPcscServer(string serverName,string pipename, string DeviceFriendlyName)
             {
-                string ban = "VeldaNix-CCID-TCP-";
+                string pipePrefix = "VeldaNix-CCID-TCP-";
                 string name = pipename;
 
                 IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 
                 TraceControlServer(String.Format("ControlPcscServer start {0} ", DeviceFriendlyName));
 
-                name.Substring(ban.Length, 1);
+                name.Substring(pipePrefix.Length, 1);
 
                 m_deviceName = DeviceFriendlyName;
 

@@ -213,10 +213,10 @@ namespace daldaVan.Driver
       private bool disposed = false;
       public ControlPcscServer(string serverName, string pipename, string DeviceFriendlyName)
       {
-        string str1 = "VeldaNix-CCID-BLE-";
-        string str2 = pipename;
+        string pipePrefix = "VeldaNix-CCID-BLE-";
+        string name = pipename;
         TraceControlServer(string.Format("ControlPcscServer start {0} ", DeviceFriendlyName));
-        str2 = str2.Substring(str1.Length, 1);
+        name = name.Substring(pipePrefix.Length, 1);
         this.DeviceName = DeviceFriendlyName;
         this.Connect(1000);
       }
