@@ -71,8 +71,6 @@ namespace DrariLioBridge.Driver
 
             public DataPcscServer(string serverName, string pipename, IAsyncCallbacks callback, string DeviceFriendlyName, byte slot_id)
             {
-                IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
-
                 m_callback = callback;
                 Slot = slot_id;
 
@@ -218,8 +216,6 @@ namespace DrariLioBridge.Driver
             {
                 string pipePrefix = "VeldaNix-CCID-TCP-";
                 string name = pipename;
-
-                IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 
                 TraceControlServer(String.Format("ControlPcscServer start {0} ", DeviceFriendlyName));
 
