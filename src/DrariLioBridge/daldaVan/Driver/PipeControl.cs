@@ -34,7 +34,7 @@ namespace daldaVan.Driver
 
       private static void TracePipeControl(string message)
       {
-        Logger.Trace("[CTRL PIPE]: {0} ...", (object) message);
+        Logger.Trace("[CTRL PIPE]: {0} ...", message);
       }
 
       public bool OnPrepareHardwareDriver => this.OnPrepareHardware;
@@ -47,13 +47,13 @@ namespace daldaVan.Driver
         this._callback = callback;
         this.m_ps = new PipeSecurity();
         this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
-        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, (SecurityIdentifier) null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, (SecurityIdentifier) null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, (SecurityIdentifier) null), PipeAccessRights.FullControl, AccessControlType.Allow));
-        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, (SecurityIdentifier) null), PipeAccessRights.FullControl, AccessControlType.Allow));
-        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.SelfSid, (SecurityIdentifier) null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSid, (SecurityIdentifier) null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, (SecurityIdentifier) null), PipeAccessRights.FullControl, AccessControlType.Deny));
+        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.SelfSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, AccessControlType.Deny));
         this._pipelist = new List<PipeStream>();
         this.OnPrepareHardware = false;
       }
@@ -62,9 +62,9 @@ namespace daldaVan.Driver
       {
         try
         {
-          TracePipeControl(string.Format("Listen {0}", (object) this._pipeName));
+          TracePipeControl(string.Format("Listen {0}", this._pipeName));
           NamedPipeServerStream pipe = new NamedPipeServerStream(this._pipeName, System.IO.Pipes.PipeDirection.InOut, 10, PipeTransmissionMode.Message, System.IO.Pipes.PipeOptions.WriteThrough | System.IO.Pipes.PipeOptions.Asynchronous, 4096, 4096, this.m_ps);
-          pipe.BeginWaitForConnection(new AsyncCallback(this.WaitForConnectionCallBack), (object) pipe);
+          pipe.BeginWaitForConnection(new AsyncCallback(this.WaitForConnectionCallBack), pipe);
           lock (this._pipelist)
             this._pipelist.Add(pipe);
           return true;
@@ -87,20 +87,20 @@ namespace daldaVan.Driver
           {
             this.OnPrepareHardware = true;
             byte[] numArray = new byte[num];
-            Array.Copy((Array) this.buffer, 0, (Array) numArray, 0, num);
+            Array.Copy(this.buffer, 0, numArray, 0, num);
             if (numArray[0] == 107)
             {
-              this._callback.OnAsyncMessage((PipeStream) state, numArray, num, connection.Item2);
+              this._callback.OnAsyncMessage(state, numArray, num, connection.Item2);
             }
             else
             {
-              this._callback.OnAsyncRawControlIn((PipeStream) state, numArray, num, connection.Item2);
+              this._callback.OnAsyncRawControlIn(state, numArray, num, connection.Item2);
             }
-            state.BeginRead(this.buffer, 0, 4096, new AsyncCallback(this.WaitForReadCallBack), (object) connection);
+            state.BeginRead(this.buffer, 0, 4096, new AsyncCallback(this.WaitForReadCallBack), connection);
           }
           else
           {
-            TracePipeControl(string.Format("WaitForReadCallBack Error ### " + (object) num));
+            TracePipeControl(string.Format("WaitForReadCallBack Error ### " + num));
             this.Disconnect(state, connection.Item2);
           }
         }
@@ -118,7 +118,7 @@ namespace daldaVan.Driver
       private void Disconnect(NamedPipeServerStream pipe, object state)
       {
         pipe.Close();
-        this._callback.OnAsyncDisconnect((PipeStream) pipe, state);
+        this._callback.OnAsyncDisconnect(pipe, state);
         if (!this._closed)
           this.Listen();
       }
@@ -131,22 +131,22 @@ namespace daldaVan.Driver
           state.EndWaitForConnection(iar);
           this.OnPrepareHardware = true;
           object state1 = new object();
-          this._callback.OnAsyncConnect((PipeStream) state, out state1);
+          this._callback.OnAsyncConnect(state, out state1);
           int num = state.Read(this.buffer, 0, 4096);
           byte[] numArray = new byte[num];
-          Array.Copy((Array) this.buffer, 0, (Array) numArray, 0, num);
+          Array.Copy(this.buffer, 0, numArray, 0, num);
           if (num != 0)
           {
             if (numArray[0] == 107)
             {
-              this._callback.OnAsyncMessage((PipeStream) state, numArray, num, state1);
+              this._callback.OnAsyncMessage(state, numArray, num, state1);
             }
             else
             {
-              this._callback.OnAsyncRawControlIn((PipeStream) state, numArray, num, state1);
+              this._callback.OnAsyncRawControlIn(state, numArray, num, state1);
             }
           }
-          state.BeginRead(this.buffer, 0, 4096, new AsyncCallback(this.WaitForReadCallBack), (object) Tuple.Create(state, state1));
+          state.BeginRead(this.buffer, 0, 4096, new AsyncCallback(this.WaitForReadCallBack), Tuple.Create(state, state1));
         }
         catch (System.IO.FileNotFoundException ex)
         {
@@ -162,14 +162,14 @@ namespace daldaVan.Driver
       {
         try
         {
-          TracePipeControl(string.Format("Close {0}", (object) this._pipeName));
+          TracePipeControl(string.Format("Close {0}", this._pipeName));
           this._closed = true;
           foreach (PipeStream pipe in this._pipelist)
             pipe.Close();
         }
         catch (Exception ex)
         {
-          TracePipeControl(string.Format("Close {0} {1}", (object) this._pipeName, (object) ex.Message));
+          TracePipeControl(string.Format("Close {0} {1}", this._pipeName, ex.Message));
         }
       }
     }
