@@ -46,14 +46,14 @@ namespace daldaVan.Driver
         this._pipeName = PipeName;
         this._callback = callback;
         this.m_ps = new PipeSecurity();
-        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
-        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
-        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
-        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.SelfSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
-        this.m_ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, AccessControlType.Deny));
+        this.m_ps.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.SelfSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        this.m_ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, AccessControlType.Deny));
         this._pipelist = new List<PipeStream>();
         this.OnPrepareHardware = false;
       }
@@ -63,7 +63,7 @@ namespace daldaVan.Driver
         try
         {
           TracePipeControl(string.Format("Listen {0}", this._pipeName));
-          NamedPipeServerStream pipe = new NamedPipeServerStream(this._pipeName, System.IO.Pipes.PipeDirection.InOut, 10, PipeTransmissionMode.Message, System.IO.Pipes.PipeOptions.WriteThrough | System.IO.Pipes.PipeOptions.Asynchronous, 4096, 4096, this.m_ps);
+          NamedPipeServerStream pipe = new NamedPipeServerStream(this._pipeName, PipeDirection.InOut, 10, PipeTransmissionMode.Message, PipeOptions.WriteThrough | PipeOptions.Asynchronous, 4096, 4096, this.m_ps);
           pipe.BeginWaitForConnection(new AsyncCallback(this.WaitForConnectionCallBack), pipe);
           lock (this._pipelist)
             this._pipelist.Add(pipe);
