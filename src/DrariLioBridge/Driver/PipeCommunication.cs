@@ -138,7 +138,7 @@ namespace DrariLioBridge.Driver
                 }
                 catch (Exception exc)
                 {
-                    TracePipeControl(String.Format("Fail WaitForReadCallBack " + exc.Message));
+                    TracePipeControl("Fail WaitForReadCallBack " + exc.Message);
                     Disconnect(npss, connection.Item2);
                 }
             }
@@ -191,11 +191,11 @@ namespace DrariLioBridge.Driver
                 }
                 catch (System.IO.FileNotFoundException exct)
                 {
-                    TracePipeControl(string.Format(exct.ToString() + ": " + exct.Message, new object[0]));
+                    TracePipeControl(exct.ToString() + ": " + exct.Message);
                 }
                 catch (Exception exc)
                 {
-                    TracePipeControl(String.Format("Fail WaitForConnectionCallBack "+exc.Message));
+                    TracePipeControl("Fail WaitForConnectionCallBack "+exc.Message);
                 }
             }
 

@@ -100,13 +100,13 @@ namespace daldaVan.Driver
           }
           else
           {
-            TracePipeControl(string.Format("WaitForReadCallBack Error ### " + num));
+            TracePipeControl("WaitForReadCallBack Error ### " + num);
             this.Disconnect(state, connection.Item2);
           }
         }
         catch (Exception ex)
         {
-          TracePipeControl(string.Format("Fail WaitForReadCallBack " + ex.Message));
+          TracePipeControl("Fail WaitForReadCallBack " + ex.Message);
           this.Disconnect(state, connection.Item2);
         }
       }
@@ -150,11 +150,11 @@ namespace daldaVan.Driver
         }
         catch (System.IO.FileNotFoundException ex)
         {
-          TracePipeControl(string.Format(ex.ToString() + ": " + ex.Message));
+          TracePipeControl(ex.ToString() + ": " + ex.Message);
         }
         catch (Exception ex)
         {
-          TracePipeControl(string.Format("Fail WaitForConnectionCallBack " + ex.Message));
+          TracePipeControl("Fail WaitForConnectionCallBack " + ex.Message);
         }
       }
 
