@@ -189,7 +189,7 @@ namespace DrariLioBridge.Driver
 
                     npss.BeginRead(buffer, 0, SERVER_IN_BUFFER_SIZE, new AsyncCallback(WaitForReadCallBack), Tuple.Create(npss, state));
                 }
-                catch (System.IO.FileNotFoundException exct)
+                catch (FileNotFoundException exct)
                 {
                     TracePipeControl(exct.ToString() + ": " + exct.Message);
                 }
