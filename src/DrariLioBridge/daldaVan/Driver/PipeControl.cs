@@ -63,7 +63,7 @@ namespace daldaVan.Driver
         try
         {
           TracePipeControl(string.Format("Listen {0}", this._pipeName));
-          NamedPipeServerStream pipe = new NamedPipeServerStream(this._pipeName, PipeDirection.InOut, 10, PipeTransmissionMode.Message, PipeOptions.WriteThrough | PipeOptions.Asynchronous, 4096, 4096, this.m_ps);
+          NamedPipeServerStream pipe = new NamedPipeServerStream(this._pipeName, PipeDirection.InOut, 10, PipeTransmissionMode.Message, PipeOptions.WriteThrough | PipeOptions.Asynchronous, SERVER_IN_BUFFER_SIZE, SERVER_OUT_BUFFER_SIZE, this.m_ps);
           pipe.BeginWaitForConnection(new AsyncCallback(this.WaitForConnectionCallBack), pipe);
           lock (this._pipelist)
             this._pipelist.Add(pipe);
@@ -96,7 +96,7 @@ namespace daldaVan.Driver
             {
               this._callback.OnAsyncRawControlIn(state, numArray, num, connection.Item2);
             }
-            state.BeginRead(this.buffer, 0, 4096, new AsyncCallback(this.WaitForReadCallBack), connection);
+            state.BeginRead(this.buffer, 0, SERVER_IN_BUFFER_SIZE, new AsyncCallback(this.WaitForReadCallBack), connection);
           }
           else
           {
@@ -132,7 +132,7 @@ namespace daldaVan.Driver
           this.OnPrepareHardware = true;
           object state1 = new object();
           this._callback.OnAsyncConnect(state, out state1);
-          int num = state.Read(this.buffer, 0, 4096);
+          int num = state.Read(this.buffer, 0, SERVER_IN_BUFFER_SIZE);
           byte[] numArray = new byte[num];
           Array.Copy(this.buffer, 0, numArray, 0, num);
           if (num != 0)
@@ -146,7 +146,7 @@ namespace daldaVan.Driver
               this._callback.OnAsyncRawControlIn(state, numArray, num, state1);
             }
           }
-          state.BeginRead(this.buffer, 0, 4096, new AsyncCallback(this.WaitForReadCallBack), Tuple.Create(state, state1));
+          state.BeginRead(this.buffer, 0, SERVER_IN_BUFFER_SIZE, new AsyncCallback(this.WaitForReadCallBack), Tuple.Create(state, state1));
         }
         catch (System.IO.FileNotFoundException ex)
         {
