@@ -79,35 +79,35 @@ namespace daldaVan.Driver
       private void WaitForReadCallBack(IAsyncResult iar)
       {
         Tuple<NamedPipeServerStream, object> connection = (Tuple<NamedPipeServerStream, object>) iar.AsyncState;
-        NamedPipeServerStream state = connection.Item1;
+        NamedPipeServerStream pipe = connection.Item1;
         try
         {
-          int num = state.EndRead(iar);
-          if (num > 0)
+          int numBytes = pipe.EndRead(iar);
+          if (numBytes > 0)
           {
             this.OnPrepareHardware = true;
-            byte[] numArray = new byte[num];
-            Array.Copy(this.buffer, 0, numArray, 0, num);
-            if (numArray[0] == 107)
+            byte[] data = new byte[numBytes];
+            Array.Copy(this.buffer, 0, data, 0, numBytes);
+            if (data[0] == 107)
             {
-              this._callback.OnAsyncMessage(state, numArray, num, connection.Item2);
+              this._callback.OnAsyncMessage(pipe, data, numBytes, connection.Item2);
             }
             else
             {
-              this._callback.OnAsyncRawControlIn(state, numArray, num, connection.Item2);
+              this._callback.OnAsyncRawControlIn(pipe, data, numBytes, connection.Item2);
             }
-            state.BeginRead(this.buffer, 0, SERVER_IN_BUFFER_SIZE, new AsyncCallback(this.WaitForReadCallBack), connection);
+            pipe.BeginRead(this.buffer, 0, SERVER_IN_BUFFER_SIZE, new AsyncCallback(this.WaitForReadCallBack), connection);
           }
           else
           {
-            TracePipeControl("WaitForReadCallBack Error ### " + num);
-            this.Disconnect(state, connection.Item2);
+            TracePipeControl("WaitForReadCallBack Error ### " + numBytes);
+            this.Disconnect(pipe, connection.Item2);
           }
         }
         catch (Exception ex)
         {
           TracePipeControl("Fail WaitForReadCallBack " + ex.Message);
-          this.Disconnect(state, connection.Item2);
+          this.Disconnect(pipe, connection.Item2);
         }
       }
 
@@ -127,26 +127,26 @@ namespace daldaVan.Driver
       {
         try
         {
-          NamedPipeServerStream state = (NamedPipeServerStream) iar.AsyncState;
-          state.EndWaitForConnection(iar);
+          NamedPipeServerStream pipe = (NamedPipeServerStream) iar.AsyncState;
+          pipe.EndWaitForConnection(iar);
           this.OnPrepareHardware = true;
-          object state1 = new object();
-          this._callback.OnAsyncConnect(state, out state1);
-          int num = state.Read(this.buffer, 0, SERVER_IN_BUFFER_SIZE);
-          byte[] numArray = new byte[num];
-          Array.Copy(this.buffer, 0, numArray, 0, num);
-          if (num != 0)
+          object state = new object();
+          this._callback.OnAsyncConnect(pipe, out state);
+          int numBytes = pipe.Read(this.buffer, 0, SERVER_IN_BUFFER_SIZE);
+          byte[] data = new byte[numBytes];
+          Array.Copy(this.buffer, 0, data, 0, numBytes);
+          if (numBytes != 0)
           {
-            if (numArray[0] == 107)
+            if (data[0] == 107)
             {
-              this._callback.OnAsyncMessage(state, numArray, num, state1);
+              this._callback.OnAsyncMessage(pipe, data, numBytes, state);
             }
             else
             {
-              this._callback.OnAsyncRawControlIn(state, numArray, num, state1);
+              this._callback.OnAsyncRawControlIn(pipe, data, numBytes, state);
             }
           }
-          state.BeginRead(this.buffer, 0, SERVER_IN_BUFFER_SIZE, new AsyncCallback(this.WaitForReadCallBack), Tuple.Create(state, state1));
+          pipe.BeginRead(this.buffer, 0, SERVER_IN_BUFFER_SIZE, new AsyncCallback(this.WaitForReadCallBack), Tuple.Create(pipe, state));
         }
         catch (System.IO.FileNotFoundException ex)
         {
