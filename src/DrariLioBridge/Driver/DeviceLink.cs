@@ -517,12 +517,12 @@ namespace DrariLioBridge.Driver
             }
             catch (System.IO.FileNotFoundException exct)
             {
-                TraceDeviceLink(string.Format(exct.ToString() + ": " + exct.Message, new object[0]));
+                TraceDeviceLink(exct.ToString() + ": " + exct.Message);
                 return false;
             }
             catch (Exception exc)
             {
-                TraceDeviceLink(string.Format(exc.ToString() + ": " + exc.Message, new object[0]));
+                TraceDeviceLink(exc.ToString() + ": " + exc.Message);
                 return false;
             }
             return true;
