@@ -390,9 +390,7 @@ namespace DrariLioBridge.Driver
 
         private void RecvBulk(byte[] buffer)
         {
-            RDR_to_PC_Block rdr = new RDR_to_PC_Block(buffer);
-
-            LastResponse = rdr;
+            LastResponse = new RDR_to_PC_Block(buffer);
         }
 
         private void RecvInterrupt(byte[] buffer)
