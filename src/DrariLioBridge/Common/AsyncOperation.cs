@@ -74,20 +74,20 @@ namespace DrariLioBridge.Common
 				}
 				if (notify)
 				{
-					if (AsyncOperation.previous_cmde == null)
+					if (previous_cmde == null)
 					{
-						AsyncOperation.previous_cmde = new byte[data.Length];
-						Array.Copy(data, 0, AsyncOperation.previous_cmde, 0, data.Length);
+						previous_cmde = new byte[data.Length];
+						Array.Copy(data, 0, previous_cmde, 0, data.Length);
 						this.DataReceived(data, new EventArgs());
 						return;
 					}
-					if (AsyncOperation.previous_cmde.SequenceEqual(data))
+					if (previous_cmde.SequenceEqual(data))
 					{
 						return;
 					}
-					Array.Clear(AsyncOperation.previous_cmde, 0, AsyncOperation.previous_cmde.Length);
-					AsyncOperation.previous_cmde = new byte[data.Length];
-					Array.Copy(data, 0, AsyncOperation.previous_cmde, 0, data.Length);
+					Array.Clear(previous_cmde, 0, previous_cmde.Length);
+					previous_cmde = new byte[data.Length];
+					Array.Copy(data, 0, previous_cmde, 0, data.Length);
 					this.DataReceived(data, new EventArgs());
 				}
 			}
@@ -111,7 +111,7 @@ namespace DrariLioBridge.Common
 			}
 			if (start >= cmde.Length)
 			{
-				AsyncOperation.TraceOperation(string.Format("[ALERT] Garbage {0} ", BinConvert.ToHex(cmde, 10)));
+				TraceOperation(string.Format("[ALERT] Garbage {0} ", BinConvert.ToHex(cmde, 10)));
 				return 1;
 			}
 			if (cmde.Length > 4 + start)
@@ -125,12 +125,12 @@ namespace DrariLioBridge.Common
 				length += cmde[1 + start];
 				if (cmde.Length - start < 10 + length)
 				{
-					AsyncOperation.TraceOperation(string.Format("[ALERT] Under {0} ", BinConvert.ToHex(cmde, 10)));
+					TraceOperation(string.Format("[ALERT] Under {0} ", BinConvert.ToHex(cmde, 10)));
 					return 0;
 				}
 				if (cmde.Length - start != 10 + length)
 				{
-					AsyncOperation.TraceOperation(string.Format("[ALERT] Over {0} ", BinConvert.ToHex(cmde, 10)));
+					TraceOperation(string.Format("[ALERT] Over {0} ", BinConvert.ToHex(cmde, 10)));
 					return 2;
 				}
 				return 1;
