@@ -86,19 +86,19 @@ namespace DrariLioBridge.Common
 						sref.WriteBuffer((int)numBytes);
 					}
 				}
-				else if ((uint)errorCode == UnsafeNativeMethods.ERROR_BROKEN_PIPE) // The pipe was closed (DATA CORRUPTION !)
+				else if (errorCode == UnsafeNativeMethods.ERROR_BROKEN_PIPE) // The pipe was closed (DATA CORRUPTION !)
 				{
 					// Closing the handle ends the loop, since no further read is posted after an
 					// error.
 					sref.m_StreamHandle.Close();
 					TraceReader(string.Format("ReadCompletionCallback close {0} {1}", sref.m_Name, errorCode));
 				}
-				else if ((uint)errorCode == UnsafeNativeMethods.ERROR_INVALID_HANDLE) // The handle was already closed on the other side (QUITTING THE APPLICATION)
+				else if (errorCode == UnsafeNativeMethods.ERROR_INVALID_HANDLE) // The handle was already closed on the other side (QUITTING THE APPLICATION)
 				{
 					sref.m_StreamHandle.Close();
 					TraceReader(string.Format("ReadCompletionCallback close {0} {1}", sref.m_Name, errorCode));
 				}
-				else if ((uint)errorCode == UnsafeNativeMethods.ERROR_OPERATION_ABORTED) // The operation was aborted (QUITTING THE APPLICATION )
+				else if (errorCode == UnsafeNativeMethods.ERROR_OPERATION_ABORTED) // The operation was aborted (QUITTING THE APPLICATION )
 				{
 					sref.m_StreamHandle.Close();
 					TraceReader(string.Format("ReadCompletionCallback close {0} {1}", sref.m_Name, errorCode));
