@@ -154,21 +154,21 @@ namespace DrariLioBridge.Common
 					}
 					sref.m_Flushed.Set();
 				}
-				else if ((UInt32)errorCode == UnsafeNativeMethods.ERROR_BROKEN_PIPE) // The pipe was closed (DATA CORRUPTION !)
+				else if (errorCode == UnsafeNativeMethods.ERROR_BROKEN_PIPE) // The pipe was closed (DATA CORRUPTION !)
 				{
 					sref.m_StreamHandle.Close();
 					sref.Length = 0;
 					sref.m_Flushed.Set();
 					Trace.WriteLine(@"WriteCompletionCallback: close " + errorCode.ToString() + @" for ");
 				}
-				else if ((UInt32)errorCode == UnsafeNativeMethods.ERROR_INVALID_HANDLE) // The handle was already closed on the other side (QUITTING THE APPLICATION)
+				else if (errorCode == UnsafeNativeMethods.ERROR_INVALID_HANDLE) // The handle was already closed on the other side (QUITTING THE APPLICATION)
 				{
 					sref.m_StreamHandle.Close();
 					sref.Length = 0;
 					sref.m_Flushed.Set();
 					Trace.WriteLine(@"WriteCompletionCallback: close " + errorCode.ToString() + @" for ");
 				}
-				else if ((UInt32)errorCode == UnsafeNativeMethods.ERROR_OPERATION_ABORTED) // The operation was aborted (QUITTING THE APPLICATION )
+				else if (errorCode == UnsafeNativeMethods.ERROR_OPERATION_ABORTED) // The operation was aborted (QUITTING THE APPLICATION )
 				{
 					sref.m_StreamHandle.Close();
 					sref.Length = 0;
@@ -247,19 +247,19 @@ namespace DrariLioBridge.Common
 					// next frame can be written.
 					sref.m_Flushed.Set();
 				}
-				else if ((UInt32)errorCode == UnsafeNativeMethods.ERROR_BROKEN_PIPE) // The pipe was closed (DATA CORRUPTION !)
+				else if (errorCode == UnsafeNativeMethods.ERROR_BROKEN_PIPE) // The pipe was closed (DATA CORRUPTION !)
 				{
 					sref.m_StreamHandle.Close();
 					sref.Length = 0;
 					sref.m_Flushed.Set();
 				}
-				else if ((UInt32)errorCode == UnsafeNativeMethods.ERROR_INVALID_HANDLE) // The handle was already closed on the other side (QUITTING THE APPLICATION)
+				else if (errorCode == UnsafeNativeMethods.ERROR_INVALID_HANDLE) // The handle was already closed on the other side (QUITTING THE APPLICATION)
 				{
 					sref.m_StreamHandle.Close();
 					sref.Length = 0;
 					sref.m_Flushed.Set();
 				}
-				else if ((UInt32)errorCode == UnsafeNativeMethods.ERROR_OPERATION_ABORTED) // The operation was aborted (QUITTING THE APPLICATION )
+				else if (errorCode == UnsafeNativeMethods.ERROR_OPERATION_ABORTED) // The operation was aborted (QUITTING THE APPLICATION )
 				{
 					sref.m_StreamHandle.Close();
 					sref.Length = 0;
