@@ -148,7 +148,7 @@ namespace DrariLioBridge.Common
 					{
 						byte[] buffer = new byte[numBytes];
 						Array.Copy(sref.Buffer, 0, buffer, 0, numBytes);
-						TraceWriter(string.Format("[SRV to DRV A]  " + BinConvert.ToHex(buffer, numBytes)));
+						TraceWriter("[SRV to DRV A]  " + BinConvert.ToHex(buffer, numBytes));
 
 						sref.Length = 0;
 					}
@@ -213,7 +213,7 @@ namespace DrariLioBridge.Common
 						}
 						if (numBytes >= nSize)
 						{
-							TraceWriter(string.Format("[IO to DRV]  " + BinConvert.ToHex(buffer, numBytes)));
+							TraceWriter("[IO to DRV]  " + BinConvert.ToHex(buffer, numBytes));
 
 							Int64 value = BitConverter.ToInt64(buffer, 0);
 							// Length is cleared only when the first eight bytes match. On a
@@ -234,14 +234,14 @@ namespace DrariLioBridge.Common
 								else
 								{
 									sref.Length = 0;
-									TraceWriter(string.Format("[IO to DRV] error header " + BinConvert.ToHex(buffer, 8, 8)));
+									TraceWriter("[IO to DRV] error header " + BinConvert.ToHex(buffer, 8, 8));
 								}
 							}
 							else
-								TraceWriter(string.Format("[IO to DRV] error code " + BinConvert.ToHex(buffer, 8)));
+								TraceWriter("[IO to DRV] error code " + BinConvert.ToHex(buffer, 8));
 						}
 						else
-							TraceWriter(string.Format("[IO to DRV] error numbytes less " + BinConvert.ToHex(buffer)));
+							TraceWriter("[IO to DRV] error numbytes less " + BinConvert.ToHex(buffer));
 					}
 					// The event is set after any completion, whatever the checks found, so the
 					// next frame can be written.
