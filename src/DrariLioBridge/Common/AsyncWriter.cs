@@ -10,7 +10,7 @@ namespace DrariLioBridge.Common
 {
 	/// <summary>
 	/// Sends one pending frame from a fixed buffer, using WriteFile or DeviceIoControl depending on
-	/// bType.
+	/// useDeviceIoControl.
 	/// </summary>
 	internal class AsyncWriter : IDisposable
 	{
@@ -26,17 +26,17 @@ namespace DrariLioBridge.Common
 		/// </summary>
 		private ManualResetEvent m_Flushed = new ManualResetEvent(true);
 		private byte[] m_Buffer = new byte[65564];
-		public AsyncWriter(SafeFileHandle streamHandle, string name, bool bType)
+		public AsyncWriter(SafeFileHandle streamHandle, string name, bool useDeviceIoControl)
 		{
 			m_Name = name;
 			this.m_StreamHandle = streamHandle;
 			// Only the DeviceIoControl mode binds the handle to the thread pool. In WriteFile mode
 			// the handle is used as given.
-			if(bType)
+			if(useDeviceIoControl)
 				// Binds a thread-pool to Native OverLapped, to get IO Completion Port.
 				ThreadPool.BindHandle(this.m_StreamHandle);
 
-			this.m_DeviceIOControl = bType;
+			this.m_DeviceIOControl = useDeviceIoControl;
 		}
 
 		protected byte[] Buffer
