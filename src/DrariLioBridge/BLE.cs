@@ -1376,8 +1376,8 @@ namespace DrariLioBridge
         private static Adapter bleAdapter;
         private static uint scanErrorReason;
         private static DeviceInfo[] scanFoundDevices;
-        private static uint _HiddenErrorReason;
-        private static DeviceInfo[] _HiddenFoundDevices;
+        private static uint asyncScanErrorReason;
+        private static DeviceInfo[] asyncScanFoundDevices;
         private static Barrier ble_scan_barrier = new Barrier(0);
         private delegate void OnBleScanTerminatedInvoker(DeviceInfo[] deviceInfoList);
 
@@ -1552,8 +1552,8 @@ namespace DrariLioBridge
 
         private  static async Task<bool> HiddenScan(uint DurationMs)
         {
-            _HiddenErrorReason = (uint)BLE.BridgeErrorState.Error_No_Error;
-            _HiddenFoundDevices = null;
+            asyncScanErrorReason = (uint)BLE.BridgeErrorState.Error_No_Error;
+            asyncScanFoundDevices = null;
             scanFoundDevices = null;
 
             await Task.Delay(10);
@@ -1572,9 +1572,9 @@ namespace DrariLioBridge
                 ble_scan_barrier.RemoveParticipants(ble_scan_barrier.ParticipantsRemaining);
             }
 
-            _HiddenErrorReason = scanErrorReason;
-            _HiddenFoundDevices = scanFoundDevices;
-            if (_HiddenErrorReason != (uint)BLE.BridgeErrorState.Error_No_Error)
+            asyncScanErrorReason = scanErrorReason;
+            asyncScanFoundDevices = scanFoundDevices;
+            if (asyncScanErrorReason != (uint)BLE.BridgeErrorState.Error_No_Error)
                 return false;
 
             return true;
@@ -1590,8 +1590,8 @@ namespace DrariLioBridge
         /// </summary>
         public static uint GetAsyncResult(out DeviceInfo[] FoundDevices, out uint ErrorReason)
         {
-            FoundDevices = _HiddenFoundDevices;
-            ErrorReason = _HiddenErrorReason;
+            FoundDevices = asyncScanFoundDevices;
+            ErrorReason = asyncScanErrorReason;
             return ErrorReason;
         }
         #endregion

@@ -132,8 +132,8 @@ namespace DrariLioBridge
        private static Common.Nddu.Manager ndduManager = null;
         private static uint scanErrorReason = 0;
         private static Common.Nddu.Device[] scanFoundDevices = null;
-        private static uint _HiddenErrorReason = 0;
-        private static Common.Nddu.Device[] _HiddenFoundDevices = null;
+        private static uint asyncScanErrorReason = 0;
+        private static Common.Nddu.Device[] asyncScanFoundDevices = null;
 
         private static TcpDevice streamDevice = null;
 
@@ -610,8 +610,8 @@ namespace DrariLioBridge
         /// </summary>
         private static async Task<bool> HiddenScan(UInt32 DurationMs)
         {
-            _HiddenErrorReason = (uint)BridgeErrorState.Error_No_Error;
-            _HiddenFoundDevices = null;
+            asyncScanErrorReason = (uint)BridgeErrorState.Error_No_Error;
+            asyncScanFoundDevices = null;
 
 
             scanFoundDevices = null;
@@ -620,10 +620,10 @@ namespace DrariLioBridge
 
             LoadReaderListTCP(DurationMs);
 
-            _HiddenErrorReason = scanErrorReason;
-            _HiddenFoundDevices = scanFoundDevices;
+            asyncScanErrorReason = scanErrorReason;
+            asyncScanFoundDevices = scanFoundDevices;
 
-            if (_HiddenErrorReason != (uint)BridgeErrorState.Error_No_Error)
+            if (asyncScanErrorReason != (uint)BridgeErrorState.Error_No_Error)
             {
                 return false;
             }
@@ -645,8 +645,8 @@ namespace DrariLioBridge
         public static uint GetAsyncResult(out Common.Nddu.Device[] FoundDevices, out UInt32 ErrorReason)
         {
             // The returned value is the same code as ErrorReason.
-            FoundDevices = _HiddenFoundDevices;
-            ErrorReason = _HiddenErrorReason;
+            FoundDevices = asyncScanFoundDevices;
+            ErrorReason = asyncScanErrorReason;
             return ErrorReason;
         }
 

@@ -535,12 +535,12 @@ namespace VeldaNix.PCSC.Bridge
         // -------------------------------------//
         // Public Scan
         // -------------------------------------//
-        static uint _HiddenErrorReason = (uint)BridgeErrorState.Error_No_Error;
-        static VeldaNix.Bluetooth.BLE.DeviceInfo[] _HiddenFoundDevices = null;
+        static uint asyncScanErrorReason = (uint)BridgeErrorState.Error_No_Error;
+        static VeldaNix.Bluetooth.BLE.DeviceInfo[] asyncScanFoundDevices = null;
         static async Task<bool> HiddenScan(uint DurationMs)
         {
-            _HiddenErrorReason = (uint)BridgeErrorState.Error_No_Error;
-            _HiddenFoundDevices = null;
+            asyncScanErrorReason = (uint)BridgeErrorState.Error_No_Error;
+            asyncScanFoundDevices = null;
             scanFoundDevices = null;
 
             await Task.Delay(10);
@@ -549,10 +549,10 @@ namespace VeldaNix.PCSC.Bridge
             LoadReaderListBLE(DurationMs);
             if (ble_scan_barrier.ParticipantsRemaining > 0) ble_scan_barrier.SignalAndWait();
             if (ble_scan_barrier.ParticipantsRemaining != 0) ble_scan_barrier.RemoveParticipants(ble_scan_barrier.ParticipantsRemaining);
-            _HiddenErrorReason = scanErrorReason;
-            _HiddenFoundDevices = scanFoundDevices;
+            asyncScanErrorReason = scanErrorReason;
+            asyncScanFoundDevices = scanFoundDevices;
 
-            if (_HiddenErrorReason != (uint)BridgeErrorState.Error_No_Error) return false;
+            if (asyncScanErrorReason != (uint)BridgeErrorState.Error_No_Error) return false;
             return true;
         }
         static public Task<Boolean> ScanAsync(uint DurationMs)
@@ -568,8 +568,8 @@ namespace VeldaNix.PCSC.Bridge
         /// </summary>
         static public uint GetAsyncResult(out VeldaNix.Bluetooth.BLE.DeviceInfo[] FoundDevices, out uint ErrorReason)
         {
-            FoundDevices = _HiddenFoundDevices;
-            ErrorReason = _HiddenErrorReason;
+            FoundDevices = asyncScanFoundDevices;
+            ErrorReason = asyncScanErrorReason;
             return ErrorReason;
         }
 
