@@ -755,8 +755,8 @@ namespace DrariLioBridge
             System.Diagnostics.Process current_process = System.Diagnostics.Process.GetCurrentProcess();
 
             // named event used to signal the thread
-            EventWaitHandle bt_event = NamedEvent.Create(_mac_address, false, EventResetMode.AutoReset);
-            if (bt_event == null)
+            EventWaitHandle closeEvent = NamedEvent.Create(_mac_address, false, EventResetMode.AutoReset);
+            if (closeEvent == null)
             {
 
                 TraceTcp("Unable to create synchronisation event");
@@ -782,7 +782,7 @@ namespace DrariLioBridge
                 mRConfig = null;
                 TraceTcp("unable to create device runtime registry.");
 
-                bt_event.Close();
+                closeEvent.Close();
 
                 if (_feedbackMsgToParent != null)
                 {
@@ -806,7 +806,7 @@ namespace DrariLioBridge
             {
                 // Clears signals left from before this pass so the wait below reacts only to new
                 // ones. Stop is still seen, because supervisor_running is checked right after.
-                bt_event.Reset();
+                closeEvent.Reset();
 
                 if (!supervisor_running)
                 {
@@ -891,7 +891,7 @@ namespace DrariLioBridge
                                 TraceTcp("unable to start the device.");
                                 core_started.Set();
 
-                                bt_event.Close();
+                                closeEvent.Close();
 
                                 if (_feedbackMsgToParent != null)
                                 {
@@ -958,7 +958,7 @@ namespace DrariLioBridge
                         // Waits with no timeout. The wait is woken by Stop, which clears
                         // supervisor_running, or by OnTcpErrorConnection and OnTcpIsOff, which set
                         // device_off before signaling.
-                        if (bt_event.WaitOne())
+                        if (closeEvent.WaitOne())
                         {
 
                             // device_off is what separates a lost device from a stop request. When
@@ -1009,7 +1009,7 @@ namespace DrariLioBridge
                 break;
             }
 
-            bt_event.Close();
+            closeEvent.Close();
 
 
             // On a normal stop the battery is checked only when the device is Idle, then the
@@ -1267,7 +1267,7 @@ namespace DrariLioBridge
         private Task<uint> StopA(bool bJoin = false)
         {
 
-            EventWaitHandle kEv = null;
+            EventWaitHandle closeEvent = null;
             _bridge_state_error_code = 0;
 
             if (_mac_address == null)
@@ -1279,11 +1279,11 @@ namespace DrariLioBridge
 
             try
             {
-                kEv = NamedEvent.Open(_mac_address.ToString(), false, EventResetMode.AutoReset);
+                closeEvent = NamedEvent.Open(_mac_address.ToString(), false, EventResetMode.AutoReset);
 
                 // The named event carries the MAC address as its name. Opening fails when no
                 // supervisor created it, which gives Error_Event_Error.
-                kEv.Set();
+                closeEvent.Set();
             }
             catch (Exception Ex)
             {
@@ -1312,13 +1312,13 @@ namespace DrariLioBridge
 
                     TraceTcp("device background supervisor is OFF");
 
-                    kEv.Close();
+                    closeEvent.Close();
                 }
                 else
                 {
                     TraceTcp("device background supervisor is OFFLINE");
                     _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Bridge_Off;
-                    kEv.Close();
+                    closeEvent.Close();
                 }
             }
             else
@@ -1361,7 +1361,7 @@ namespace DrariLioBridge
                                             retry = true;
                                             break;
                                         }
-                                        kEv.Close();
+                                        closeEvent.Close();
                                         _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_No_Error;
                                         return Task.FromResult(_bridge_state_error_code);
                                     }
@@ -1385,7 +1385,7 @@ namespace DrariLioBridge
                 }
 
                 TraceTcp("device background process is removed");
-                kEv.Close();
+                closeEvent.Close();
             }
 
             _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_No_Error;
@@ -1419,12 +1419,12 @@ namespace DrariLioBridge
                 return (uint)TCP.BridgeErrorState.Error_Address_Error;
             }
 
-            EventWaitHandle kEv = null;
+            EventWaitHandle closeEvent = null;
             try
             {
-                kEv = NamedEvent.Open(_mac_address, false, EventResetMode.AutoReset);
+                closeEvent = NamedEvent.Open(_mac_address, false, EventResetMode.AutoReset);
 
-                kEv.Set();
+                closeEvent.Set();
             }
             catch (Exception Ex)
             {
@@ -1449,12 +1449,12 @@ namespace DrariLioBridge
 
                     TraceTcp("device background supervisor is OFF");
 
-                    kEv.Close();
+                    closeEvent.Close();
                 }
                 else
                 {
                     TraceTcp("device background supervisor is OFFLINE");
-                    kEv.Close();
+                    closeEvent.Close();
                 }
             }
             else
@@ -1493,10 +1493,10 @@ namespace DrariLioBridge
                                             retry = true;
                                             break;
                                         }
-                                        if (kEv != null)
+                                        if (closeEvent != null)
                                         {
-                                            kEv.Close();
-                                            kEv = null;
+                                            closeEvent.Close();
+                                            closeEvent = null;
                                         }
                                         return (uint)TCP.BridgeErrorState.Error_No_Error;
                                     }
@@ -1518,7 +1518,7 @@ namespace DrariLioBridge
                 }
 
                 TraceTcp("device background process is removed");
-                kEv.Close();
+                closeEvent.Close();
             }
             return (uint)TCP.BridgeErrorState.Error_No_Error;
         }
@@ -1751,10 +1751,10 @@ namespace DrariLioBridge
             device_off = true;
             try
             {
-                EventWaitHandle kEv = NamedEvent.Open(_mac_address, false, EventResetMode.AutoReset);
+                EventWaitHandle closeEvent = NamedEvent.Open(_mac_address, false, EventResetMode.AutoReset);
 
-                kEv.Set();
-                kEv.Close();
+                closeEvent.Set();
+                closeEvent.Close();
                 Disconnect();
 
 
@@ -1800,11 +1800,11 @@ namespace DrariLioBridge
 
             try
             {
-                EventWaitHandle kEv = NamedEvent.Open(_mac_address.ToString(), false, EventResetMode.AutoReset);
-                if (kEv != null)
+                EventWaitHandle closeEvent = NamedEvent.Open(_mac_address.ToString(), false, EventResetMode.AutoReset);
+                if (closeEvent != null)
                 {
-                    kEv.Set();
-                    kEv.Close();
+                    closeEvent.Set();
+                    closeEvent.Close();
                 }
 
                 Disconnect();
