@@ -199,13 +199,13 @@ namespace DrariLioBridge
             instance = 0;
             try
             {
-                List<string> stringLineLAstLine = new List<string>();
-                DevconInstaller.Get_Processes_List_From_Registry(stringLineLAstLine);
+                List<string> processList = new List<string>();
+                DevconInstaller.Get_Processes_List_From_Registry(processList);
                 string pattern = @"[@]+";
-                foreach (string s in stringLineLAstLine)
+                foreach (string item in processList)
                 {
                     // Runs of '@' count as one separator, so "A@@B" still yields two fields.
-                    string[] words = Regex.Split(s, pattern);
+                    string[] words = Regex.Split(item, pattern);
                     string[] args = new string[3];
                     args[2] = string.Format("run");
                     args[0] = string.Format("--device={0}", words[0]);
@@ -1093,11 +1093,11 @@ namespace DrariLioBridge
             }
             else
             {
-                Process[] processList;
+                Process[] appProcesses;
                 int count = 0;
 
-                processList = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
-                if (processList.Length == 0)
+                appProcesses = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
+                if (appProcesses.Length == 0)
                 {
                     TraceBle(string.Format("No backgroung BLE APP running"));
                 }
@@ -1108,13 +1108,13 @@ namespace DrariLioBridge
                         bool bRetry = false;
                         try
                         {
-                            List<string> stringLineLAstLine = new List<string>();
-                            DevconInstaller.Get_Processes_List_From_Registry(stringLineLAstLine);
+                            List<string> processList = new List<string>();
+                            DevconInstaller.Get_Processes_List_From_Registry(processList);
                             string pattern = @"[@]+";
-                            foreach (string s in stringLineLAstLine)
+                            foreach (string item in processList)
                             {
-                                string[] words = Regex.Split(s, pattern);
-                                foreach (Process proc in processList)
+                                string[] words = Regex.Split(item, pattern);
+                                foreach (Process proc in appProcesses)
                                 {
                                     if (_bt_address != null)
                                     {
@@ -1215,11 +1215,11 @@ namespace DrariLioBridge
             }
             else
             {
-                Process[] processList;
+                Process[] appProcesses;
                 int count = 0;
 
-                processList = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
-                if (processList.Length == 0)
+                appProcesses = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
+                if (appProcesses.Length == 0)
                 {
                     TraceBle(string.Format("No backgroung BLE APP running"));
                 }
@@ -1230,13 +1230,13 @@ namespace DrariLioBridge
                         bool bRetry = false;
                         try
                         {
-                            List<string> stringLineLAstLine = new List<string>();
-                            DevconInstaller.Get_Processes_List_From_Registry(stringLineLAstLine);
+                            List<string> processList = new List<string>();
+                            DevconInstaller.Get_Processes_List_From_Registry(processList);
                             string pattern = @"[@]+";
-                            foreach (string s in stringLineLAstLine)
+                            foreach (string item in processList)
                             {
-                                string[] words = Regex.Split(s, pattern);
-                                foreach (Process proc in processList)
+                                string[] words = Regex.Split(item, pattern);
+                                foreach (Process proc in appProcesses)
                                 {
                                     if (_bt_address != null)
                                     {
@@ -1301,12 +1301,12 @@ namespace DrariLioBridge
         {
             try
             {
-                List<string> stringLineLAstLine = new List<string>();
-                DevconInstaller.Get_Processes_List_From_Registry(stringLineLAstLine);
+                List<string> processList = new List<string>();
+                DevconInstaller.Get_Processes_List_From_Registry(processList);
                 string pattern = @"[@]+";
-                foreach (string s in stringLineLAstLine)
+                foreach (string item in processList)
                 {
-                    string[] words = Regex.Split(s, pattern);
+                    string[] words = Regex.Split(item, pattern);
                     string[] args = new string[3];
                     args[2] = string.Format("run");
                     args[0] = string.Format("--device={0}", words[0]);
@@ -1340,13 +1340,13 @@ namespace DrariLioBridge
         {
             try
             {
-                List<string> stringLineLAstLine = new List<string>();
-                DevconInstaller.Get_Processes_List_From_Registry(stringLineLAstLine);
+                List<string> processList = new List<string>();
+                DevconInstaller.Get_Processes_List_From_Registry(processList);
                 string pattern = @"[@]+";
-                foreach (string s in stringLineLAstLine)
+                foreach (string item in processList)
                 {
                     _bSuspend = true;
-                    string[] words = Regex.Split(s, pattern);
+                    string[] words = Regex.Split(item, pattern);
                     string[] args = new string[3];
                     args[2] = string.Format("stop");
                     args[0] = string.Format("--device={0}", words[0]);

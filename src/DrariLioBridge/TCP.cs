@@ -200,12 +200,12 @@ namespace DrariLioBridge
 
                 string[] args = new string[3];
                 string delimStr = "[@]+";
-                foreach (string buffer in processList)
+                foreach (string item in processList)
                 {
                     // Each entry is split on runs of '@'. The first part is the address, and the
                     // digits after the last '#' of the second part are the instance. Example:
                     // "reader@ROOT#SMARTCARDREADER#0003" gives "reader" and 3.
-                    string[] Result = System.Text.RegularExpressions.Regex.Split(buffer, delimStr);
+                    string[] Result = System.Text.RegularExpressions.Regex.Split(item, delimStr);
                     args[2] = String.Format("run");
                     args[0] = String.Format("--device={0}", Result[0]);
                     int id = Result[1].LastIndexOf('#');
@@ -1323,11 +1323,11 @@ namespace DrariLioBridge
             }
             else
             {
-                System.Diagnostics.Process[] ps;
+                System.Diagnostics.Process[] appProcesses;
 
                 int interval = 0;
-                ps = System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetExecutingAssembly().Location));
-                if (ps.Length == 0)
+                appProcesses = System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetExecutingAssembly().Location));
+                if (appProcesses.Length == 0)
                 {
                     TraceTcp("No backgroung BLE APP running");
                 }
@@ -1346,10 +1346,10 @@ namespace DrariLioBridge
                             DevconInstaller.Get_Processes_List_From_Registry(processList);
 
                             string delimStr = "[@]+";
-                            foreach (string buffer in processList)
+                            foreach (string item in processList)
                             {
-                                string[] Result = System.Text.RegularExpressions.Regex.Split(buffer, delimStr);
-                                foreach (System.Diagnostics.Process p in ps)
+                                string[] Result = System.Text.RegularExpressions.Regex.Split(item, delimStr);
+                                foreach (System.Diagnostics.Process p in appProcesses)
                                 {
                                     if ((_mac_address != null) && (Result[0].Equals(_mac_address)))
                                     {
@@ -1459,10 +1459,10 @@ namespace DrariLioBridge
             }
             else
             {
-                System.Diagnostics.Process[] ps;
+                System.Diagnostics.Process[] appProcesses;
                 int interval = 0;
-                ps = System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetExecutingAssembly().Location));
-                if (ps.Length == 0)
+                appProcesses = System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetExecutingAssembly().Location));
+                if (appProcesses.Length == 0)
                 {
                     TraceTcp("No backgroung BLE APP running");
                 }
@@ -1478,10 +1478,10 @@ namespace DrariLioBridge
                             DevconInstaller.Get_Processes_List_From_Registry(processList);
 
                             string delimStr = "[@]+";
-                            foreach (string buffer in processList)
+                            foreach (string item in processList)
                             {
-                                string[] Result = System.Text.RegularExpressions.Regex.Split(buffer, delimStr);
-                                foreach (System.Diagnostics.Process p in ps)
+                                string[] Result = System.Text.RegularExpressions.Regex.Split(item, delimStr);
+                                foreach (System.Diagnostics.Process p in appProcesses)
                                 {
                                     if ((_mac_address != null) && (Result[0].Equals(_mac_address)))
                                     {
@@ -1546,9 +1546,9 @@ namespace DrariLioBridge
 
                 string[] args = new string[3];
                 string delimStr = "[@]+";
-                foreach (string buffer in processList)
+                foreach (string item in processList)
                 {
-                    string[] Result = System.Text.RegularExpressions.Regex.Split(buffer, delimStr);
+                    string[] Result = System.Text.RegularExpressions.Regex.Split(item, delimStr);
                     args[2] = String.Format("run");
                     args[0] = String.Format("--device={0}", Result[0]);
                     int id = Result[1].LastIndexOf('#');
@@ -1586,12 +1586,12 @@ namespace DrariLioBridge
 
                 string[] args = new string[3];
                 string delimStr = "[@]+";
-                foreach (string buffer in processList)
+                foreach (string item in processList)
                 {
                     // Set before Stop so the supervisor's teardown keeps the runtime entry and
                     // stops the device without disconnecting it.
                     _bSuspend = true;
-                    string[] Result = System.Text.RegularExpressions.Regex.Split(buffer, delimStr);
+                    string[] Result = System.Text.RegularExpressions.Regex.Split(item, delimStr);
                     args[2] = String.Format("stop");
                     args[0] = String.Format("--device={0}", Result[0]);
                     int id = Result[1].LastIndexOf('#');

@@ -107,13 +107,13 @@ namespace VeldaNix.PCSC.Bridge
             instance = 0;
             try
             {
-                List<string> DriverId = new List<string>();
-                DevconInstaller.Get_Processes_List_From_Registry(DriverId);
+                List<string> processList = new List<string>();
+                DevconInstaller.Get_Processes_List_From_Registry(processList);
                 // Each process entry is split on runs of '@'. The first field is the Bluetooth
                 // address and the second is the driver ID. A missing second field or a non-numeric
                 // instance throws, and the catch below turns that into false.
                 string separator = "[@]+";
-                foreach (string item in DriverId)
+                foreach (string item in processList)
                 {
                     string[] parameters = System.Text.RegularExpressions.Regex.Split(item, separator);
                     // FuncArgs is used only for the trace line.
@@ -1286,10 +1286,10 @@ namespace VeldaNix.PCSC.Bridge
             {
                 // This path does not wait for the thread. It polls the process registry entries
                 // instead.
-                Process[] currentProcess = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
+                Process[] appProcesses = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
                 int wait_count = 0;
 
-                if (currentProcess.Length == 0)
+                if (appProcesses.Length == 0)
                 {
                     TraceBle("No backgroung BLE APP running");
                 }
@@ -1303,14 +1303,14 @@ namespace VeldaNix.PCSC.Bridge
                         // Are  they runnning ?
                         try
                         {
-                            List<string> DriverId = new List<string>();
-                            DevconInstaller.Get_Processes_List_From_Registry(DriverId);
+                            List<string> processList = new List<string>();
+                            DevconInstaller.Get_Processes_List_From_Registry(processList);
                             string separator = "[@]+";
-                            foreach (string item in DriverId)
+                            foreach (string item in processList)
                             {
                                 string[] parameters = System.Text.RegularExpressions.Regex.Split(item, separator);
 
-                                foreach (Process process in currentProcess)
+                                foreach (Process process in appProcesses)
                                 {
                                     if (_bt_address != null && parameters[0].Equals(_bt_address.ToString()))
                                     {
@@ -1413,10 +1413,10 @@ namespace VeldaNix.PCSC.Bridge
             }
             else
             {
-                Process[] currentProcess = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
+                Process[] appProcesses = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
                 int wait_count = 0;
 
-                if (currentProcess.Length == 0)
+                if (appProcesses.Length == 0)
                 {
                     TraceBle("No backgroung BLE APP running");
                 }
@@ -1428,14 +1428,14 @@ namespace VeldaNix.PCSC.Bridge
                         // Are  they runnning ?
                         try
                         {
-                            List<string> DriverId = new List<string>();
-                            DevconInstaller.Get_Processes_List_From_Registry(DriverId);
+                            List<string> processList = new List<string>();
+                            DevconInstaller.Get_Processes_List_From_Registry(processList);
                             string separator = "[@]+";
-                            foreach (string item in DriverId)
+                            foreach (string item in processList)
                             {
                                 string[] parameters = System.Text.RegularExpressions.Regex.Split(item, separator);
 
-                                foreach (Process process in currentProcess)
+                                foreach (Process process in appProcesses)
                                 {
                                     if (_bt_address != null && parameters[0].Equals(_bt_address.ToString()))
                                     {
@@ -1496,10 +1496,10 @@ namespace VeldaNix.PCSC.Bridge
         {
             try
             {
-                List<string> DriverId = new List<string>();
-                DevconInstaller.Get_Processes_List_From_Registry(DriverId);
+                List<string> processList = new List<string>();
+                DevconInstaller.Get_Processes_List_From_Registry(processList);
                 string separator = "[@]+";
-                foreach (string item in DriverId)
+                foreach (string item in processList)
                 {
                     string[] parameters = System.Text.RegularExpressions.Regex.Split(item, separator);
                     string[] FuncArgs =
@@ -1543,10 +1543,10 @@ namespace VeldaNix.PCSC.Bridge
         {
             try
             {
-                List<string> DriverId = new List<string>();
-                DevconInstaller.Get_Processes_List_From_Registry(DriverId);
+                List<string> processList = new List<string>();
+                DevconInstaller.Get_Processes_List_From_Registry(processList);
                 string separator = "[@]+";
-                foreach (string item in DriverId)
+                foreach (string item in processList)
                 {
                     // The suspend flag is set before the entry is checked. An entry without '#'
                     // still leaves the object suspended.
