@@ -279,29 +279,29 @@ namespace DrariLioBridge
             }
             TraceBle(string.Format("Windows Driver installed  ok"));
 
-            List<string> driversDeviceListBis = new List<string>();
-            DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, driversDeviceListBis, true, false);
+            List<string> driversDeviceListAfter = new List<string>();
+            DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, driversDeviceListAfter, true, false);
 
             string DriverDeviceName = "ROOT#SMARTCARDREADER#0000";
             // If the list did not grow, the new instance cannot be identified, and the install
             // counts as failed.
-            if (driversDeviceListBis.Count > driversDeviceList.Count)
+            if (driversDeviceListAfter.Count > driversDeviceList.Count)
             {
                 // With no earlier entries, the first entry listed is taken as the new instance.
                 if (driversDeviceList.Count > 0)
                 {
-                    for (int i = 0; i < driversDeviceListBis.Count; i++)
+                    for (int i = 0; i < driversDeviceListAfter.Count; i++)
                     {
-                        if (!driversDeviceList.Contains(driversDeviceListBis[i]))
+                        if (!driversDeviceList.Contains(driversDeviceListAfter[i]))
                         {
-                            DriverDeviceName = driversDeviceListBis[i];
+                            DriverDeviceName = driversDeviceListAfter[i];
                             break;
                         }
                     }
                 }
                 else
                 {
-                    DriverDeviceName = driversDeviceListBis[0];
+                    DriverDeviceName = driversDeviceListAfter[0];
                 }
             }
             else

@@ -266,8 +266,8 @@ namespace DrariLioBridge
 
             // The driver list is taken before and after the install, and the new instance is the
             // entry that was not there before.
-            List<string> befResult = new List<string>();
-            DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.TCP, befResult);
+            List<string> driversDeviceList = new List<string>();
+            DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.TCP, driversDeviceList);
 
             TraceTcp("Install Windows Driver");
             DevconInstaller devconInst = new DevconInstaller(DevconInstaller.eDriverType.TCP);
@@ -292,29 +292,29 @@ namespace DrariLioBridge
             }
             TraceTcp("Windows Driver installed  ok");
 
-            List<string> Result = new List<string>();
-            DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.TCP, Result);
+            List<string> driversDeviceListAfter = new List<string>();
+            DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.TCP, driversDeviceListAfter);
 
             string Id = "ROOT#SMARTCARDREADER#0000";
             // Example: a before list of #0000 and an after list of #0000, #0001 gives #0001. With
             // an empty before list the first entry is taken. If the list did not grow,
             // Error_Id_Error is returned.
-            if (Result.Count > befResult.Count)
+            if (driversDeviceListAfter.Count > driversDeviceList.Count)
             {
-                if (befResult.Count > 0)
+                if (driversDeviceList.Count > 0)
                 {
-                    for (int i = 0; i < Result.Count; i++)
+                    for (int i = 0; i < driversDeviceListAfter.Count; i++)
                     {
-                        if (!befResult.Contains(Result[i]))
+                        if (!driversDeviceList.Contains(driversDeviceListAfter[i]))
                         {
-                            Id = Result[i];
+                            Id = driversDeviceListAfter[i];
                             break;
                         }
                     }
                 }
                 else
                 {
-                    Id = Result[0];
+                    Id = driversDeviceListAfter[0];
                 }
             }
             else
@@ -1104,10 +1104,10 @@ namespace DrariLioBridge
 
             try
             {
-                List<string> befResult = new List<string>();
-                DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.TCP, befResult, false);
+                List<string> driversDeviceList = new List<string>();
+                DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.TCP, driversDeviceList, false);
                 TraceTcp("Start : List driver device");
-                if (befResult.Count == 0)
+                if (driversDeviceList.Count == 0)
                 {
                     TraceTcp("Start : Driver does not exist");
                     _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Address_Error;
@@ -1207,10 +1207,10 @@ namespace DrariLioBridge
             }
             try
             {
-                List<string> befResult = new List<string>();
-                DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.TCP, befResult, false);
+                List<string> driversDeviceList = new List<string>();
+                DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.TCP, driversDeviceList, false);
                 TraceTcp("Start : List driver device");
-                if (befResult.Count == 0)
+                if (driversDeviceList.Count == 0)
                 {
                     TraceTcp("Start : Driver does not exist");
                     return (uint)TCP.BridgeErrorState.Error_Address_Error;

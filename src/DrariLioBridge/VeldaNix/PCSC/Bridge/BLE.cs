@@ -182,8 +182,8 @@ namespace VeldaNix.PCSC.Bridge
                 ErrorReason = (uint)BridgeErrorState.Error_No_Error;
                 return false;
             }
-            List<string> DriverId = new List<string>();
-            DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, DriverId, true, false);
+            List<string> driversDeviceList = new List<string>();
+            DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, driversDeviceList, true, false);
             // -------------------------------------//
             // first install driver_BLE
             // get Id (Adapter,reader,Protocol)
@@ -215,26 +215,26 @@ namespace VeldaNix.PCSC.Bridge
             // -------------------------------------//
             // second list to detect the new instance
             // -------------------------------------//
-            List<string> DriverId2 = new List<string>();
-            DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, DriverId2, true, false);
+            List<string> driversDeviceListAfter = new List<string>();
+            DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, driversDeviceListAfter, true, false);
             // update the connexion list
             // get the difference and its instance number
             string lastId;
             // The new instance is the first ID in the second snapshot that is missing from the
             // first. If the list did not grow, nothing was added and the method fails with
             // Error_Id_Error.
-            if (DriverId2.Count > DriverId.Count)
+            if (driversDeviceListAfter.Count > driversDeviceList.Count)
             {
-                if (DriverId.Count > 0)
+                if (driversDeviceList.Count > 0)
                 {
                     // This value is only a starting point. It is replaced by the first new ID
                     // found in the loop.
                     lastId = "ROOT#SMARTCARDREADER#0000";
-                    for (int i = 0; i < DriverId2.Count; i++)
+                    for (int i = 0; i < driversDeviceListAfter.Count; i++)
                     {
-                        if (!DriverId.Contains(DriverId2[i]))
+                        if (!driversDeviceList.Contains(driversDeviceListAfter[i]))
                         {
-                            lastId = DriverId2[i];
+                            lastId = driversDeviceListAfter[i];
                             break;
                         }
                     }
@@ -243,7 +243,7 @@ namespace VeldaNix.PCSC.Bridge
                 {
                     // With no instance before the install, the only listed ID is taken as the new
                     // one.
-                    lastId = DriverId2[0];
+                    lastId = driversDeviceListAfter[0];
                 }
             }
             else
@@ -1092,15 +1092,15 @@ namespace VeldaNix.PCSC.Bridge
                 _bridge_state_error_code = (uint)BridgeErrorState.Error_Instance_Error;
                 return Task.FromResult(_bridge_state_error_code);
             }
-            List<string> DriverId = new List<string>();
+            List<string> driversDeviceList = new List<string>();
             try
             {
-                DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, DriverId, false, false);
+                DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, driversDeviceList, false, false);
                 TraceBle("Start : List driver device");
                 // An empty driver list and a disabled driver both return Error_Address_Error, the
                 // same code as a missing address. Callers cannot tell these cases apart by the
                 // code.
-                if (DriverId.Count == 0)
+                if (driversDeviceList.Count == 0)
                 {
                     TraceBle("Start : Driver does not exist");
                     _bridge_state_error_code = (uint)BridgeErrorState.Error_Address_Error;
@@ -1177,12 +1177,12 @@ namespace VeldaNix.PCSC.Bridge
                 TraceBle("Driver Instance is negative");
                 return (uint)BridgeErrorState.Error_Instance_Error;
             }
-            List<string> DriverId = new List<string>();
+            List<string> driversDeviceList = new List<string>();
             try
             {
-                DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, DriverId, false, false);
+                DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, driversDeviceList, false, false);
                 TraceBle("Start : List driver device");
-                if (DriverId.Count == 0)
+                if (driversDeviceList.Count == 0)
                 {
                     TraceBle("Start : Driver does not exist");
                     return (uint)BridgeErrorState.Error_Address_Error;
