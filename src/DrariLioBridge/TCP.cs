@@ -356,8 +356,8 @@ namespace DrariLioBridge
         {
             TraceTcp(String.Format("Removing Driver Instance {0}", InstanceNumber));
 
-            TcpDriverConfig mRConfig = new TcpDriverConfig(TcpDriverConfig.Mode.ReadOnly);
-            if (!mRConfig.Create())
+            TcpDriverConfig config = new TcpDriverConfig(TcpDriverConfig.Mode.ReadOnly);
+            if (!config.Create())
             {
                 // Unable to create the device configuration registry
                 TraceTcp(String.Format("BLE instance {0} unable to access registry.", InstanceNumber));
@@ -368,10 +368,10 @@ namespace DrariLioBridge
             // Instance 3 gives "ROOT#SMARTCARDREADER#0003".
             string id = String.Format("ROOT#SMARTCARDREADER#{0:D4}", InstanceNumber);
 
-            TcpDriverConfig.DeviceConfig mDevConfig = new TcpDriverConfig.DeviceConfig(mRConfig, id);
+            TcpDriverConfig.DeviceConfig deviceConfig = new TcpDriverConfig.DeviceConfig(config, id);
             // A null key means no registry configuration exists for this id. Nothing is removed in
             // that case.
-            if (mDevConfig.GetDeviceKey() == null)
+            if (deviceConfig.GetDeviceKey() == null)
             {
                 TraceTcp("This driver instance does not exist.");
                 ErrorReason = (uint)BridgeErrorState.Error_Driver_Error;
@@ -383,7 +383,7 @@ namespace DrariLioBridge
             {
                 // Removal targets the DriverID stored in the registry configuration, not the id
                 // string built above.
-                devconInst.DeviceInstance = mDevConfig.DriverID;
+                devconInst.DeviceInstance = deviceConfig.DriverID;
 
                 devconInst.Remove();
             }
@@ -737,7 +737,7 @@ namespace DrariLioBridge
 
         private void CoreSupervisorTcpProc()
         {
-            TcpDriverConfig mRConfig;
+            TcpDriverConfig config;
             // D4 pads the instance to four digits, for example instance 2 gives
             // "ROOT#SMARTCARDREADER#0002".
             string id = String.Format("ROOT#SMARTCARDREADER#{0:D4}", _instance_number);
@@ -776,10 +776,10 @@ namespace DrariLioBridge
                 return;
             }
 
-            mRConfig = new TcpDriverConfig(TcpDriverConfig.Mode.ReadOnly);
-            if (!mRConfig.Create())
+            config = new TcpDriverConfig(TcpDriverConfig.Mode.ReadOnly);
+            if (!config.Create())
             {
-                mRConfig = null;
+                config = null;
                 TraceTcp("unable to create device runtime registry.");
 
                 closeEvent.Close();
@@ -800,7 +800,7 @@ namespace DrariLioBridge
                 return;
             }
 
-            TcpDriverConfig.DeviceConfig mDevConfig = new TcpDriverConfig.DeviceConfig(mRConfig, id);
+            TcpDriverConfig.DeviceConfig deviceConfig = new TcpDriverConfig.DeviceConfig(config, id);
 
             while (true)
             {
@@ -831,7 +831,7 @@ namespace DrariLioBridge
                     _deviceInfoList.Clear();
                     // MinimumScanTime is in milliseconds, the same unit as the scan duration
                     // passed to the manager.
-                    LoadReaderListTCP((UInt32)mDevConfig.MinimumScanTime);
+                    LoadReaderListTCP((UInt32)deviceConfig.MinimumScanTime);
                 }
 
                 // look in scan results if one has the desired address
@@ -844,10 +844,10 @@ namespace DrariLioBridge
                         // this device is the one we are looking for
 
                         // create a device runtime inisdr the registry
-                        mRConfig.InstallRuntime(mDevConfig.DeviceName, _mac_address.ToString(), id, current_process.Id.ToString(), _deviceInfoList[i].Ipv4Address);
+                        config.InstallRuntime(deviceConfig.DeviceName, _mac_address.ToString(), id, current_process.Id.ToString(), _deviceInfoList[i].Ipv4Address);
 
                         // create a TCP device handler
-                        streamDevice = new TcpDevice(_mac_address, new TcpDriverConfig.DeviceRuntime(mRConfig, id), new TcpDriverConfig.DeviceConfig(mRConfig, id), _feedbackMsgToParent);
+                        streamDevice = new TcpDevice(_mac_address, new TcpDriverConfig.DeviceRuntime(config, id), new TcpDriverConfig.DeviceConfig(config, id), _feedbackMsgToParent);
                         streamDevice.OnDeviceErrorConnection = OnTcpErrorConnection;
                         streamDevice.OnDeviceProcess = OnTcpProcess;
                         streamDevice.OnDeviceIsOff = OnTcpIsOff;
@@ -880,7 +880,7 @@ namespace DrariLioBridge
                         {
                             if (!streamDevice.Start())
                             {
-                                mRConfig.UninstallRuntime(id);
+                                config.UninstallRuntime(id);
 
                                 supervisor_running = false;
                                 _BridgeState = BridgeState.ERROR;
@@ -930,7 +930,7 @@ namespace DrariLioBridge
                     TraceTcp("CORE SCAN AGAIN");
                     core_started.Set();
 
-                    Thread.Sleep((int)mDevConfig.TimeBeforeNextScan);
+                    Thread.Sleep((int)deviceConfig.TimeBeforeNextScan);
 
                     firstScan = false;
 
@@ -968,7 +968,7 @@ namespace DrariLioBridge
                             {
                                 device_off = false;
 
-                                Thread.Sleep((int)mDevConfig.TimeBeforeNextScan);
+                                Thread.Sleep((int)deviceConfig.TimeBeforeNextScan);
 
                                 firstScan = false;
 
@@ -1033,7 +1033,7 @@ namespace DrariLioBridge
             }
 
             if (!_bSuspend)
-                mRConfig.UninstallRuntime(id);
+                config.UninstallRuntime(id);
 
             _BridgeState = BridgeState.OFF;
             if (OnBridgeStateChange != null)
