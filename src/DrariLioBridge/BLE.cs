@@ -514,12 +514,12 @@ namespace DrariLioBridge
 
         private void CoreSupervisorBleProc()
         {
-            bool bDriverFound = false;
+            bool devicePresent = false;
             // For instance 3 this is "ROOT#SMARTCARDREADER#0003", the id used for both the config
             // and the runtime registry entries.
             string driverName = string.Format("ROOT#SMARTCARDREADER#{0:D4}", _instance_number);
 
-            bool bScan = true;
+            bool firstScan = true;
 
             _BridgeState = BridgeState.OFF;
             // A thread's Name can be assigned only once; a second assignment throws
@@ -530,7 +530,7 @@ namespace DrariLioBridge
             }
             TraceBle(string.Format("Core Process"));
             TraceBle(string.Format("BLE {0} device background supervisor is ON", _bt_address));
-            Process p = Process.GetCurrentProcess();
+            Process currentProcess = Process.GetCurrentProcess();
 
             // The event is named after the reader's Bluetooth address so that Stop and the device
             // callbacks can open it by name to wake this thread.
@@ -584,7 +584,7 @@ namespace DrariLioBridge
                     TraceBle("Exit from core supervisor");
                     break;
                 }
-                bDriverFound = false;
+                devicePresent = false;
                 _BridgeState = BridgeState.SCAN;
                 if (OnBridgeStateChange != null)
                 {
@@ -647,7 +647,7 @@ namespace DrariLioBridge
                         // Records this process id and the primary service UUID under the driver
                         // name. The entry is removed after a fatal start failure and on a
                         // non-suspended shutdown.
-                        driver_configuration.InstallRuntime(driver_config.DeviceName, _bt_address.ToString(), driverName, p.Id.ToString(), _deviceInfoList[i].GetPrimaryServiceUuidString());
+                        driver_configuration.InstallRuntime(driver_config.DeviceName, _bt_address.ToString(), driverName, currentProcess.Id.ToString(), _deviceInfoList[i].GetPrimaryServiceUuidString());
                         streamDevice = new BleDevice(_bt_address.ToString(), new BleDriverConfig.DeviceRuntime(driver_configuration, driverName), new BleDriverConfig.DeviceConfig(driver_configuration, driverName), _feedbackMsgToParent);
                         streamDevice.OnDeviceErrorConnection = OnBleErrorConnection;
                         streamDevice.OnDeviceProcess = OnBleProcess;
@@ -677,7 +677,7 @@ namespace DrariLioBridge
                         // supervisor with ERROR and removes the runtime entry. After a reader has
                         // connected once, a failed Start only notifies the user and the loop scans
                         // again.
-                        if (bScan)
+                        if (firstScan)
                         {
                             if (!streamDevice.Start())
                             {
@@ -702,8 +702,8 @@ namespace DrariLioBridge
                                     _feedbackMsgToParent.NotifyUser(1000, notify_title, notify_error[3], "error");
                                 return;
                             }
-                            bDriverFound = true;
-                            bScan = false;
+                            devicePresent = true;
+                            firstScan = false;
                             break;
                         }
                         else
@@ -712,15 +712,15 @@ namespace DrariLioBridge
                             {
                                 if (_feedbackMsgToParent != null)
                                     _feedbackMsgToParent.NotifyUser(1000, notify_title, notify_error[4], "info");
-                                bDriverFound = false;
+                                devicePresent = false;
                                 break;
                             }
-                            bDriverFound = true;
+                            devicePresent = true;
                             break;
                         }
                     }
                 }
-                if (!bDriverFound)
+                if (!devicePresent)
                 {
                     TraceBle(string.Format("unable to find BT device from scan."));
                     if (bleAdapter != null)

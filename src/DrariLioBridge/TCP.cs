@@ -741,7 +741,7 @@ namespace DrariLioBridge
             // D4 pads the instance to four digits, for example instance 2 gives
             // "ROOT#SMARTCARDREADER#0002".
             string id = String.Format("ROOT#SMARTCARDREADER#{0:D4}", _instance_number);
-            bool bCheckAndContinue = false;
+            bool devicePresent = false;
             bool firstScan = true;
 
             _BridgeState = BridgeState.OFF;
@@ -818,7 +818,7 @@ namespace DrariLioBridge
                 }
 
                 // first, a TCP scan
-                bCheckAndContinue = false;
+                devicePresent = false;
                 _BridgeState = BridgeState.SCAN;
                 if (OnBridgeStateChange != null)
                 {
@@ -900,7 +900,7 @@ namespace DrariLioBridge
 
                                 return;
                             }
-                            bCheckAndContinue = true;
+                            devicePresent = true;
                             firstScan = false;
                             break;
                         }
@@ -912,11 +912,11 @@ namespace DrariLioBridge
                                 _feedbackMsgToParent.NotifyUser(1000, notify_title, notify_error[4], "info");
                             }
 
-                            bCheckAndContinue = false;
+                            devicePresent = false;
                             break;
                         }
 
-                        bCheckAndContinue = true;
+                        devicePresent = true;
                         break;
                     }
                 }
@@ -924,7 +924,7 @@ namespace DrariLioBridge
                 // No reader started on this pass. core_started is still set, so Start returns with
                 // the SCAN state and reports success while the supervisor keeps retrying every
                 // TimeBeforeNextScan milliseconds.
-                if (!bCheckAndContinue)
+                if (!devicePresent)
                 {
                     TraceTcp("unable to find TCP device from scan.");
                     TraceTcp("CORE SCAN AGAIN");

@@ -725,8 +725,8 @@ namespace VeldaNix.PCSC.Bridge
             // D4 pads the instance to four digits: instance 3 gives "ROOT#SMARTCARDREADER#0003",
             // and instance 12 gives "...#0012".
             string LocalDriverId = string.Format("ROOT#SMARTCARDREADER#{0:D4}", _instance_number);
-            bool DevicePresent = false;
-            bool bFirst = true;
+            bool devicePresent = false;
+            bool firstScan = true;
 
             _BridgeState = BridgeState.OFF;
 
@@ -793,7 +793,7 @@ namespace VeldaNix.PCSC.Bridge
                     break;
                 }
 
-                DevicePresent = false;
+                devicePresent = false;
 
                 // -------------------------------------//
                 // Reset Barrier
@@ -880,7 +880,7 @@ namespace VeldaNix.PCSC.Bridge
                         // Only the first start after launch is fatal on failure. In that case the
                         // runtime entry is uninstalled and the thread ends with state ERROR. Later
                         // starts, after a reconnect, just notify and fall through to another scan.
-                        if (bFirst)
+                        if (firstScan)
                         {
                             if (!streamDevice.Start())
                             {
@@ -899,24 +899,24 @@ namespace VeldaNix.PCSC.Bridge
                                 if (_feedbackMsgToParent != null) _feedbackMsgToParent.NotifyUser( 1000,notify_title, notify_error[3], "error");
                                 return;
                             }
-                            DevicePresent = true;
-                            bFirst = false;
+                            devicePresent = true;
+                            firstScan = false;
                         }
                         else
                         {
                             if (!streamDevice.Start())
                             {
                                 if (_feedbackMsgToParent != null) _feedbackMsgToParent.NotifyUser(1000,notify_title, notify_error[4], "info");
-                                DevicePresent = false;
+                                devicePresent = false;
                             }
-                            else DevicePresent = true;
+                            else devicePresent = true;
                         }
                         break;
                     }
                 }
 
 
-                if (!DevicePresent)
+                if (!devicePresent)
                 {
                     // -------------------------------------//
                     // keep on waiting confirm
