@@ -1094,7 +1094,7 @@ namespace DrariLioBridge
             else
             {
                 Process[] appProcesses;
-                int count = 0;
+                int wait_count = 0;
 
                 appProcesses = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
                 if (appProcesses.Length == 0)
@@ -1122,10 +1122,10 @@ namespace DrariLioBridge
                                         {
                                             TraceBle("device background supervisor is not ended yet");
                                             System.Threading.Thread.Sleep(1);
-                                            count++;
+                                            wait_count++;
                                             // Gives up after the tenth sighting, with a 1 ms pause
                                             // between reads, and still reports Error_No_Error.
-                                            if (count < 10)
+                                            if (wait_count < 10)
                                             {
                                                 bRetry = true;
                                                 break;
@@ -1216,7 +1216,7 @@ namespace DrariLioBridge
             else
             {
                 Process[] appProcesses;
-                int count = 0;
+                int wait_count = 0;
 
                 appProcesses = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
                 if (appProcesses.Length == 0)
@@ -1244,8 +1244,8 @@ namespace DrariLioBridge
                                         {
                                             TraceBle("device background supervisor is not ended yet");
                                             System.Threading.Thread.Sleep(1);
-                                            count++;
-                                            if (count < 10)
+                                            wait_count++;
+                                            if (wait_count < 10)
                                             {
                                                 bRetry = true;
                                                 break;

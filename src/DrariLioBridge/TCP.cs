@@ -1325,7 +1325,7 @@ namespace DrariLioBridge
             {
                 System.Diagnostics.Process[] appProcesses;
 
-                int interval = 0;
+                int wait_count = 0;
                 appProcesses = System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetExecutingAssembly().Location));
                 if (appProcesses.Length == 0)
                 {
@@ -1355,8 +1355,8 @@ namespace DrariLioBridge
                                     {
                                         TraceTcp("device background supervisor is not ended yet");
                                         Thread.Sleep(1);
-                                        interval++;
-                                        if (interval < 10)
+                                        wait_count++;
+                                        if (wait_count < 10)
                                         {
                                             retry = true;
                                             break;
@@ -1460,7 +1460,7 @@ namespace DrariLioBridge
             else
             {
                 System.Diagnostics.Process[] appProcesses;
-                int interval = 0;
+                int wait_count = 0;
                 appProcesses = System.Diagnostics.Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetExecutingAssembly().Location));
                 if (appProcesses.Length == 0)
                 {
@@ -1487,8 +1487,8 @@ namespace DrariLioBridge
                                     {
                                         TraceTcp("device background supervisor is not ended yet");
                                         Thread.Sleep(1);
-                                        interval++;
-                                        if (interval < 10)
+                                        wait_count++;
+                                        if (wait_count < 10)
                                         {
                                             retry = true;
                                             break;
