@@ -847,18 +847,17 @@ namespace DrariLioBridge
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select Name, Status from Win32_PnPEntity");
             if (searcher != null)
             {
-                foreach (ManagementObject obj in searcher.Get())
+                foreach (ManagementObject queryObj in searcher.Get())
                 {
                     try
                     {
-                        string daName = obj.GetPropertyValue("Name").ToString();
-                        string daStatus = obj.GetPropertyValue("Status").ToString();
-                        if (daName.Contains("VeldaNix"))
+                        string name = queryObj.GetPropertyValue("Name").ToString();
+                        string status = queryObj.GetPropertyValue("Status").ToString();
+                        if (name.Contains("VeldaNix"))
                         {
-                            TraceBle(string.Format("Device name: {0}", daName));
+                            TraceBle(string.Format("Device name: {0}", name));
                             TraceBle(string.Format("This is version {0}.", version));
-                            TraceBle(string.Format("\tStatus: {0}", daStatus));
-                            string status = daStatus;
+                            TraceBle(string.Format("\tStatus: {0}", status));
                             bool working = ((status == "OK") || (status == "Degraded") || (status == "Pred Fail")) ? true : false;
                             TraceBle(string.Format("\tWorking ?: {0}", working));
                             return working;
@@ -1408,7 +1407,7 @@ namespace DrariLioBridge
             try
             {
                 TraceBle(string.Format("Found device " + deviceInfo.Address.ToString()));
-                string daName = deviceInfo.Address.ToString();
+                string address = deviceInfo.Address.ToString();
                 if (deviceInfo.PrimaryServiceUuid != null)
                 {
                     TraceBle(string.Format("\tPrimary service UUID=" + deviceInfo.PrimaryServiceUuid.ToString()));
