@@ -436,7 +436,7 @@ namespace VeldaNix.PCSC.Bridge
                         if (_deviceInfoList != null)
                         {
                             // Filter the BLE devices : selection on service id
-                            DeviceInfo dvinfo = deviceInfoList[i];
+                            DeviceInfo device = deviceInfoList[i];
                             // A device is kept only if it has both a name and a primary service
                             // UUID, that UUID equals the expected service, and the name contains
                             // one of the two markers. Devices lacking a name or UUID are skipped
@@ -449,7 +449,7 @@ namespace VeldaNix.PCSC.Bridge
                                     {
                                         _deviceInfoList.Add(deviceInfoList[i]);
                                     }
-                                    if (dvinfo.Name.Contains("CalvaRa") || dvinfo.Name.Contains("VeldaNix")) showBLE(dvinfo);
+                                    if (device.Name.Contains("CalvaRa") || device.Name.Contains("VeldaNix")) showBLE(device);
                                 }
                             }
                         }
