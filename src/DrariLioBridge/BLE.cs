@@ -201,11 +201,10 @@ namespace DrariLioBridge
             {
                 List<string> processList = new List<string>();
                 DevconInstaller.Get_Processes_List_From_Registry(processList);
-                string pattern = @"[@]+";
                 foreach (string item in processList)
                 {
                     // Runs of '@' count as one separator, so "A@@B" still yields two fields.
-                    string[] words = Regex.Split(item, pattern);
+                    string[] words = Regex.Split(item, @"[@]+");
                     string[] args = new string[3];
                     args[2] = string.Format("run");
                     args[0] = string.Format("--device={0}", words[0]);
@@ -1109,10 +1108,9 @@ namespace DrariLioBridge
                         {
                             List<string> processList = new List<string>();
                             DevconInstaller.Get_Processes_List_From_Registry(processList);
-                            string pattern = @"[@]+";
                             foreach (string item in processList)
                             {
-                                string[] words = Regex.Split(item, pattern);
+                                string[] words = Regex.Split(item, @"[@]+");
                                 foreach (Process proc in appProcesses)
                                 {
                                     if (_bt_address != null)
@@ -1231,10 +1229,9 @@ namespace DrariLioBridge
                         {
                             List<string> processList = new List<string>();
                             DevconInstaller.Get_Processes_List_From_Registry(processList);
-                            string pattern = @"[@]+";
                             foreach (string item in processList)
                             {
-                                string[] words = Regex.Split(item, pattern);
+                                string[] words = Regex.Split(item, @"[@]+");
                                 foreach (Process proc in appProcesses)
                                 {
                                     if (_bt_address != null)
@@ -1302,10 +1299,9 @@ namespace DrariLioBridge
             {
                 List<string> processList = new List<string>();
                 DevconInstaller.Get_Processes_List_From_Registry(processList);
-                string pattern = @"[@]+";
                 foreach (string item in processList)
                 {
-                    string[] words = Regex.Split(item, pattern);
+                    string[] words = Regex.Split(item, @"[@]+");
                     string[] args = new string[3];
                     args[2] = string.Format("run");
                     args[0] = string.Format("--device={0}", words[0]);
@@ -1341,11 +1337,10 @@ namespace DrariLioBridge
             {
                 List<string> processList = new List<string>();
                 DevconInstaller.Get_Processes_List_From_Registry(processList);
-                string pattern = @"[@]+";
                 foreach (string item in processList)
                 {
                     _bSuspend = true;
-                    string[] words = Regex.Split(item, pattern);
+                    string[] words = Regex.Split(item, @"[@]+");
                     string[] args = new string[3];
                     args[2] = string.Format("stop");
                     args[0] = string.Format("--device={0}", words[0]);

@@ -199,13 +199,12 @@ namespace DrariLioBridge
                 DevconInstaller.Get_Processes_List_From_Registry(processList);
 
                 string[] args = new string[3];
-                string delimStr = "[@]+";
                 foreach (string item in processList)
                 {
                     // Each entry is split on runs of '@'. The first part is the address, and the
                     // digits after the last '#' of the second part are the instance. Example:
                     // "reader@ROOT#SMARTCARDREADER#0003" gives "reader" and 3.
-                    string[] Result = System.Text.RegularExpressions.Regex.Split(item, delimStr);
+                    string[] Result = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
                     args[2] = String.Format("run");
                     args[0] = String.Format("--device={0}", Result[0]);
                     int id = Result[1].LastIndexOf('#');
@@ -1345,10 +1344,9 @@ namespace DrariLioBridge
 
                             DevconInstaller.Get_Processes_List_From_Registry(processList);
 
-                            string delimStr = "[@]+";
                             foreach (string item in processList)
                             {
-                                string[] Result = System.Text.RegularExpressions.Regex.Split(item, delimStr);
+                                string[] Result = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
                                 foreach (System.Diagnostics.Process p in appProcesses)
                                 {
                                     if ((_mac_address != null) && (Result[0].Equals(_mac_address)))
@@ -1477,10 +1475,9 @@ namespace DrariLioBridge
 
                             DevconInstaller.Get_Processes_List_From_Registry(processList);
 
-                            string delimStr = "[@]+";
                             foreach (string item in processList)
                             {
-                                string[] Result = System.Text.RegularExpressions.Regex.Split(item, delimStr);
+                                string[] Result = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
                                 foreach (System.Diagnostics.Process p in appProcesses)
                                 {
                                     if ((_mac_address != null) && (Result[0].Equals(_mac_address)))
@@ -1545,10 +1542,9 @@ namespace DrariLioBridge
                 DevconInstaller.Get_Processes_List_From_Registry(processList);
 
                 string[] args = new string[3];
-                string delimStr = "[@]+";
                 foreach (string item in processList)
                 {
-                    string[] Result = System.Text.RegularExpressions.Regex.Split(item, delimStr);
+                    string[] Result = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
                     args[2] = String.Format("run");
                     args[0] = String.Format("--device={0}", Result[0]);
                     int id = Result[1].LastIndexOf('#');
@@ -1585,13 +1581,12 @@ namespace DrariLioBridge
                 DevconInstaller.Get_Processes_List_From_Registry(processList);
 
                 string[] args = new string[3];
-                string delimStr = "[@]+";
                 foreach (string item in processList)
                 {
                     // Set before Stop so the supervisor's teardown keeps the runtime entry and
                     // stops the device without disconnecting it.
                     _bSuspend = true;
-                    string[] Result = System.Text.RegularExpressions.Regex.Split(item, delimStr);
+                    string[] Result = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
                     args[2] = String.Format("stop");
                     args[0] = String.Format("--device={0}", Result[0]);
                     int id = Result[1].LastIndexOf('#');

@@ -112,10 +112,9 @@ namespace VeldaNix.PCSC.Bridge
                 // Each process entry is split on runs of '@'. The first field is the Bluetooth
                 // address and the second is the driver ID. A missing second field or a non-numeric
                 // instance throws, and the catch below turns that into false.
-                string separator = "[@]+";
                 foreach (string item in processList)
                 {
-                    string[] parameters = System.Text.RegularExpressions.Regex.Split(item, separator);
+                    string[] parameters = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
                     // FuncArgs is used only for the trace line.
                     string[] FuncArgs =
                     {
@@ -1305,10 +1304,9 @@ namespace VeldaNix.PCSC.Bridge
                         {
                             List<string> processList = new List<string>();
                             DevconInstaller.Get_Processes_List_From_Registry(processList);
-                            string separator = "[@]+";
                             foreach (string item in processList)
                             {
-                                string[] parameters = System.Text.RegularExpressions.Regex.Split(item, separator);
+                                string[] parameters = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
 
                                 foreach (Process process in appProcesses)
                                 {
@@ -1430,10 +1428,9 @@ namespace VeldaNix.PCSC.Bridge
                         {
                             List<string> processList = new List<string>();
                             DevconInstaller.Get_Processes_List_From_Registry(processList);
-                            string separator = "[@]+";
                             foreach (string item in processList)
                             {
-                                string[] parameters = System.Text.RegularExpressions.Regex.Split(item, separator);
+                                string[] parameters = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
 
                                 foreach (Process process in appProcesses)
                                 {
@@ -1498,10 +1495,9 @@ namespace VeldaNix.PCSC.Bridge
             {
                 List<string> processList = new List<string>();
                 DevconInstaller.Get_Processes_List_From_Registry(processList);
-                string separator = "[@]+";
                 foreach (string item in processList)
                 {
-                    string[] parameters = System.Text.RegularExpressions.Regex.Split(item, separator);
+                    string[] parameters = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
                     string[] FuncArgs =
                     {
                     String.Format("--device={0}", parameters[0]),
@@ -1545,13 +1541,12 @@ namespace VeldaNix.PCSC.Bridge
             {
                 List<string> processList = new List<string>();
                 DevconInstaller.Get_Processes_List_From_Registry(processList);
-                string separator = "[@]+";
                 foreach (string item in processList)
                 {
                     // The suspend flag is set before the entry is checked. An entry without '#'
                     // still leaves the object suspended.
                     _bSuspend = true;
-                    string[] parameters = System.Text.RegularExpressions.Regex.Split(item, separator);
+                    string[] parameters = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
                     string[] FuncArgs =
                     {
                     String.Format("--device={0}", parameters[0]),
