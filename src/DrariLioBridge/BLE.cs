@@ -344,9 +344,8 @@ namespace DrariLioBridge
             }
 
             BleDriverConfig.DeviceConfig driver_config = new BleDriverConfig.DeviceConfig(driver_configuration, string.Format("ROOT#SMARTCARDREADER#{0:D4}", InstanceNumber));
-            object value = driver_config.GetDeviceKey();
 
-            if (value == null)
+            if (driver_config.GetDeviceKey() == null)
             {
                 TraceBle("This driver instance does not exist.");
                 ErrorReason = (uint)BridgeErrorState.Error_Driver_Error;

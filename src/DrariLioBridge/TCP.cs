@@ -272,9 +272,7 @@ namespace DrariLioBridge
             DevconInstaller devconInst = new DevconInstaller(DevconInstaller.eDriverType.TCP);
             if (devconInst != null)
             {
-                string[] result = devconInst.Install("0010", SlotNames.Length, 10000, DeviceName, SlotNames);
-
-                if (result.Length == 0)
+                if (devconInst.Install("0010", SlotNames.Length, 10000, DeviceName, SlotNames).Length == 0)
                 {
                     TraceTcp("Fails to install static driver");
 

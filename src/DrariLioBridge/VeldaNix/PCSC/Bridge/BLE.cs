@@ -193,8 +193,7 @@ namespace VeldaNix.PCSC.Bridge
             if (StaticDriver != null)
             {
                 // The number of slots passed to the installer is taken from SlotNames.Length.
-                string[] StaticDriverID = StaticDriver.Install("0010", SlotNames.Length, 10000, DeviceName, SlotNames);
-                if (StaticDriverID.Length == 0)
+                if (StaticDriver.Install("0010", SlotNames.Length, 10000, DeviceName, SlotNames).Length == 0)
                 {
                     TraceBle("Fails to install static driver");
                     ErrorReason = (uint)BridgeErrorState.Error_Driver_Error;
