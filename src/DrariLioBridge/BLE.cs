@@ -206,7 +206,7 @@ namespace DrariLioBridge
                     // Runs of '@' count as one separator, so "A@@B" still yields two fields.
                     string[] words = Regex.Split(item, @"[@]+");
                     string[] args = new string[3];
-                    args[2] = string.Format("run");
+                    args[2] = "run";
                     args[0] = string.Format("--device={0}", words[0]);
                     int index = words[1].LastIndexOf('#');
                     if (-1 != index)
@@ -223,7 +223,7 @@ namespace DrariLioBridge
             }
             catch (Exception e)
             {
-                TraceBle(string.Format("Fails to read process list file : " + e.Message));
+                TraceBle("Fails to read process list file : " + e.Message);
             }
             return false;
         }
@@ -244,13 +244,13 @@ namespace DrariLioBridge
 
             if ((DeviceName == null) || (DeviceName.Length == 0))
             {
-                TraceBle(string.Format("Device Name is null or empty"));
+                TraceBle("Device Name is null or empty");
                 ErrorReason = (uint)BridgeErrorState.Error_No_Error;
                 return false;
             }
             if ((SlotNames == null) || (SlotNames.Length == 0))
             {
-                TraceBle(string.Format("Slot name is null or empty"));
+                TraceBle("Slot name is null or empty");
                 ErrorReason = (uint)BridgeErrorState.Error_No_Error;
                 return false;
             }
@@ -258,25 +258,25 @@ namespace DrariLioBridge
             List<string> driversDeviceList = new List<string>();
             DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, driversDeviceList, true, false);
 
-            TraceBle(string.Format("Install Windows Driver"));
+            TraceBle("Install Windows Driver");
             DevconInstaller driver = new DevconInstaller(DevconInstaller.eDriverType.BLE);
             if (driver != null)
             {
                 // Install reports failure by returning an empty array.
                 if (0 == driver.Install("0010", SlotNames.Length, 10000, DeviceName, SlotNames).Length)
                 {
-                    TraceBle(string.Format("Fails to install static driver"));
+                    TraceBle("Fails to install static driver");
                     ErrorReason = (uint)BridgeErrorState.Error_Driver_Error;
                     return false;
                 }
             }
             else
             {
-                TraceBle(string.Format("Fails to create static driver"));
+                TraceBle("Fails to create static driver");
                 ErrorReason = (uint)BridgeErrorState.Error_Driver_Error;
                 return false;
             }
-            TraceBle(string.Format("Windows Driver installed  ok"));
+            TraceBle("Windows Driver installed  ok");
 
             List<string> driversDeviceListAfter = new List<string>();
             DevconInstaller.Get_Driver_List_From_Registry(DevconInstaller.eDriverType.BLE, driversDeviceListAfter, true, false);
@@ -305,7 +305,7 @@ namespace DrariLioBridge
             }
             else
             {
-                TraceBle(string.Format("No Driver ID found. ?????"));
+                TraceBle("No Driver ID found. ?????");
                 ErrorReason = (uint)BridgeErrorState.Error_Id_Error;
                 return false;
             }
@@ -360,11 +360,11 @@ namespace DrariLioBridge
             }
             else
             {
-                TraceBle(string.Format("Fails to create static driver"));
+                TraceBle("Fails to create static driver");
                 ErrorReason = (uint)BridgeErrorState.Error_Driver_Error;
                 return false;
             }
-            TraceBle(string.Format("Windows Driver removed ok"));
+            TraceBle("Windows Driver removed ok");
 
             ErrorReason = (uint)BridgeErrorState.Error_No_Error;
             return true;
@@ -524,9 +524,9 @@ namespace DrariLioBridge
             // InvalidOperationException.
             if (Thread.CurrentThread.Name == null)
             {
-                Thread.CurrentThread.Name = string.Format("DrariLioBleBridge");
+                Thread.CurrentThread.Name = "DrariLioBleBridge";
             }
-            TraceBle(string.Format("Core Process"));
+            TraceBle("Core Process");
             TraceBle(string.Format("BLE {0} device background supervisor is ON", _bt_address));
             Process currentProcess = Process.GetCurrentProcess();
 
@@ -535,7 +535,7 @@ namespace DrariLioBridge
             EventWaitHandle Event = NamedEvent.Create(_bt_address.ToString(), false, EventResetMode.AutoReset);
             if (Event == null)
             {
-                TraceBle(string.Format("Unable to create synchronisation event"));
+                TraceBle("Unable to create synchronisation event");
                 if (_feedbackMsgToParent != null)
                     _feedbackMsgToParent.NotifyUser(1000, notify_title, notify_error[0], "error");
                 supervisor_running = false;
@@ -544,7 +544,7 @@ namespace DrariLioBridge
                 {
                     OnBridgeStateChange(_BridgeState);
                 }
-                TraceBle(string.Format("CORE ERROR EVENT"));
+                TraceBle("CORE ERROR EVENT");
                 // Every exit path sets core_started so that the Start call blocked on it is
                 // released.
                 core_started.Set();
@@ -555,7 +555,7 @@ namespace DrariLioBridge
             if (!driver_configuration.Create())
             {
                 driver_configuration = null;
-                TraceBle(string.Format("unable to create device runtime registry."));
+                TraceBle("unable to create device runtime registry.");
                 Event.Close();
                 if (_feedbackMsgToParent != null)
                     _feedbackMsgToParent.NotifyUser(1000, notify_title, notify_error[1], "error");
@@ -565,7 +565,7 @@ namespace DrariLioBridge
                 {
                     OnBridgeStateChange(_BridgeState);
                 }
-                TraceBle(string.Format("CORE ERROR REGISTRY"));
+                TraceBle("CORE ERROR REGISTRY");
                 core_started.Set();
                 return;
             }
@@ -615,7 +615,7 @@ namespace DrariLioBridge
                 bleAdapter = WindowsAdapter.Instance;
                 if (!bleAdapter.Open())
                 {
-                    TraceBle(string.Format("No access to the BLE interface!"));
+                    TraceBle("No access to the BLE interface!");
                     bleAdapter = null;
                     Event.Close();
                     if (_feedbackMsgToParent != null)
@@ -626,7 +626,7 @@ namespace DrariLioBridge
                     {
                         OnBridgeStateChange(_BridgeState);
                     }
-                    TraceBle(string.Format("CORE ERROR BLE"));
+                    TraceBle("CORE ERROR BLE");
                     core_started.Set();
                     return;
                 }
@@ -693,7 +693,7 @@ namespace DrariLioBridge
                                 {
                                     OnBridgeStateChange(_BridgeState);
                                 }
-                                TraceBle(string.Format("unable to start the device."));
+                                TraceBle("unable to start the device.");
                                 core_started.Set();
                                 Event.Close();
                                 if (_feedbackMsgToParent != null)
@@ -720,13 +720,13 @@ namespace DrariLioBridge
                 }
                 if (!devicePresent)
                 {
-                    TraceBle(string.Format("unable to find BT device from scan."));
+                    TraceBle("unable to find BT device from scan.");
                     if (bleAdapter != null)
                     {
                         bleAdapter.Close();
                         bleAdapter = null;
                     }
-                    TraceBle(string.Format("CORE SCAN AGAIN"));
+                    TraceBle("CORE SCAN AGAIN");
                     // Releases a waiting Start while the state is still SCAN, so Start reports
                     // Error_No_Error although no reader was found yet. Scanning then repeats every
                     // TimeBeforeNextScan.
@@ -741,7 +741,7 @@ namespace DrariLioBridge
                     {
                         OnBridgeStateChange(_BridgeState);
                     }
-                    TraceBle(string.Format("CORE RUN"));
+                    TraceBle("CORE RUN");
                     core_started.Set();
 
                     bool bRescan = false;
@@ -770,7 +770,7 @@ namespace DrariLioBridge
                                 }
                                 else
                                 {
-                                    TraceBle(string.Format("CoreSupervisorBleProc: signaled"));
+                                    TraceBle("CoreSupervisorBleProc: signaled");
                                     break;
                                 }
                             }
@@ -779,11 +779,11 @@ namespace DrariLioBridge
                         {
                             if (e is ThreadInterruptedException)
                             {
-                                TraceBle(string.Format("CoreSupervisorBleProc: Exception " + e.Message));
+                                TraceBle("CoreSupervisorBleProc: Exception " + e.Message);
                             }
                             else
                             {
-                                TraceBle(string.Format("CoreSupervisorBleProc: Exception " + e.Message));
+                                TraceBle("CoreSupervisorBleProc: Exception " + e.Message);
                             }
                             if (_feedbackMsgToParent != null)
                                 _feedbackMsgToParent.NotifyUser(1000, notify_title, e.Message, "error");
@@ -871,13 +871,13 @@ namespace DrariLioBridge
         {
             if ((_bt_address == null) || (_bt_address.ToString().Length == 0))
             {
-                TraceBle(string.Format("BlueTooth address is null or empty"));
+                TraceBle("BlueTooth address is null or empty");
                 _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Address_Error; // BT Device not found
                 return Task.FromResult<uint>(_bridge_state_error_code);
             }
             if (_instance_number < 0)
             {
-                TraceBle(string.Format("Driver Instance is negative"));
+                TraceBle("Driver Instance is negative");
                 _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Instance_Error; // error on instance
                 return Task.FromResult<uint>(_bridge_state_error_code);
             }
@@ -890,20 +890,20 @@ namespace DrariLioBridge
                 TraceBle("Start : List driver device");
                 if (driversDeviceList.Count == 0)
                 {
-                    TraceBle(string.Format("Start : Driver does not exist"));
+                    TraceBle("Start : Driver does not exist");
                     _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Address_Error; // BT Device not found
                     return Task.FromResult<uint>(_bridge_state_error_code);
                 }
             }
             catch
             {
-                TraceBle(string.Format("Driver Instance does not exist"));
+                TraceBle("Driver Instance does not exist");
                 _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Driver_Error; // error on registry
                 return Task.FromResult<uint>(_bridge_state_error_code);
             }
             if (!check_driver_instance_status())
             {
-                TraceBle(string.Format("Start : Driver is disabled"));
+                TraceBle("Start : Driver is disabled");
                 _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Address_Error; // BT Device not found
                 return Task.FromResult<uint>(_bridge_state_error_code);
             }
@@ -966,12 +966,12 @@ namespace DrariLioBridge
             TraceBle("Start request");
             if ((_bt_address == null) || (_bt_address.ToString().Length == 0))
             {
-                TraceBle(string.Format("BlueTooth address is null or empty"));
+                TraceBle("BlueTooth address is null or empty");
                 return (uint)BLE.BridgeErrorState.Error_Address_Error; // BT Device not found
             }
             if (_instance_number < 0)
             {
-                TraceBle(string.Format("Driver Instance is negative"));
+                TraceBle("Driver Instance is negative");
                 return (uint)BLE.BridgeErrorState.Error_Instance_Error; // error on instance
             }
 
@@ -982,19 +982,19 @@ namespace DrariLioBridge
                 TraceBle("Start : List driver device");
                 if (driversDeviceList.Count == 0)
                 {
-                    TraceBle(string.Format("Start : Driver does not exist"));
+                    TraceBle("Start : Driver does not exist");
                     return (uint)BLE.BridgeErrorState.Error_Address_Error; // BT Device not found
                 }
             }
             catch
             {
-                TraceBle(string.Format("Driver Instance does not exist"));
+                TraceBle("Driver Instance does not exist");
                 return (uint)BLE.BridgeErrorState.Error_Driver_Error; // error on registry
             }
 
             if (!check_driver_instance_status())
             {
-                TraceBle(string.Format("Start : Driver is disabled"));
+                TraceBle("Start : Driver is disabled");
                 return (uint)BLE.BridgeErrorState.Error_Address_Error; // BT Device not found
             }
             if (!supervisor_running)
@@ -1042,7 +1042,7 @@ namespace DrariLioBridge
 
             if (_bt_address == null)
             {
-                TraceBle(string.Format("BlueTooth address is null or empty"));
+                TraceBle("BlueTooth address is null or empty");
                 _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Address_Error;      // BT Device not found
                 return Task.FromResult<uint>(_bridge_state_error_code);
             }
@@ -1056,7 +1056,7 @@ namespace DrariLioBridge
             }
             catch (Exception e)
             {
-                TraceBle(string.Format("[BLE] Stop: " + e.Message));
+                TraceBle("[BLE] Stop: " + e.Message);
                 _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Event_Error;        // event error
                 return Task.FromResult<uint>(_bridge_state_error_code);
             }
@@ -1096,7 +1096,7 @@ namespace DrariLioBridge
                 appProcesses = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
                 if (appProcesses.Length == 0)
                 {
-                    TraceBle(string.Format("No backgroung BLE APP running"));
+                    TraceBle("No backgroung BLE APP running");
                 }
                 else
                 {
@@ -1138,7 +1138,7 @@ namespace DrariLioBridge
                         }
                         catch (Exception e)
                         {
-                            TraceBle(string.Format("Stop Fails to read process list file : " + e.Message));
+                            TraceBle("Stop Fails to read process list file : " + e.Message);
                         }
 
                         if (bRetry)
@@ -1170,7 +1170,7 @@ namespace DrariLioBridge
 
             if (_bt_address == null)
             {
-                TraceBle(string.Format("BlueTooth address is null or empty"));
+                TraceBle("BlueTooth address is null or empty");
                 return (uint)BLE.BridgeErrorState.Error_Address_Error;      // BT Device not found
             }
 
@@ -1182,7 +1182,7 @@ namespace DrariLioBridge
             }
             catch (Exception e)
             {
-                TraceBle(string.Format("[BLE] Stop: " + e.Message));
+                TraceBle("[BLE] Stop: " + e.Message);
                 return (uint)BLE.BridgeErrorState.Error_Event_Error;        // event error
             }
 
@@ -1217,7 +1217,7 @@ namespace DrariLioBridge
                 appProcesses = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().Location));
                 if (appProcesses.Length == 0)
                 {
-                    TraceBle(string.Format("No backgroung BLE APP running"));
+                    TraceBle("No backgroung BLE APP running");
                 }
                 else
                 {
@@ -1260,7 +1260,7 @@ namespace DrariLioBridge
                         }
                         catch (Exception e)
                         {
-                            TraceBle(string.Format("Stop Fails to read process list file : " + e.Message));
+                            TraceBle("Stop Fails to read process list file : " + e.Message);
                         }
 
                         if (bRetry)
@@ -1302,7 +1302,7 @@ namespace DrariLioBridge
                 {
                     string[] words = Regex.Split(item, @"[@]+");
                     string[] args = new string[3];
-                    args[2] = string.Format("run");
+                    args[2] = "run";
                     args[0] = string.Format("--device={0}", words[0]);
                     int index = words[1].LastIndexOf('#');
                     if (-1 != index)
@@ -1322,7 +1322,7 @@ namespace DrariLioBridge
             }
             catch (Exception e)
             {
-                TraceBle(string.Format("Fails to read process list file : " + e.Message));
+                TraceBle("Fails to read process list file : " + e.Message);
             }
         }
 
@@ -1341,7 +1341,7 @@ namespace DrariLioBridge
                     _bSuspend = true;
                     string[] words = Regex.Split(item, @"[@]+");
                     string[] args = new string[3];
-                    args[2] = string.Format("stop");
+                    args[2] = "stop";
                     args[0] = string.Format("--device={0}", words[0]);
                     int index = words[1].LastIndexOf('#');
                     if (-1 != index)
@@ -1359,7 +1359,7 @@ namespace DrariLioBridge
             }
             catch (Exception e)
             {
-                TraceBle(string.Format("Fails to read process list file : " + e.Message));
+                TraceBle("Fails to read process list file : " + e.Message);
             }
         }
         #endregion
@@ -1385,7 +1385,7 @@ namespace DrariLioBridge
             scanErrorReason = (uint)BLE.BridgeErrorState.Error_No_Error;
             if (!bleAdapter.Open())
             {
-                TraceBle(string.Format("No access to the BLE interface!"));
+                TraceBle("No access to the BLE interface!");
                 bleAdapter.Close();
                 bleAdapter = null;
                 scanErrorReason = (uint)BLE.BridgeErrorState.Scan_Ble_Error_Interface;
@@ -1400,11 +1400,11 @@ namespace DrariLioBridge
         {
             try
             {
-                TraceBle(string.Format("Found device " + deviceInfo.Address.ToString()));
+                TraceBle("Found device " + deviceInfo.Address.ToString());
                 string address = deviceInfo.Address.ToString();
                 if (deviceInfo.PrimaryServiceUuid != null)
                 {
-                    TraceBle(string.Format("\tPrimary service UUID=" + deviceInfo.PrimaryServiceUuid.ToString()));
+                    TraceBle("\tPrimary service UUID=" + deviceInfo.PrimaryServiceUuid.ToString());
                 }
             }
             catch { }
@@ -1432,17 +1432,17 @@ namespace DrariLioBridge
             {
                 if (deviceInfoList == null)
                 {
-                    TraceBle(string.Format("No BLE readers available. Please verify the BLE interface and try again."));
+                    TraceBle("No BLE readers available. Please verify the BLE interface and try again.");
                     scanErrorReason = (uint)BLE.BridgeErrorState.Scan_Ble_No_Reader;
                 }
                 else if (deviceInfoList.Length == 0)
                 {
-                    TraceBle(string.Format("No compliant BLE reader found. Please verify that your device is turned ON and not already connected to another host."));
+                    TraceBle("No compliant BLE reader found. Please verify that your device is turned ON and not already connected to another host.");
                     scanErrorReason = (uint)BLE.BridgeErrorState.Scan_Ble_No_Compliant_Reader;
                 }
                 else
                 {
-                    TraceBle(string.Format("Detected BLE device"));
+                    TraceBle("Detected BLE device");
                     // The list is cleared only when the scan returned devices, so the supervisor
                     // clears it itself before each scan.
                     if (_deviceInfoList != null)
@@ -1479,13 +1479,13 @@ namespace DrariLioBridge
                         }
                         else
                         {
-                            TraceBle(string.Format("No compliant BLE reader found. Please verify that your device is turned ON and not already connected to another host."));
+                            TraceBle("No compliant BLE reader found. Please verify that your device is turned ON and not already connected to another host.");
                             scanErrorReason = (uint)BLE.BridgeErrorState.Scan_Ble_No_Compliant_Reader;
                         }
                     }
                     else
                     {
-                        TraceBle(string.Format("No compliant BLE reader found. Please verify that your device is turned ON and not already connected to another host."));
+                        TraceBle("No compliant BLE reader found. Please verify that your device is turned ON and not already connected to another host.");
                         scanErrorReason = (uint)BLE.BridgeErrorState.Scan_Ble_No_Compliant_Reader;
                     }
                 }
@@ -1520,7 +1520,7 @@ namespace DrariLioBridge
 
             ble_scan_barrier.AddParticipant();
 
-            TraceBle(string.Format("BLE scan is running. Please wait"));
+            TraceBle("BLE scan is running. Please wait");
 
 
 
@@ -1553,7 +1553,7 @@ namespace DrariLioBridge
 
             ble_scan_barrier.AddParticipant();
 
-            TraceBle(string.Format("BLE scan is running. Please wait"));
+            TraceBle("BLE scan is running. Please wait");
             LoadReaderListBLE(DurationMs);
             if (ble_scan_barrier.ParticipantsRemaining > 0)
             {
@@ -1714,11 +1714,11 @@ namespace DrariLioBridge
                 Event.Set();
                 Event.Close();
                 Disconnect();
-                TraceBle(string.Format("OnBleErrorConnection"));
+                TraceBle("OnBleErrorConnection");
             }
             catch (Exception e)
             {
-                TraceBle(string.Format("OnBleErrorConnection: Exception " + e.Message));
+                TraceBle("OnBleErrorConnection: Exception " + e.Message);
             }
         }
 
@@ -1741,7 +1741,7 @@ namespace DrariLioBridge
             }
             catch (Exception e)
             {
-                TraceBle(string.Format("OnBleProcess: Exception " + e.Message));
+                TraceBle("OnBleProcess: Exception " + e.Message);
             }
         }
 
@@ -1776,9 +1776,9 @@ namespace DrariLioBridge
             }
             catch (Exception e)
             {
-                TraceBle(string.Format("OnBleIsOff: Exception " + e.Message));
+                TraceBle("OnBleIsOff: Exception " + e.Message);
             }
-            TraceBle(string.Format("device is OFF"));
+            TraceBle("device is OFF");
         }
 
         /// <summary>

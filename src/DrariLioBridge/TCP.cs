@@ -205,7 +205,7 @@ namespace DrariLioBridge
                     // digits after the last '#' of the second part are the instance. Example:
                     // "reader@ROOT#SMARTCARDREADER#0003" gives "reader" and 3.
                     string[] Result = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
-                    args[2] = String.Format("run");
+                    args[2] = "run";
                     args[0] = String.Format("--device={0}", Result[0]);
                     int id = Result[1].LastIndexOf('#');
                     if (id != -1)
@@ -224,7 +224,7 @@ namespace DrariLioBridge
             }
             catch (Exception Ex)
             {
-                TraceTcp(String.Format("Fails to read process list file : " + Ex.Message));
+                TraceTcp("Fails to read process list file : " + Ex.Message);
             }
 
             return false;
@@ -744,7 +744,7 @@ namespace DrariLioBridge
             _BridgeState = BridgeState.OFF;
 
             // set thread name if not set
-            if (Thread.CurrentThread.Name == null) Thread.CurrentThread.Name = String.Format("DrariLioTcpBridge");
+            if (Thread.CurrentThread.Name == null) Thread.CurrentThread.Name = "DrariLioTcpBridge";
 
             TraceTcp("Core Process");
             TraceTcp(String.Format("TCP {0} device background supervisor is ON", _mac_address));
@@ -973,7 +973,7 @@ namespace DrariLioBridge
                                 break;
                             }
 
-                            TraceTcp(String.Format("CoreSupervisorBleProc: signaled"));
+                            TraceTcp("CoreSupervisorBleProc: signaled");
 
                             break;
 
@@ -984,11 +984,11 @@ namespace DrariLioBridge
                         // signal = stop
                         if (!(Ex is ThreadInterruptedException))
                         {
-                            TraceTcp(String.Format("CoreSupervisorBleProc: Exception " + Ex.Message));
+                            TraceTcp("CoreSupervisorBleProc: Exception " + Ex.Message);
                         }
                         else
                         {
-                            TraceTcp(String.Format("CoreSupervisorBleProc: Exception " + Ex.Message));
+                            TraceTcp("CoreSupervisorBleProc: Exception " + Ex.Message);
                         }
 
                         if (_feedbackMsgToParent != null)
@@ -1284,7 +1284,7 @@ namespace DrariLioBridge
             }
             catch (Exception Ex)
             {
-                TraceTcp(String.Format("[BLE] Stop: " + Ex.Message));
+                TraceTcp("[BLE] Stop: " + Ex.Message);
                 _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Event_Error;
                 return Task.FromResult(_bridge_state_error_code);
             }
@@ -1368,7 +1368,7 @@ namespace DrariLioBridge
                         }
                         catch (Exception Ex)
                         {
-                            TraceTcp(String.Format("Stop Fails to read process list file : " + Ex.Message));
+                            TraceTcp("Stop Fails to read process list file : " + Ex.Message);
                         }
 
                         if (retry)
@@ -1424,7 +1424,7 @@ namespace DrariLioBridge
             }
             catch (Exception Ex)
             {
-                TraceTcp(String.Format("[BLE] Stop: " + Ex.Message));
+                TraceTcp("[BLE] Stop: " + Ex.Message);
                 return (uint)TCP.BridgeErrorState.Error_Event_Error;
             }
 
@@ -1502,7 +1502,7 @@ namespace DrariLioBridge
                         }
                         catch (Exception Ex)
                         {
-                            TraceTcp(String.Format("Stop Fails to read process list file : " + Ex.Message));
+                            TraceTcp("Stop Fails to read process list file : " + Ex.Message);
                         }
 
                         if (retry)
@@ -1543,7 +1543,7 @@ namespace DrariLioBridge
                 foreach (string item in processList)
                 {
                     string[] Result = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
-                    args[2] = String.Format("run");
+                    args[2] = "run";
                     args[0] = String.Format("--device={0}", Result[0]);
                     int id = Result[1].LastIndexOf('#');
                     if (id != -1)
@@ -1566,7 +1566,7 @@ namespace DrariLioBridge
             }
             catch (Exception Ex)
             {
-                TraceTcp(String.Format("Fails to read process list file : " + Ex.Message));
+                TraceTcp("Fails to read process list file : " + Ex.Message);
             }
         }
 
@@ -1585,7 +1585,7 @@ namespace DrariLioBridge
                     // stops the device without disconnecting it.
                     _bSuspend = true;
                     string[] Result = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
-                    args[2] = String.Format("stop");
+                    args[2] = "stop";
                     args[0] = String.Format("--device={0}", Result[0]);
                     int id = Result[1].LastIndexOf('#');
                     if (id != -1)
@@ -1603,7 +1603,7 @@ namespace DrariLioBridge
             }
             catch (Exception Ex)
             {
-                TraceTcp(String.Format("Fails to read process list file : " + Ex.Message));
+                TraceTcp("Fails to read process list file : " + Ex.Message);
             }
         }
 
@@ -1756,7 +1756,7 @@ namespace DrariLioBridge
             }
             catch (Exception Ex)
             {
-                TraceTcp(String.Format("OnBleErrorConnection: Exception " + Ex.Message));
+                TraceTcp("OnBleErrorConnection: Exception " + Ex.Message);
             }
 
         }
@@ -1781,7 +1781,7 @@ namespace DrariLioBridge
             }
             catch (Exception Ex)
             {
-                TraceTcp(String.Format("OnBleProcess: Exception " + Ex.Message));
+                TraceTcp("OnBleProcess: Exception " + Ex.Message);
             }
         }
 
@@ -1805,7 +1805,7 @@ namespace DrariLioBridge
             }
             catch (Exception Ex)
             {
-                TraceTcp(String.Format("OnBleIsOff: Exception " + Ex.Message));
+                TraceTcp("OnBleIsOff: Exception " + Ex.Message);
             }
 
             TraceTcp("device is OFF");

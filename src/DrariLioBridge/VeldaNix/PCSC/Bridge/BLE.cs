@@ -120,7 +120,7 @@ namespace VeldaNix.PCSC.Bridge
                     {
                         String.Format("--device={0}", parameters[0]),
                         "",
-                        String.Format("run")
+                        "run"
                     };
                     string value = "0000";
 
@@ -143,7 +143,7 @@ namespace VeldaNix.PCSC.Bridge
             }
             catch (Exception ex)
             {
-                TraceBle(string.Format("Fails to read process list file : " + ex.Message));
+                TraceBle("Fails to read process list file : " + ex.Message);
             }
             return false;
         }
@@ -188,7 +188,7 @@ namespace VeldaNix.PCSC.Bridge
             // get Id (Adapter,reader,Protocol)
             // -------------------------------------//
             // dynamic driver
-            TraceBle(String.Format("Install Windows Driver"));
+            TraceBle("Install Windows Driver");
             DevconInstaller StaticDriver = new DevconInstaller(DevconInstaller.eDriverType.BLE);
             if (StaticDriver != null)
             {
@@ -732,7 +732,7 @@ namespace VeldaNix.PCSC.Bridge
             // the debugger.
             if (Thread.CurrentThread.Name == null)
             {
-                Thread.CurrentThread.Name = String.Format("DrariLioBleBridge");
+                Thread.CurrentThread.Name = "DrariLioBleBridge";
             }
 
             TraceBle("Core Process");
@@ -976,7 +976,7 @@ namespace VeldaNix.PCSC.Bridge
                                 }
                                 else
                                 {
-                                    TraceBle(String.Format("CoreSupervisorBleProc: signaled"));
+                                    TraceBle("CoreSupervisorBleProc: signaled");
                                     break;
                                 }
 
@@ -986,11 +986,11 @@ namespace VeldaNix.PCSC.Bridge
                         {
                             if (ex is ThreadInterruptedException)
                             {
-                                TraceBle(String.Format("CoreSupervisorBleProc: Exception " + ex.Message));
+                                TraceBle("CoreSupervisorBleProc: Exception " + ex.Message);
                             }
                             else
                             {
-                                TraceBle(String.Format("CoreSupervisorBleProc: Exception " + ex.Message));
+                                TraceBle("CoreSupervisorBleProc: Exception " + ex.Message);
                             }
 
                             if (_feedbackMsgToParent != null) _feedbackMsgToParent.NotifyUser( 1000,notify_title, ex.Message, "error");
@@ -1245,7 +1245,7 @@ namespace VeldaNix.PCSC.Bridge
             }
             catch (Exception ex)
             {
-                TraceBle(String.Format("[BLE] Stop: " + ex.Message));
+                TraceBle("[BLE] Stop: " + ex.Message);
                 _bridge_state_error_code = (uint)BridgeErrorState.Error_Event_Error;
                 return Task.FromResult(_bridge_state_error_code);
             }
@@ -1331,7 +1331,7 @@ namespace VeldaNix.PCSC.Bridge
                         }
                         catch (Exception ex)
                         {
-                            TraceBle(string.Format("Stop Fails to read process list file : " + ex.Message));
+                            TraceBle("Stop Fails to read process list file : " + ex.Message);
                         }
                         if (retry) continue;
                         break;
@@ -1380,7 +1380,7 @@ namespace VeldaNix.PCSC.Bridge
             }
             catch (Exception ex)
             {
-                TraceBle(String.Format("[BLE] Stop: " + ex.Message));
+                TraceBle("[BLE] Stop: " + ex.Message);
                 return (uint)BridgeErrorState.Error_Event_Error;
             }
             supervisor_running = false;
@@ -1458,7 +1458,7 @@ namespace VeldaNix.PCSC.Bridge
                         }
                         catch (Exception ex)
                         {
-                            TraceBle(string.Format("Stop Fails to read process list file : " + ex.Message));
+                            TraceBle("Stop Fails to read process list file : " + ex.Message);
                         }
                         if (retry) continue;
                         break;
@@ -1501,7 +1501,7 @@ namespace VeldaNix.PCSC.Bridge
                     {
                     String.Format("--device={0}", parameters[0]),
                     "",
-                    String.Format("run")
+                    "run"
                 };
                     string value = "0000";
 
@@ -1527,7 +1527,7 @@ namespace VeldaNix.PCSC.Bridge
             }
             catch (Exception ex)
             {
-                TraceBle(string.Format("Fails to read process list file : " + ex.Message));
+                TraceBle("Fails to read process list file : " + ex.Message);
             }
         }
         /**
@@ -1550,7 +1550,7 @@ namespace VeldaNix.PCSC.Bridge
                     {
                     String.Format("--device={0}", parameters[0]),
                     "",
-                    String.Format("stop")
+                    "stop"
                 };
                     string value = "0000";
 
@@ -1573,7 +1573,7 @@ namespace VeldaNix.PCSC.Bridge
             }
             catch (Exception ex)
             {
-                TraceBle(string.Format("Fails to read process list file : " + ex.Message));
+                TraceBle("Fails to read process list file : " + ex.Message);
             }
         }
 
@@ -1738,7 +1738,7 @@ namespace VeldaNix.PCSC.Bridge
             }
             catch (Exception ex)
             {
-                TraceBle(String.Format("OnBleErrorConnection: Exception " + ex.Message));
+                TraceBle("OnBleErrorConnection: Exception " + ex.Message);
             }
         }
 
@@ -1761,7 +1761,7 @@ namespace VeldaNix.PCSC.Bridge
             }
             catch (Exception ex)
             {
-                TraceBle(String.Format("OnBleProcess: Exception " + ex.Message));
+                TraceBle("OnBleProcess: Exception " + ex.Message);
             }
         }
         /**
@@ -1798,7 +1798,7 @@ namespace VeldaNix.PCSC.Bridge
             }
             catch (Exception ex)
             {
-                TraceBle(String.Format("OnBleIsOff: Exception " + ex.Message));
+                TraceBle("OnBleIsOff: Exception " + ex.Message);
             }
             TraceBle("device is OFF");
         }
