@@ -872,13 +872,13 @@ namespace DrariLioBridge
             if ((_bt_address == null) || (_bt_address.ToString().Length == 0))
             {
                 TraceBle("BlueTooth address is null or empty");
-                _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Address_Error; // BT Device not found
+                _bridge_state_error_code = (uint)BridgeErrorState.Error_Address_Error; // BT Device not found
                 return Task.FromResult<uint>(_bridge_state_error_code);
             }
             if (_instance_number < 0)
             {
                 TraceBle("Driver Instance is negative");
-                _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Instance_Error; // error on instance
+                _bridge_state_error_code = (uint)BridgeErrorState.Error_Instance_Error; // error on instance
                 return Task.FromResult<uint>(_bridge_state_error_code);
             }
             List<string> driversDeviceList = new List<string>();
@@ -891,20 +891,20 @@ namespace DrariLioBridge
                 if (driversDeviceList.Count == 0)
                 {
                     TraceBle("Start : Driver does not exist");
-                    _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Address_Error; // BT Device not found
+                    _bridge_state_error_code = (uint)BridgeErrorState.Error_Address_Error; // BT Device not found
                     return Task.FromResult<uint>(_bridge_state_error_code);
                 }
             }
             catch
             {
                 TraceBle("Driver Instance does not exist");
-                _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Driver_Error; // error on registry
+                _bridge_state_error_code = (uint)BridgeErrorState.Error_Driver_Error; // error on registry
                 return Task.FromResult<uint>(_bridge_state_error_code);
             }
             if (!check_driver_instance_status())
             {
                 TraceBle("Start : Driver is disabled");
-                _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Address_Error; // BT Device not found
+                _bridge_state_error_code = (uint)BridgeErrorState.Error_Address_Error; // BT Device not found
                 return Task.FromResult<uint>(_bridge_state_error_code);
             }
             // supervisor_running is set before the thread starts, so a second Start arriving
@@ -924,24 +924,24 @@ namespace DrariLioBridge
                 TraceBle("starting done");
                 if (_BridgeState == BridgeState.OFF)
                 {
-                    _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Ble_Error; // bridge fails error
+                    _bridge_state_error_code = (uint)BridgeErrorState.Error_Ble_Error; // bridge fails error
                 }
                 else if (_BridgeState == BridgeState.SCAN)
                 {
-                    _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_No_Error; // scan is running
+                    _bridge_state_error_code = (uint)BridgeErrorState.Error_No_Error; // scan is running
                 }
                 else if (_BridgeState == BridgeState.RUN)
                 {
-                    _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_No_Error; // bridge is running
+                    _bridge_state_error_code = (uint)BridgeErrorState.Error_No_Error; // bridge is running
                 }
                 else
                 {
-                    _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Ble_Error; // bridge fails error
+                    _bridge_state_error_code = (uint)BridgeErrorState.Error_Ble_Error; // bridge fails error
                 }
             }
             else
             {
-                _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Already_Running;       // already running
+                _bridge_state_error_code = (uint)BridgeErrorState.Error_Already_Running;       // already running
             }
             TraceBle("StartA end");
 
@@ -967,12 +967,12 @@ namespace DrariLioBridge
             if ((_bt_address == null) || (_bt_address.ToString().Length == 0))
             {
                 TraceBle("BlueTooth address is null or empty");
-                return (uint)BLE.BridgeErrorState.Error_Address_Error; // BT Device not found
+                return (uint)BridgeErrorState.Error_Address_Error; // BT Device not found
             }
             if (_instance_number < 0)
             {
                 TraceBle("Driver Instance is negative");
-                return (uint)BLE.BridgeErrorState.Error_Instance_Error; // error on instance
+                return (uint)BridgeErrorState.Error_Instance_Error; // error on instance
             }
 
             try
@@ -983,19 +983,19 @@ namespace DrariLioBridge
                 if (driversDeviceList.Count == 0)
                 {
                     TraceBle("Start : Driver does not exist");
-                    return (uint)BLE.BridgeErrorState.Error_Address_Error; // BT Device not found
+                    return (uint)BridgeErrorState.Error_Address_Error; // BT Device not found
                 }
             }
             catch
             {
                 TraceBle("Driver Instance does not exist");
-                return (uint)BLE.BridgeErrorState.Error_Driver_Error; // error on registry
+                return (uint)BridgeErrorState.Error_Driver_Error; // error on registry
             }
 
             if (!check_driver_instance_status())
             {
                 TraceBle("Start : Driver is disabled");
-                return (uint)BLE.BridgeErrorState.Error_Address_Error; // BT Device not found
+                return (uint)BridgeErrorState.Error_Address_Error; // BT Device not found
             }
             if (!supervisor_running)
             {
@@ -1009,24 +1009,24 @@ namespace DrariLioBridge
                 TraceBle("starting done");
                 if (_BridgeState == BridgeState.OFF)
                 {
-                    return (uint)BLE.BridgeErrorState.Error_Ble_Error; // bridge fails
+                    return (uint)BridgeErrorState.Error_Ble_Error; // bridge fails
                 }
                 else if (_BridgeState == BridgeState.SCAN)
                 {
-                    return (uint)BLE.BridgeErrorState.Error_No_Error; // scan is running
+                    return (uint)BridgeErrorState.Error_No_Error; // scan is running
                 }
                 else if (_BridgeState == BridgeState.RUN)
                 {
-                    return (uint)BLE.BridgeErrorState.Error_No_Error; // bridge is running
+                    return (uint)BridgeErrorState.Error_No_Error; // bridge is running
                 }
                 else
                 {
-                    return (uint)BLE.BridgeErrorState.Error_Ble_Error; // unknown state
+                    return (uint)BridgeErrorState.Error_Ble_Error; // unknown state
                 }
             }
             else
             {
-                return (uint)BLE.BridgeErrorState.Error_Already_Running;        // already running
+                return (uint)BridgeErrorState.Error_Already_Running;        // already running
             }
         }
 
@@ -1043,7 +1043,7 @@ namespace DrariLioBridge
             if (_bt_address == null)
             {
                 TraceBle("BlueTooth address is null or empty");
-                _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Address_Error;      // BT Device not found
+                _bridge_state_error_code = (uint)BridgeErrorState.Error_Address_Error;      // BT Device not found
                 return Task.FromResult<uint>(_bridge_state_error_code);
             }
 
@@ -1057,7 +1057,7 @@ namespace DrariLioBridge
             catch (Exception e)
             {
                 TraceBle("[BLE] Stop: " + e.Message);
-                _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Event_Error;        // event error
+                _bridge_state_error_code = (uint)BridgeErrorState.Error_Event_Error;        // event error
                 return Task.FromResult<uint>(_bridge_state_error_code);
             }
 
@@ -1075,7 +1075,7 @@ namespace DrariLioBridge
                         if (!coreBridgeThread.Join(10000))
                         {
                             TraceBle("device background supervisor Join Error");
-                            _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Bridge_Join; // join fails
+                            _bridge_state_error_code = (uint)BridgeErrorState.Error_Bridge_Join; // join fails
                         }
                     }
                     TraceBle("device background supervisor is OFF");
@@ -1084,7 +1084,7 @@ namespace DrariLioBridge
                 else
                 {
                     TraceBle("device background supervisor is OFFLINE");
-                    _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_Bridge_Off; // process off
+                    _bridge_state_error_code = (uint)BridgeErrorState.Error_Bridge_Off; // process off
                     Event.Close();
                 }
             }
@@ -1127,7 +1127,7 @@ namespace DrariLioBridge
                                                 break;
                                             }
                                             Event.Close();
-                                            _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_No_Error;
+                                            _bridge_state_error_code = (uint)BridgeErrorState.Error_No_Error;
                                             return Task.FromResult<uint>(_bridge_state_error_code);
                                         }
                                     }
@@ -1149,7 +1149,7 @@ namespace DrariLioBridge
                 TraceBle("device background process is removed");
                 Event.Close();
             }
-            _bridge_state_error_code = (uint)BLE.BridgeErrorState.Error_No_Error; // ok
+            _bridge_state_error_code = (uint)BridgeErrorState.Error_No_Error; // ok
             TraceBle("StopA end");
             return Task.FromResult<uint>(_bridge_state_error_code);
         }
@@ -1171,7 +1171,7 @@ namespace DrariLioBridge
             if (_bt_address == null)
             {
                 TraceBle("BlueTooth address is null or empty");
-                return (uint)BLE.BridgeErrorState.Error_Address_Error;      // BT Device not found
+                return (uint)BridgeErrorState.Error_Address_Error;      // BT Device not found
             }
 
             EventWaitHandle Event = null;
@@ -1183,7 +1183,7 @@ namespace DrariLioBridge
             catch (Exception e)
             {
                 TraceBle("[BLE] Stop: " + e.Message);
-                return (uint)BLE.BridgeErrorState.Error_Event_Error;        // event error
+                return (uint)BridgeErrorState.Error_Event_Error;        // event error
             }
 
             supervisor_running = false;
@@ -1250,7 +1250,7 @@ namespace DrariLioBridge
                                                 Event.Close();
                                                 Event = null;
                                             }
-                                            return (uint)BLE.BridgeErrorState.Error_No_Error;
+                                            return (uint)BridgeErrorState.Error_No_Error;
                                         }
                                     }
                                 }
@@ -1271,7 +1271,7 @@ namespace DrariLioBridge
                 TraceBle("device background process is removed");
                 Event.Close();
             }
-            return (uint)BLE.BridgeErrorState.Error_No_Error; // ok
+            return (uint)BridgeErrorState.Error_No_Error; // ok
         }
 
         /// <summary>
@@ -1382,13 +1382,13 @@ namespace DrariLioBridge
         private static bool LoadReaderListBLE(uint DurationMs = 3000)
         {
             bleAdapter = WindowsAdapter.Instance;
-            scanErrorReason = (uint)BLE.BridgeErrorState.Error_No_Error;
+            scanErrorReason = (uint)BridgeErrorState.Error_No_Error;
             if (!bleAdapter.Open())
             {
                 TraceBle("No access to the BLE interface!");
                 bleAdapter.Close();
                 bleAdapter = null;
-                scanErrorReason = (uint)BLE.BridgeErrorState.Scan_Ble_Error_Interface;
+                scanErrorReason = (uint)BridgeErrorState.Scan_Ble_Error_Interface;
                 return false;
             }
             ble_scan_barrier.AddParticipant();
@@ -1433,12 +1433,12 @@ namespace DrariLioBridge
                 if (deviceInfoList == null)
                 {
                     TraceBle("No BLE readers available. Please verify the BLE interface and try again.");
-                    scanErrorReason = (uint)BLE.BridgeErrorState.Scan_Ble_No_Reader;
+                    scanErrorReason = (uint)BridgeErrorState.Scan_Ble_No_Reader;
                 }
                 else if (deviceInfoList.Length == 0)
                 {
                     TraceBle("No compliant BLE reader found. Please verify that your device is turned ON and not already connected to another host.");
-                    scanErrorReason = (uint)BLE.BridgeErrorState.Scan_Ble_No_Compliant_Reader;
+                    scanErrorReason = (uint)BridgeErrorState.Scan_Ble_No_Compliant_Reader;
                 }
                 else
                 {
@@ -1480,13 +1480,13 @@ namespace DrariLioBridge
                         else
                         {
                             TraceBle("No compliant BLE reader found. Please verify that your device is turned ON and not already connected to another host.");
-                            scanErrorReason = (uint)BLE.BridgeErrorState.Scan_Ble_No_Compliant_Reader;
+                            scanErrorReason = (uint)BridgeErrorState.Scan_Ble_No_Compliant_Reader;
                         }
                     }
                     else
                     {
                         TraceBle("No compliant BLE reader found. Please verify that your device is turned ON and not already connected to another host.");
-                        scanErrorReason = (uint)BLE.BridgeErrorState.Scan_Ble_No_Compliant_Reader;
+                        scanErrorReason = (uint)BridgeErrorState.Scan_Ble_No_Compliant_Reader;
                     }
                 }
 
@@ -1513,7 +1513,7 @@ namespace DrariLioBridge
         /// </summary>
         public static bool Scan(uint DurationMs, out DeviceInfo[] FoundDevices, out uint ErrorReason)
         {
-            ErrorReason = (uint)BLE.BridgeErrorState.Error_No_Error;
+            ErrorReason = (uint)BridgeErrorState.Error_No_Error;
             FoundDevices = null;
             // Cleared so that a failed scan does not return the previous scan's devices.
             scanFoundDevices = null;
@@ -1537,7 +1537,7 @@ namespace DrariLioBridge
 
             ErrorReason = scanErrorReason;
             FoundDevices = scanFoundDevices;
-            if (ErrorReason != (uint)BLE.BridgeErrorState.Error_No_Error)
+            if (ErrorReason != (uint)BridgeErrorState.Error_No_Error)
                 return false;
 
             return true;
@@ -1545,7 +1545,7 @@ namespace DrariLioBridge
 
         private  static async Task<bool> HiddenScan(uint DurationMs)
         {
-            asyncScanErrorReason = (uint)BLE.BridgeErrorState.Error_No_Error;
+            asyncScanErrorReason = (uint)BridgeErrorState.Error_No_Error;
             asyncScanFoundDevices = null;
             scanFoundDevices = null;
 
@@ -1567,7 +1567,7 @@ namespace DrariLioBridge
 
             asyncScanErrorReason = scanErrorReason;
             asyncScanFoundDevices = scanFoundDevices;
-            if (asyncScanErrorReason != (uint)BLE.BridgeErrorState.Error_No_Error)
+            if (asyncScanErrorReason != (uint)BridgeErrorState.Error_No_Error)
                 return false;
 
             return true;

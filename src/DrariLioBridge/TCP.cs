@@ -714,14 +714,14 @@ namespace DrariLioBridge
         {
             return _instance_number;
         }
-        public void SetDeviceAuth(TCP.AuthMode authMode, byte[] secretKey)
+        public void SetDeviceAuth(AuthMode authMode, byte[] secretKey)
         {
             // Authent
             _secure = new SecureConnectionParameters();
 
-            if (authMode == TCP.AuthMode.User)
+            if (authMode == AuthMode.User)
                 _secure.KeyIndex = SecureConnectionParameters.AuthenticationKeyIndex.User;
-            else if (authMode == TCP.AuthMode.Admin)
+            else if (authMode == AuthMode.Admin)
                 _secure.KeyIndex = SecureConnectionParameters.AuthenticationKeyIndex.Admin;
 
             // The key is copied, so later changes to the caller's array have no effect. A null key
@@ -1088,14 +1088,14 @@ namespace DrariLioBridge
             {
                 TraceTcp("TCP address is null or empty");
 
-                _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Address_Error;
+                _bridge_state_error_code = (uint)BridgeErrorState.Error_Address_Error;
                 return Task.FromResult(_bridge_state_error_code);
             }
 
             if (_instance_number < 0)
             {
                 TraceTcp("Driver Instance is negative");
-                _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Instance_Error;
+                _bridge_state_error_code = (uint)BridgeErrorState.Error_Instance_Error;
                 return Task.FromResult(_bridge_state_error_code);
             }
 
@@ -1107,7 +1107,7 @@ namespace DrariLioBridge
                 if (driversDeviceList.Count == 0)
                 {
                     TraceTcp("Start : Driver does not exist");
-                    _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Address_Error;
+                    _bridge_state_error_code = (uint)BridgeErrorState.Error_Address_Error;
                     return Task.FromResult(_bridge_state_error_code);
                 }
             }
@@ -1116,14 +1116,14 @@ namespace DrariLioBridge
                 TraceTcp("Driver Instance does not exist");
                 // Error_Address_Error is also returned when no driver is listed or the driver is
                 // not ready. Callers cannot tell these apart from a missing address by code alone.
-                _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Driver_Error;
+                _bridge_state_error_code = (uint)BridgeErrorState.Error_Driver_Error;
                 return Task.FromResult(_bridge_state_error_code);
             }
 
             if (!check_driver_instance_status())
             {
                 TraceTcp("Start : Driver is disabled");
-                _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Address_Error;
+                _bridge_state_error_code = (uint)BridgeErrorState.Error_Address_Error;
                 return Task.FromResult(_bridge_state_error_code);
             }
 
@@ -1149,24 +1149,24 @@ namespace DrariLioBridge
 
                 if (_BridgeState == BridgeState.OFF)
                 {
-                    _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Tcp_Error;
+                    _bridge_state_error_code = (uint)BridgeErrorState.Error_Tcp_Error;
                 }
                 else if (_BridgeState == BridgeState.SCAN)
                 {
-                    _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_No_Error;
+                    _bridge_state_error_code = (uint)BridgeErrorState.Error_No_Error;
                 }
                 else if (_BridgeState == BridgeState.RUN)
                 {
-                    _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_No_Error;
+                    _bridge_state_error_code = (uint)BridgeErrorState.Error_No_Error;
                 }
                 else
                 {
-                    _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Tcp_Error;
+                    _bridge_state_error_code = (uint)BridgeErrorState.Error_Tcp_Error;
                 }
             }
             else
             {
-                _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Already_Running;
+                _bridge_state_error_code = (uint)BridgeErrorState.Error_Already_Running;
             }
 
             TraceTcp("StartA end");
@@ -1194,13 +1194,13 @@ namespace DrariLioBridge
             if ((_mac_address == null) || (_mac_address.Length == 0))
             {
                 TraceTcp("TCP address is null or empty");
-                return (uint)TCP.BridgeErrorState.Error_Address_Error;
+                return (uint)BridgeErrorState.Error_Address_Error;
             }
 
             if (_instance_number < 0)
             {
                 TraceTcp("Driver Instance is negative");
-                return (uint)TCP.BridgeErrorState.Error_Instance_Error;
+                return (uint)BridgeErrorState.Error_Instance_Error;
             }
             try
             {
@@ -1210,19 +1210,19 @@ namespace DrariLioBridge
                 if (driversDeviceList.Count == 0)
                 {
                     TraceTcp("Start : Driver does not exist");
-                    return (uint)TCP.BridgeErrorState.Error_Address_Error;
+                    return (uint)BridgeErrorState.Error_Address_Error;
                 }
             }
             catch
             {
                 TraceTcp("Driver Instance does not exist");
-                return (uint)TCP.BridgeErrorState.Error_Driver_Error;
+                return (uint)BridgeErrorState.Error_Driver_Error;
             }
 
             if (!check_driver_instance_status())
             {
                 TraceTcp("Start : Driver is disabled");
-                return (uint)TCP.BridgeErrorState.Error_Address_Error;
+                return (uint)BridgeErrorState.Error_Address_Error;
             }
 
             if (!supervisor_running)
@@ -1241,23 +1241,23 @@ namespace DrariLioBridge
 
                 if (_BridgeState == BridgeState.OFF)
                 {
-                    return (uint)TCP.BridgeErrorState.Error_Tcp_Error;
+                    return (uint)BridgeErrorState.Error_Tcp_Error;
                 }
                 else if (_BridgeState == BridgeState.SCAN)
                 {
-                    return (uint)TCP.BridgeErrorState.Error_No_Error;
+                    return (uint)BridgeErrorState.Error_No_Error;
                 }
                 else if (_BridgeState == BridgeState.RUN)
                 {
-                    return (uint)TCP.BridgeErrorState.Error_No_Error;
+                    return (uint)BridgeErrorState.Error_No_Error;
                 }
                 else
                 {
-                    return (uint)TCP.BridgeErrorState.Error_Tcp_Error;
+                    return (uint)BridgeErrorState.Error_Tcp_Error;
                 }
             }
 
-            return (uint)TCP.BridgeErrorState.Error_Already_Running;
+            return (uint)BridgeErrorState.Error_Already_Running;
         }
 
 
@@ -1270,7 +1270,7 @@ namespace DrariLioBridge
             if (_mac_address == null)
             {
                 TraceTcp("BlueTooth address is null or empty");
-                _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Address_Error;
+                _bridge_state_error_code = (uint)BridgeErrorState.Error_Address_Error;
                 return Task.FromResult(_bridge_state_error_code);
             }
 
@@ -1285,7 +1285,7 @@ namespace DrariLioBridge
             catch (Exception Ex)
             {
                 TraceTcp("[BLE] Stop: " + Ex.Message);
-                _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Event_Error;
+                _bridge_state_error_code = (uint)BridgeErrorState.Error_Event_Error;
                 return Task.FromResult(_bridge_state_error_code);
             }
 
@@ -1304,7 +1304,7 @@ namespace DrariLioBridge
                     if ((coreBridgeThread != null) && (!coreBridgeThread.Join(10000)))
                     {
                         TraceTcp("device background supervisor Join Error");
-                        _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Bridge_Join;
+                        _bridge_state_error_code = (uint)BridgeErrorState.Error_Bridge_Join;
                     }
 
                     TraceTcp("device background supervisor is OFF");
@@ -1314,7 +1314,7 @@ namespace DrariLioBridge
                 else
                 {
                     TraceTcp("device background supervisor is OFFLINE");
-                    _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_Bridge_Off;
+                    _bridge_state_error_code = (uint)BridgeErrorState.Error_Bridge_Off;
                     closeEvent.Close();
                 }
             }
@@ -1358,7 +1358,7 @@ namespace DrariLioBridge
                                             break;
                                         }
                                         closeEvent.Close();
-                                        _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_No_Error;
+                                        _bridge_state_error_code = (uint)BridgeErrorState.Error_No_Error;
                                         return Task.FromResult(_bridge_state_error_code);
                                     }
                                 }
@@ -1384,7 +1384,7 @@ namespace DrariLioBridge
                 closeEvent.Close();
             }
 
-            _bridge_state_error_code = (uint)TCP.BridgeErrorState.Error_No_Error;
+            _bridge_state_error_code = (uint)BridgeErrorState.Error_No_Error;
 
             TraceTcp("StopA end");
             return Task.FromResult(_bridge_state_error_code);
@@ -1412,7 +1412,7 @@ namespace DrariLioBridge
             if (_mac_address == null)
             {
                 TraceTcp("BlueTooth address is null or empty");
-                return (uint)TCP.BridgeErrorState.Error_Address_Error;
+                return (uint)BridgeErrorState.Error_Address_Error;
             }
 
             EventWaitHandle closeEvent = null;
@@ -1425,7 +1425,7 @@ namespace DrariLioBridge
             catch (Exception Ex)
             {
                 TraceTcp("[BLE] Stop: " + Ex.Message);
-                return (uint)TCP.BridgeErrorState.Error_Event_Error;
+                return (uint)BridgeErrorState.Error_Event_Error;
             }
 
             supervisor_running = false;
@@ -1493,7 +1493,7 @@ namespace DrariLioBridge
                                             closeEvent.Close();
                                             closeEvent = null;
                                         }
-                                        return (uint)TCP.BridgeErrorState.Error_No_Error;
+                                        return (uint)BridgeErrorState.Error_No_Error;
                                     }
                                 }
                                 if (retry)
@@ -1515,7 +1515,7 @@ namespace DrariLioBridge
                 TraceTcp("device background process is removed");
                 closeEvent.Close();
             }
-            return (uint)TCP.BridgeErrorState.Error_No_Error;
+            return (uint)BridgeErrorState.Error_No_Error;
         }
 
         /// <summary>
