@@ -335,7 +335,7 @@ namespace DrariLioBridge
         {
             TraceBle(string.Format("Removing Driver Instance {0}", InstanceNumber));
 
-            BleDriverConfig driver_configuration = new daldaVan.Config.BleDriverConfig(BleDriverConfig.Mode.ReadOnly);
+            BleDriverConfig driver_configuration = new BleDriverConfig(BleDriverConfig.Mode.ReadOnly);
             if (!driver_configuration.Create())
             {
                 TraceBle(string.Format("BLE instance {0} unable to access registry.", InstanceNumber));
@@ -551,7 +551,7 @@ namespace DrariLioBridge
                 return;
             }
 
-            BleDriverConfig driver_configuration = new daldaVan.Config.BleDriverConfig(BleDriverConfig.Mode.ReadOnly);
+            BleDriverConfig driver_configuration = new BleDriverConfig(BleDriverConfig.Mode.ReadOnly);
             if (!driver_configuration.Create())
             {
                 driver_configuration = null;
@@ -570,7 +570,7 @@ namespace DrariLioBridge
                 return;
             }
 
-            BleDriverConfig.DeviceConfig driver_config = new daldaVan.Config.BleDriverConfig.DeviceConfig(driver_configuration, driverName);
+            BleDriverConfig.DeviceConfig driver_config = new BleDriverConfig.DeviceConfig(driver_configuration, driverName);
 
             while (true)
             {
@@ -731,7 +731,7 @@ namespace DrariLioBridge
                     // Error_No_Error although no reader was found yet. Scanning then repeats every
                     // TimeBeforeNextScan.
                     core_started.Set();
-                    System.Threading.Thread.Sleep(driver_config.TimeBeforeNextScan);
+                    Thread.Sleep(driver_config.TimeBeforeNextScan);
                     continue;
                 }
                 else
@@ -764,7 +764,7 @@ namespace DrariLioBridge
                                         bleAdapter.Close();
                                         bleAdapter = null;
                                     }
-                                    System.Threading.Thread.Sleep(driver_config.TimeBeforeNextScan);
+                                    Thread.Sleep(driver_config.TimeBeforeNextScan);
                                     bRescan = true;
                                     break;
                                 }
@@ -1117,7 +1117,7 @@ namespace DrariLioBridge
                                         if (words[0].Equals(_bt_address.ToString()))
                                         {
                                             TraceBle("device background supervisor is not ended yet");
-                                            System.Threading.Thread.Sleep(1);
+                                            Thread.Sleep(1);
                                             wait_count++;
                                             // Gives up after the tenth sighting, with a 1 ms pause
                                             // between reads, and still reports Error_No_Error.
@@ -1238,7 +1238,7 @@ namespace DrariLioBridge
                                         if (words[0].Equals(_bt_address.ToString()))
                                         {
                                             TraceBle("device background supervisor is not ended yet");
-                                            System.Threading.Thread.Sleep(1);
+                                            Thread.Sleep(1);
                                             wait_count++;
                                             if (wait_count < 10)
                                             {

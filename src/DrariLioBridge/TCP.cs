@@ -129,7 +129,7 @@ namespace DrariLioBridge
        /// may run at a time in the process, because each one resets the barrier, the list and the
        /// result fields.
        /// </summary>
-       private static Common.Nddu.Manager ndduManager = null;
+       private static Manager ndduManager = null;
         private static uint scanErrorReason = 0;
         private static Common.Nddu.Device[] scanFoundDevices = null;
         private static uint asyncScanErrorReason = 0;
@@ -418,7 +418,7 @@ namespace DrariLioBridge
         /// <returns></returns>
         private static bool LoadReaderListTCP(UInt32 DurationMs = 3000)
         {
-            ndduManager = new Common.Nddu.Manager(3999, (int)DurationMs);
+            ndduManager = new Manager(3999, (int)DurationMs);
             ndduManager.OnLookup = OnTcpLookup;
             ndduManager.OnDeviceData = OnTcpDeviceData;
             ndduManager.OnDeviceMessage = OnTcpDeviceMessage;

@@ -114,7 +114,7 @@ namespace VeldaNix.PCSC.Bridge
                 // instance throws, and the catch below turns that into false.
                 foreach (string item in processList)
                 {
-                    string[] parameters = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
+                    string[] parameters = Regex.Split(item, "[@]+");
                     // FuncArgs is used only for the trace line.
                     string[] FuncArgs =
                     {
@@ -359,7 +359,7 @@ namespace VeldaNix.PCSC.Bridge
          */
         static private bool LoadReaderListBLE(uint DurationMs = 3000)
         {
-            bleAdapter = VeldaNix.Bluetooth.BLE.WindowsAdapter.Instance;
+            bleAdapter = WindowsAdapter.Instance;
 
             scanErrorReason = (uint)BridgeErrorState.Error_No_Error;
 
@@ -382,7 +382,7 @@ namespace VeldaNix.PCSC.Bridge
         // -------------------------------------//
         // Bluetooth Scan
         // -------------------------------------//
-        private void OnBleScanResponse(VeldaNix.Bluetooth.BLE.DeviceInfo deviceInfo)
+        private void OnBleScanResponse(DeviceInfo deviceInfo)
         {
             try
             {
@@ -399,9 +399,9 @@ namespace VeldaNix.PCSC.Bridge
 
         }
 
-        static List<VeldaNix.Bluetooth.BLE.DeviceInfo> _deviceInfoList = new List<VeldaNix.Bluetooth.BLE.DeviceInfo>();
+        static List<DeviceInfo> _deviceInfoList = new List<DeviceInfo>();
 
-        static private void showBLE(VeldaNix.Bluetooth.BLE.DeviceInfo deviceInfo)
+        static private void showBLE(DeviceInfo deviceInfo)
         {
             // Writes one line per matching device to the console, with its address, name, service
             // UUID and status separated by '@'.
@@ -410,9 +410,9 @@ namespace VeldaNix.PCSC.Bridge
         }
 
         static private uint scanErrorReason = (uint)BridgeErrorState.Error_No_Error;
-        static private VeldaNix.Bluetooth.BLE.DeviceInfo[] scanFoundDevices;
-        delegate void OnBleScanTerminatedInvoker(VeldaNix.Bluetooth.BLE.DeviceInfo[] deviceInfoList);
-        static private void OnBleScanTerminated(VeldaNix.Bluetooth.BLE.DeviceInfo[] deviceInfoList)
+        static private DeviceInfo[] scanFoundDevices;
+        delegate void OnBleScanTerminatedInvoker(DeviceInfo[] deviceInfoList);
+        static private void OnBleScanTerminated(DeviceInfo[] deviceInfoList)
         {
             try
             {
@@ -458,7 +458,7 @@ namespace VeldaNix.PCSC.Bridge
                         {
                             // A separate array is handed out, so callers keep their results when
                             // the static list is cleared on the next scan.
-                            VeldaNix.Bluetooth.BLE.DeviceInfo[] NewdeviceInfoList = new VeldaNix.Bluetooth.BLE.DeviceInfo[_deviceInfoList.Count];
+                            DeviceInfo[] NewdeviceInfoList = new DeviceInfo[_deviceInfoList.Count];
                             for (int i = 0; i < _deviceInfoList.Count; i++)
                             {
                                 NewdeviceInfoList[i] = _deviceInfoList[i];
@@ -505,7 +505,7 @@ namespace VeldaNix.PCSC.Bridge
         * \param ErrorReason reason of error
         * \return true is some devices have been found and no error occurs
         */
-        static public bool Scan(uint DurationMs, out VeldaNix.Bluetooth.BLE.DeviceInfo[] FoundDevices, out uint ErrorReason)
+        static public bool Scan(uint DurationMs, out DeviceInfo[] FoundDevices, out uint ErrorReason)
         {
             ErrorReason = (uint)BridgeErrorState.Error_No_Error;
             FoundDevices = null;
@@ -534,7 +534,7 @@ namespace VeldaNix.PCSC.Bridge
         // Public Scan
         // -------------------------------------//
         static uint asyncScanErrorReason = (uint)BridgeErrorState.Error_No_Error;
-        static VeldaNix.Bluetooth.BLE.DeviceInfo[] asyncScanFoundDevices = null;
+        static DeviceInfo[] asyncScanFoundDevices = null;
         static async Task<bool> HiddenScan(uint DurationMs)
         {
             asyncScanErrorReason = (uint)BridgeErrorState.Error_No_Error;
@@ -564,14 +564,14 @@ namespace VeldaNix.PCSC.Bridge
         /// These values are meaningful only after the ScanAsync task has completed. The returned
         /// value equals ErrorReason.
         /// </summary>
-        static public uint GetAsyncResult(out VeldaNix.Bluetooth.BLE.DeviceInfo[] FoundDevices, out uint ErrorReason)
+        static public uint GetAsyncResult(out DeviceInfo[] FoundDevices, out uint ErrorReason)
         {
             FoundDevices = asyncScanFoundDevices;
             ErrorReason = asyncScanErrorReason;
             return ErrorReason;
         }
 
-        static private VeldaNix.Bluetooth.BLE.Adapter bleAdapter;
+        static private Adapter bleAdapter;
         static private BleDevice streamDevice = null;
 
         private volatile bool supervisor_running = false;
@@ -596,7 +596,7 @@ namespace VeldaNix.PCSC.Bridge
         /// signalled. After each scan the leftover participants are removed, so the count is back
         /// to zero before the next scan.
         /// </summary>
-        static Barrier ble_scan_barrier = new System.Threading.Barrier(0);
+        static Barrier ble_scan_barrier = new Barrier(0);
 
         public void SetDeviceAddr(BluetoothAddress addr)
         {
@@ -814,7 +814,7 @@ namespace VeldaNix.PCSC.Bridge
                 //
                 // Acquire the Bluetooth adapter
 
-                bleAdapter = VeldaNix.Bluetooth.BLE.WindowsAdapter.Instance;
+                bleAdapter = WindowsAdapter.Instance;
                 if (!bleAdapter.Open())
                 {
                     // Cannot access the Bluetooth adapter
@@ -1035,7 +1035,7 @@ namespace VeldaNix.PCSC.Bridge
 
         private bool check_driver_instance_status()
         {
-            System.Version BleVersion = System.Reflection.Assembly.GetAssembly(typeof(BLE)).GetName().Version;
+            Version BleVersion = Assembly.GetAssembly(typeof(BLE)).GetName().Version;
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select Name, Status from Win32_PnPEntity");
             if (searcher != null)
             {
@@ -1305,14 +1305,14 @@ namespace VeldaNix.PCSC.Bridge
                             DevconInstaller.Get_Processes_List_From_Registry(processList);
                             foreach (string item in processList)
                             {
-                                string[] parameters = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
+                                string[] parameters = Regex.Split(item, "[@]+");
 
                                 foreach (Process process in appProcesses)
                                 {
                                     if (_bt_address != null && parameters[0].Equals(_bt_address.ToString()))
                                     {
                                         TraceBle("device background supervisor is not ended yet");
-                                        System.Threading.Thread.Sleep(1);
+                                        Thread.Sleep(1);
                                         wait_count++;
                                         if (wait_count < 10)
                                         {
@@ -1429,14 +1429,14 @@ namespace VeldaNix.PCSC.Bridge
                             DevconInstaller.Get_Processes_List_From_Registry(processList);
                             foreach (string item in processList)
                             {
-                                string[] parameters = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
+                                string[] parameters = Regex.Split(item, "[@]+");
 
                                 foreach (Process process in appProcesses)
                                 {
                                     if (_bt_address != null && parameters[0].Equals(_bt_address.ToString()))
                                     {
                                         TraceBle("device background supervisor is not ended yet");
-                                        System.Threading.Thread.Sleep(1);
+                                        Thread.Sleep(1);
                                         wait_count++;
                                         if (wait_count < 10)
                                         {
@@ -1496,7 +1496,7 @@ namespace VeldaNix.PCSC.Bridge
                 DevconInstaller.Get_Processes_List_From_Registry(processList);
                 foreach (string item in processList)
                 {
-                    string[] parameters = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
+                    string[] parameters = Regex.Split(item, "[@]+");
                     string[] FuncArgs =
                     {
                     String.Format("--device={0}", parameters[0]),
@@ -1545,7 +1545,7 @@ namespace VeldaNix.PCSC.Bridge
                     // The suspend flag is set before the entry is checked. An entry without '#'
                     // still leaves the object suspended.
                     _bSuspend = true;
-                    string[] parameters = System.Text.RegularExpressions.Regex.Split(item, "[@]+");
+                    string[] parameters = Regex.Split(item, "[@]+");
                     string[] FuncArgs =
                     {
                     String.Format("--device={0}", parameters[0]),
