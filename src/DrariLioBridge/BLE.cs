@@ -1038,7 +1038,7 @@ namespace DrariLioBridge
         private Task<uint> StopA(bool bJoin = false)
         {
             EventWaitHandle Event = null;
-            _bridge_state_error_code = 0;
+            _bridge_state_error_code = (uint)BridgeErrorState.Error_No_Error;
 
             if (_bt_address == null)
             {
@@ -1166,7 +1166,7 @@ namespace DrariLioBridge
         public uint Stop(bool bJoin = false)
         {
             TraceBle("Stop request");
-            _bridge_state_error_code = 0;
+            _bridge_state_error_code = (uint)BridgeErrorState.Error_No_Error;
 
             if (_bt_address == null)
             {

@@ -130,9 +130,9 @@ namespace DrariLioBridge
        /// result fields.
        /// </summary>
        private static Manager ndduManager = null;
-        private static uint scanErrorReason = 0;
+        private static uint scanErrorReason = (uint)BridgeErrorState.Error_No_Error;
         private static Common.Nddu.Device[] scanFoundDevices = null;
-        private static uint asyncScanErrorReason = 0;
+        private static uint asyncScanErrorReason = (uint)BridgeErrorState.Error_No_Error;
         private static Common.Nddu.Device[] asyncScanFoundDevices = null;
 
         private static TcpDevice streamDevice = null;
@@ -1265,7 +1265,7 @@ namespace DrariLioBridge
         {
 
             EventWaitHandle closeEvent = null;
-            _bridge_state_error_code = 0;
+            _bridge_state_error_code = (uint)BridgeErrorState.Error_No_Error;
 
             if (_mac_address == null)
             {
@@ -1407,7 +1407,7 @@ namespace DrariLioBridge
         {
             TraceTcp("Stop request");
 
-            _bridge_state_error_code = 0;
+            _bridge_state_error_code = (uint)BridgeErrorState.Error_No_Error;
 
             if (_mac_address == null)
             {
