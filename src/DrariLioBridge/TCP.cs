@@ -927,7 +927,7 @@ namespace DrariLioBridge
                     TraceTcp("CORE SCAN AGAIN");
                     core_started.Set();
 
-                    Thread.Sleep((int)deviceConfig.TimeBeforeNextScan);
+                    Thread.Sleep(deviceConfig.TimeBeforeNextScan);
 
                     firstScan = false;
 
@@ -965,7 +965,7 @@ namespace DrariLioBridge
                             {
                                 device_off = false;
 
-                                Thread.Sleep((int)deviceConfig.TimeBeforeNextScan);
+                                Thread.Sleep(deviceConfig.TimeBeforeNextScan);
 
                                 firstScan = false;
 
